@@ -1,0 +1,7 @@
+namespace AddinInterfaces.AgentChannels
+{
+    public interface IAgentPresenceSource
+    {
+        AgentPresenceResult GetPresence(string workbookFullName);
+    }
+}

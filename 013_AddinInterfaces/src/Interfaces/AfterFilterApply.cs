@@ -1,0 +1,7 @@
+namespace AddinInterfaces.Interfaces
+{
+    /// <summary>
+    /// Raised after a filter is applied.
+    /// </summary>
+    public delegate void AfterFilterApply(ICallContext context);
+}

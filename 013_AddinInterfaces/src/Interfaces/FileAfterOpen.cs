@@ -1,0 +1,7 @@
+namespace AddinInterfaces.Interfaces
+{
+    /// <summary>
+    /// Raised after a file is opened.
+    /// </summary>
+    public delegate void FileAfterOpen(ICallContext context);
+}

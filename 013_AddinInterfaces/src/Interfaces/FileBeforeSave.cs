@@ -1,0 +1,7 @@
+namespace AddinInterfaces.Interfaces
+{
+    /// <summary>
+    /// Raised before a file is saved.
+    /// </summary>
+    public delegate void FileBeforeSave(ICallContext context);
+}

@@ -1,0 +1,10 @@
+namespace AddinInterfaces.Interfaces
+{
+    public interface INameRangesHandlerFactory
+    {
+        /// <summary>
+        /// Returns the handler that converts named range values to and from the given type.
+        /// </summary>
+        INameRangesHandler<T> GetNameRangeByType<T>();
+    }
+}

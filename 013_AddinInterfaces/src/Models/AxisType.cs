@@ -1,0 +1,12 @@
+namespace AddinInterfaces.Models
+{
+    /// <summary>
+    /// Lowercase member names; their spelling shows wherever they are turned into text.
+    /// </summary>
+    public enum AxisType
+    {
+        none,
+        row,
+        col
+    }
+}

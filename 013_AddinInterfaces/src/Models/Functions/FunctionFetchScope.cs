@@ -1,0 +1,11 @@
+namespace AddinInterfaces.Models.Functions
+{
+    /// <summary>
+    /// Partial fetch or full refresh.
+    /// </summary>
+    public enum FunctionFetchScope
+    {
+        Partial,
+        FullRefresh
+    }
+}

@@ -1,0 +1,14 @@
+namespace AddinInterfaces.Models
+{
+    /// <summary>
+    /// Text case options; none means no change.
+    /// </summary>
+    public enum LetterCaseMethod
+    {
+        none,
+        lowercase,
+        uppercase,
+        capitalize,
+        proper
+    }
+}

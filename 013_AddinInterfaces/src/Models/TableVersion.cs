@@ -1,0 +1,11 @@
+namespace AddinInterfaces.Models
+{
+    /// <summary>
+    /// legacy is the default value, zero.
+    /// </summary>
+    public enum TableVersion
+    {
+        legacy,
+        newImpl
+    }
+}

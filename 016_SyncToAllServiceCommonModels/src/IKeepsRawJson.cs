@@ -1,0 +1,7 @@
+namespace SyncToAllServiceCommon.Models
+{
+    public interface IKeepsRawJson
+    {
+        string RawJson { get; set; }
+    }
+}

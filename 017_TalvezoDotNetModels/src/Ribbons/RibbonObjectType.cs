@@ -1,0 +1,16 @@
+namespace Talvezo.DotNet.Models.Ribbons
+{
+    public enum RibbonObjectType
+    {
+        //db column = ObjectTypeId@RibbonSelection
+        widgetFilter = 1,
+        /// <summary>
+        /// Values are stored as numbers, so they must not be renumbered.
+        /// </summary>
+        globalFilter = 2,
+        selectorValue = 3,
+        scenario = 4,
+        globalFilterV2 = 5,
+        tableFilter = 6
+    }
+}

@@ -1,0 +1,28 @@
+using Talvezo.DotNet.Utils.Date;
+using Talvezo.DotNet.Utils.Logging;
+using Talvezo.DotNet.WinUtils;
+using Talvezo.DotNet.WinUtils.Pipes;
+using SyncInterfaces.Models;
+using Talvezo.DotNet.Utils.Json;
+using Talvezo.DotNet.Utils.Extensions;
+
+namespace EnvTest.Testers
+{
+    /// <summary>
+    /// Asks the service over the pipe for server status; pass or fail comes from the base reply
+    /// check.
+    /// </summary>
+    public class DomainCheck : ServiceTestBase
+    {
+        public DomainCheck()
+        {
+            // Name is the key TestManager matches against TestsToRun.
+            Name = TestConstants.SERVER_HEALTH_TEST;
+            Description = "Checks for Talvezo Server health availability";
+            DisplayName = "Server Health Test";
+        }
+
+        protected override NotifyMessageType SendNotifyMessage => NotifyMessageType.DomainStatusRequest;
+        protected override NotifyMessageType ReplyNotifyMessage => NotifyMessageType.DomainStatusReply;
+    }
+}

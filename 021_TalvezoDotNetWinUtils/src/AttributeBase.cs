@@ -1,0 +1,13 @@
+using System;
+
+namespace Talvezo.DotNet.WinUtils
+{
+    public class AttributeBase : Attribute
+    {
+        public AttributeBase()
+        {
+        }
+
+        public string Name { get; set; }
+    }
+}
