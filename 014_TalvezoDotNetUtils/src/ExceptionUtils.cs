@@ -8,7 +8,7 @@ namespace Talvezo.DotNet.Utils
     public static class ExceptionUtils
     {
 
-        public static string LogExceptionError(this Exception exception, string msg, ILogger logger = null, bool stackTrace = true)
+        public static string LogExceptionError(this Exception exception, string msg = null, ILogger logger = null, bool stackTrace = true, bool throwException = false)
         {
             // There is no separator before "StackTrace=", so it directly follows the message text.
             string logMsg = msg + " message=" + exception.Message + ((stackTrace) ? ("StackTrace=" + exception.StackTrace) : "");
@@ -23,9 +23,11 @@ namespace Talvezo.DotNet.Utils
             }
             // The composed text is returned so callers can reuse it, for example as an error
             // message.
+            if (throwException)
+                throw exception;
             return logMsg;
         }
-        public static string LogExceptionWarn(this Exception exception, string msg, ILogger logger = null, bool stackTrace = true)
+        public static string LogExceptionWarn(this Exception exception, string msg = null, ILogger logger = null, bool stackTrace = true, bool throwException = false)
         {
 
             string logMsg = msg + " message=" + exception.Message + ((stackTrace) ? ("StackTrace=" + exception.StackTrace) : "");
@@ -37,10 +39,12 @@ namespace Talvezo.DotNet.Utils
             {
                 LogHelper.Warn(logMsg);
             }
+            if (throwException)
+                throw exception;
             return logMsg;
         }
 
-        public static string LogExceptionDebug(this Exception exception, string msg, ILogger logger = null, bool stackTrace = true)
+        public static string LogExceptionDebug(this Exception exception, string msg = null, ILogger logger = null, bool stackTrace = true, bool throwException = false)
         {
             string logMsg = msg + " message=" + exception.Message + ((stackTrace) ? ("StackTrace=" + exception.StackTrace) : "");
             if (logger != null)
@@ -51,6 +55,8 @@ namespace Talvezo.DotNet.Utils
             {
                 LogHelper.Debug(logMsg);
             }
+            if (throwException)
+                throw exception;
             return logMsg;
         }
     }

@@ -65,7 +65,7 @@ namespace TalveZo.DotNet.Infra.Services
                         _cellWrapper.SetFormula(cell, null); //cleanup old formula
                         _cellWrapper.SetValue(cell, cellData.Actions?.SkipSetDataJson == true
                             ? null
-                            : JsonUtils.Serialize(cellData.Actions, isCamelCase: true, ignoreNulls: false));
+                            : JsonUtils.Serialize(cellData.Actions, isCamelCase: true, ignoreNullValues: false));
                     }
                 }
 
@@ -74,7 +74,7 @@ namespace TalveZo.DotNet.Infra.Services
                     _cellWrapper.SetFormula(cell, cellData.Formula);
                     if (cellData.ComplexFormula != null && reportId > 0)
                     {
-                        var formulaStr = JsonUtils.Serialize(cellData.ComplexFormula, isCamelCase: true, ignoreNulls: false);
+                        var formulaStr = JsonUtils.Serialize(cellData.ComplexFormula, isCamelCase: true, ignoreNullValues: false);
                         if (formulaStr.Length > MaxCellValueLength)
                         {
                             formulaStr = StringCompression.Compress(formulaStr);

@@ -16,7 +16,7 @@ namespace Talvezo.DotNet.Utils.Extensions
         /// up to three '=' while only the length is tested, so "abc=" style padding is not verified
         /// against the data.
         /// </summary>
-        public static bool IsBase64(string base64String)
+        public static bool IsBase64(this string base64String)
         {
             if (base64String == null)
             {

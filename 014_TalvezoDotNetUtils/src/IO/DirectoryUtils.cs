@@ -151,7 +151,7 @@ namespace Talvezo.DotNet.Utils.IO
         /// visited folder instead of the folders themselves. A missing root throws
         /// ArgumentException.
         /// </summary>
-        public static List<string> GetFilesOrDirsRecursive(string root, string searchPattern, string includeRegEx, string excludeRegEx,
+        public static List<string> GetFilesOrDirsRecursive(this string root, string searchPattern, string includeRegEx, string excludeRegEx,
             bool filesMode, List<string> filesSearchPatterns, bool recursive = true, Dictionary<string, MultiParamResult> logReport = null,
             bool filesSearchPatternIncludeDirsOnly = false)
         {
@@ -290,7 +290,7 @@ namespace Talvezo.DotNet.Utils.IO
             return Path.GetFullPath(new Uri(path).LocalPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         }
 
-        public static string DirectoryEnsureBackslash(string path)
+        public static string DirectoryEnsureBackslash(this string path)
         {
             return NormalizePath(path) + @"\";
         }
@@ -320,7 +320,7 @@ namespace Talvezo.DotNet.Utils.IO
             return retVal.TrimEnd('/');
         }
 
-        public static bool IsSamePath(string path1, string path2)
+        public static bool IsSamePath(this string path1, string path2)
         {
             // A cheap case-insensitive check comes first. Normalizing can throw on relative or
             // invalid paths, which is logged and treated as not equal.

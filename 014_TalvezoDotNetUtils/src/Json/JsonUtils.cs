@@ -109,7 +109,7 @@ namespace Talvezo.DotNet.Utils.Json
         /// Enums are read by name as well as by number. Null input yields default(T) without
         /// parsing.
         /// </summary>
-        public static T Deserialize<T>(string json) where T : new()
+        public static T Deserialize<T>(this string json) where T : new()
         {
             if (json == null)
                 return default(T);
@@ -182,7 +182,7 @@ namespace Talvezo.DotNet.Utils.Json
         /// Enums are written as names. When ignoreNullValues is true, null members are left out
         /// entirely rather than written as null.
         /// </summary>
-        public static string Serialize<T>(T obj, bool ignoreNullValues = true, bool identFormatting = false, bool useCamelCase = false) where T : new()
+        public static string Serialize<T>(this T obj, bool ignoreNullValues = true, bool identFormatting = false, bool isCamelCase = false) where T : new()
         {
             var settings = new JsonSerializerSettings();
             settings.Converters.Add(new StringEnumConverter());
@@ -193,7 +193,7 @@ namespace Talvezo.DotNet.Utils.Json
                 settings.Formatting = Formatting.Indented;
             }
 
-            if (useCamelCase)
+            if (isCamelCase)
             {
                 settings.ContractResolver = new CamelCasePropertyNamesContractResolver();
             }
@@ -326,7 +326,7 @@ namespace Talvezo.DotNet.Utils.Json
         /// </summary>
         /// <param name="input">The input string to check</param>
         /// <returns>True if the string can be considered a JSON object, false otherwise</returns>
-        public static bool CanBeJson(string input)
+        public static bool CanBeJson(this string input)
         {
             if (input == null)
                 return false;

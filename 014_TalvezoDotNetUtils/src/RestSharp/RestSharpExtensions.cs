@@ -19,6 +19,11 @@ namespace Talvezo.DotNet.Utils.RestSharp
             return response.StatusCode.IsSuccessStatusCode() && response.ResponseStatus == ResponseStatus.Completed;
         }
 
+        public static bool HttpIsNonEmptySuccess(this IRestResponse response)
+        {
+            return response.IsSuccessful() && !string.IsNullOrEmpty(response.Content);
+        }
+
         public static string GetFullError(this IRestResponse response)
         {
             if (response == null)

@@ -1,0 +1,6 @@
+namespace Talvezo.DotNet.Utils.Interface
+{
+    public interface ICollectionIdentify
+    {
+    }
+}

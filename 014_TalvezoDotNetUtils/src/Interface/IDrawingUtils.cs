@@ -1,0 +1,9 @@
+using System.Drawing;
+
+namespace Talvezo.DotNet.Utils.Interface
+{
+    public interface IDrawingUtils
+    {
+        Color GetColor(string hexColor, Color defaultColor);
+    }
+}

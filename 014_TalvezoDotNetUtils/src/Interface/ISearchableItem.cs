@@ -1,0 +1,7 @@
+namespace Talvezo.DotNet.Utils.Interface
+{
+    public interface ISearchableItem
+    {
+        string GetKey();
+    }
+}
