@@ -63,7 +63,7 @@ namespace Talvezo.DotNet.WinUtils
             return EXCEL_EXTS.Contains(FilesUtils.GetExtension(file));
         }
 
-        public static bool IsExcelFile(string filePath)
+        public static bool IsExcelFile(this string filePath)
         {
             return IsExcelExtension(filePath) && !FilesUtils.IsTempFile(filePath);
         }

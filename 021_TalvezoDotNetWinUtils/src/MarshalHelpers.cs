@@ -4,7 +4,7 @@ namespace Talvezo.DotNet.WinUtils
 {
     public static class MarshalHelpers
     {
-        public static void ReleaseComObject(object o)
+        public static void ReleaseComObject(this object o)
         {
             try
             {

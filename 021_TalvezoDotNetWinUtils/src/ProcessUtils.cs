@@ -284,7 +284,7 @@ namespace Talvezo.DotNet.WinUtils
         /// When validReturnCodes is null, only exit code 0 is success. With wait false, any started
         /// process counts as success.
         /// </summary>
-        public static bool RunProcess(string path, string cmdLine, bool showWnd, bool wait, string workingDir = null, int[] validReturnCodes = null,
+        public static bool RunProcess(this string path, string cmdLine, bool showWnd, bool wait, string workingDir = null, int[] validReturnCodes = null,
             bool createNoWindow = false)
         {
             int exitCode = RunProcessAndGetExitCode(path, cmdLine, showWnd, wait, workingDir, false, createNoWindow);

@@ -1,6 +1,5 @@
 using System;
 using System.Security.Principal;
-using System.Windows;
 using System.Windows.Forms;
 using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Extensions;
@@ -56,8 +55,9 @@ namespace Talvezo.DotNet.WinUtils
             // Computed once for the process lifetime. A later change of scaling is not picked up.
             if (!_screenDPI.HasValue)
             {
-                // REF https://stackoverflow.com/questions/49481615/access-to-the-primary-screen-width-in-wpf
-                double currentScaling = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width * 100 / SystemParameters.PrimaryScreenWidth;
+                // The scaling is the screen's DPI against the 96 DPI of 100%.
+                using var graphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
+                double currentScaling = graphics.DpiX * 100 / 96;
                 // Truncated toward zero, so only exact steps match. Any other value above 100,
                 // such as 110 or 200, maps to screen240 and 2.4.
                 int currentScalingInt = (int)currentScaling;

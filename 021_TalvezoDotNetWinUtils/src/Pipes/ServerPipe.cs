@@ -17,22 +17,32 @@ namespace Talvezo.DotNet.WinUtils.Pipes
         {
             this.asyncReaderStart = asyncReaderStart;
             PipeName = pipeName;
-            PipeSecurity ps = new();
-            // Any signed-in user may read and write; the process's own user also gets full
-            // control.
-            ps.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), 
-                PipeAccessRights.ReadWrite, AccessControlType.Allow));
-            using (WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent())
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
             {
-                ps.AddAccessRule(new PipeAccessRule(currentIdentity.User,
-                    PipeAccessRights.FullControl, AccessControlType.Allow));
+                // Mono on Unix has neither pipe security nor message mode.
+                serverPipeStream = new NamedPipeServerStream(pipeName, PipeDirection.InOut, maxCount, PipeTransmissionMode.Byte,
+                    PipeOptions.Asynchronous);
+            }
+            else
+            {
+                PipeSecurity ps = new();
+                // Any signed-in user may read and write; the process's own user also gets full
+                // control.
+                ps.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), 
+                    PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                using (WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent())
+                {
+                    ps.AddAccessRule(new PipeAccessRule(currentIdentity.User,
+                        PipeAccessRights.FullControl, AccessControlType.Allow));
+                }
+
+                // maxCount limits how many instances share this name; message mode keeps each write as
+                // one message.
+                serverPipeStream = new NamedPipeServerStream(pipeName, PipeDirection.InOut, maxCount, PipeTransmissionMode.Message,
+                    PipeOptions.Asynchronous, 2048, 2048, ps);
+            
             }
 
-            // maxCount limits how many instances share this name; message mode keeps each write as
-            // one message.
-            serverPipeStream = new NamedPipeServerStream(pipeName, PipeDirection.InOut, maxCount, PipeTransmissionMode.Message,
-                PipeOptions.Asynchronous, 2048, 2048, ps);
-            
             pipeStream = serverPipeStream;
 
             // Waiting starts immediately; Connected and the reader start run on the callback
