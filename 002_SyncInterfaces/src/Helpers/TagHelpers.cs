@@ -1,5 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
+using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Date;
 using Talvezo.DotNet.Utils.Extensions;
 using Talvezo.DotNet.Utils.Logging;

@@ -13,7 +13,7 @@ namespace SyncInterfaces.Interfaces
     /// </summary>
     public interface IAppContext
     {
-        Urls Urls { get; }
+        Models.Urls Urls { get; }
         ConfigSettings ConfigSettings { get; }
         /// <summary>
         /// Several services are settable so a host can swap them in after construction.

@@ -3,11 +3,6 @@ using SyncInterfaces.Models;
 namespace SyncInterfaces.Interfaces
 {
     /// <summary>
-    /// Message received handler called by the other component IE (MonitorController)
-    /// </summary>
-    public delegate void AfterMessage(object sender, NotifyMessageEventArgs e);
-
-    /// <summary>
     /// Handles messages arriving over the pipe and sends replies back.
     /// </summary>
     public interface IMessageHandler

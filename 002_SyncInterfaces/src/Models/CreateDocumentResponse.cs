@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime.Serialization;
-using Talvezo.DotNet.Utils.JSON;
 using Talvezo.DotNet.Utils.Logging;
 using SyncInterfaces.Interfaces;
 

@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using Talvezo.DotNet.Utils.JSON;
 
 namespace SyncInterfaces.Models
 {

@@ -1,5 +1,4 @@
 using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.JSON;
 using Newtonsoft.Json.Serialization;
 using SyncInterfaces.Interfaces;
 using System;

@@ -1,4 +1,3 @@
-using Talvezo.DotNet.Utils.JSON;
 using Talvezo.DotNet.Utils.Logging;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

@@ -1,4 +1,3 @@
-using Talvezo.DotNet.Utils.Collections;
 using Talvezo.DotNet.Utils.Extensions;
 using Talvezo.DotNet.Utils.IO;
 using System;
