@@ -1,0 +1,10 @@
+using System.IO;
+using Talvezo.DotNet.Utils.Logging;
+
+namespace Base.Tests
+{
+    internal static class TestLog
+    {
+        public static void Init() => LogHelper.InitLogger("Base.Tests", Path.GetTempPath());
+    }
+}

@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Threading.Tasks;
+using Talvezo.DotNet.Utils;
+using Talvezo.DotNet.Utils.Interface;
+using Talvezo.DotNet.Utils.Json;
+using Xunit;
+
+namespace Base.Tests
+{
+    public class UtilsTests
+    {
+        static UtilsTests() => TestLog.Init();
+
+        private class Item : ISearchableItem
+        {
+            public string Key;
+            public string GetKey() => Key;
+        }
+
+        [Fact]
+        public void Retry_StopsAtFirstSuccess_AndRetriesFailuresAndExceptions()
+        {
+            var calls = 0;
+            var used = 0;
+            Assert.True(Retry.DoWithRetry(() => ++calls == 3 || (calls == 1 ? throw new Exception() : false),
+                TimeSpan.Zero, 5, onFinishedCallback: n => used = n));
+            Assert.Equal(3, calls);
+            Assert.Equal(3, used);
+
+            calls = 0;
+            Assert.False(Retry.DoWithRetry(() => { calls++; return false; }, TimeSpan.Zero, 4, retryCallback: i => i < 1));
+            Assert.Equal(2, calls);
+        }
+
+        [Fact]
+        public void SearchableQueue_TracksKeysWithoutCase_UntilDequeued()
+        {
+            var queue = new SearchableQueue<Item>();
+            queue.Enqueue(new Item { Key = "AB" });
+            queue.Enqueue(new Item { Key = "cd" });
+            Assert.True(queue.Exists("ab"));
+            Assert.Equal("AB", queue.Dequeue().Key);
+            Assert.False(queue.Exists("AB"));
+            Assert.Equal(1, queue.Count());
+        }
+
+        [Fact]
+        public void ParenthesesValidator_ChecksNestingAndFindsTheClosingPosition()
+        {
+            var validator = new ParenthesesValidator();
+            Assert.True(validator.ValidateParenthesesBalanced("f(a[1], {b})"));
+            Assert.False(validator.ValidateParenthesesBalanced("f(a]"));
+            Assert.False(validator.ValidateParenthesesBalanced("f((a)"));
+            Assert.Equal(7, ParenthesesValidator.GetFirstBalancedPosition("x(a(b)c)d", 0));
+            Assert.Equal(-1, ParenthesesValidator.GetFirstBalancedPosition("x(a(b", 0));
+        }
+
+        [Fact]
+        public async Task StreamingRowsJsonWriter_MergesChunks_AndJsonRowStreamReadsThemBack()
+        {
+            // The writer takes one JSON object a read, as they arrive from the server.
+            var chunk = "{\"fields\":[{\"name\":\"a\"}],\"data\":[[1,\"x\"]]}";
+            var input = new MemoryStream(Encoding.UTF8.GetBytes(chunk + chunk.Replace("x", "y").Replace("[1,", "[2,")));
+            var file = Path.GetTempFileName();
+            await new StreamingRowsJsonWriter(input, bufferSize: chunk.Length).WriteJsonAsync(file);
+
+            using var stream = new JsonRowStream<List<Dictionary<string, string>>, List<object>>(file);
+            Assert.Equal("a", stream.ReadFields()[0]["name"]);
+            var rows = stream.ReadNextBatch();
+            Assert.Equal(2, rows.Count);
+            Assert.Equal("y", rows[1][1]?.ToString());
+            File.Delete(file);
+        }
+    }
+}
