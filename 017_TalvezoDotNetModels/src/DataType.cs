@@ -12,6 +12,25 @@ namespace Talvezo.DotNet.Models
         Integer = 4,
         Float = 5,
         Bool = 6,
-        Unspecified = 7
+        Unspecified = 7,
+        Number = 8,
+        PERCENT = 9,
+        CURRENCY = 10,
+
+        // Names other model versions use for the same types.
+        none = None,
+        UNKNOWN = None,
+        DATE = Date,
+        TypeDate = Date,
+        STRING = Text,
+        String = Text,
+        INT = Integer,
+        TypeInt = Integer,
+        FLOAT = Float,
+        TypeFloat = Float,
+        Decimal = Float,
+        TypeDecimal = Float,
+        NUMERIC = Number,
+        Numeric = Number
     }
 }

@@ -8,6 +8,12 @@ namespace Talvezo.DotNet.Models.DynamicRanges
         DoNothing,
         DeleteAllRowsButFirstOne,
         Redraw,
-        DisableUpdateData
+        DisableUpdateData,
+
+        // Names the dynamic range drawing uses for the same steps.
+        StopHandling = DoNothing,
+        NoData = DeleteAllRowsButFirstOne,
+        DoNotStrip = Redraw,
+        DoNotCreateNewData = DisableUpdateData
     }
 }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using Talvezo.DotNet.Models.Widgets;
 using Talvezo.DotNet.Utils.Extensions;
 
 namespace Talvezo.DotNet.Models.Filters

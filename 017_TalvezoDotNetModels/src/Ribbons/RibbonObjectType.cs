@@ -11,6 +11,13 @@ namespace Talvezo.DotNet.Models.Ribbons
         selectorValue = 3,
         scenario = 4,
         globalFilterV2 = 5,
-        tableFilter = 6
+        tableFilter = 6,
+
+        // Names the add-in's live ribbon objects use for the same types.
+        Filter = widgetFilter,
+        GlobalFilter = globalFilter,
+        GlobalFilterV2 = globalFilterV2,
+        TableFilter = tableFilter,
+        Table = tableFilter
     }
 }

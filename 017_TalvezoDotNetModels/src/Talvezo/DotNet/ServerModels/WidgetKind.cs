@@ -8,6 +8,15 @@ namespace Talvezo.DotNet.ServerModels
         Legacy,
         Formula,
         Table,
-        Metric
+        Metric,
+        INPUT_METRIC_DATA,
+        Unknown = -1,
+
+        // Names other model versions use for the same kinds.
+        Widget = Legacy,
+        Pivot = Legacy,
+        Function = Formula,
+        STANDARD = Formula,
+        METRIC = Metric
     }
 }

@@ -6,7 +6,7 @@ namespace Talvezo.DotNet.ServerModels
         /// Flags are checked in priority order: metric wins over table, table over formula, and all
         /// false gives Legacy.
         /// </summary>
-        public static WidgetKind FromFlags(bool newFormula, bool newTable, bool metric)
+        public static WidgetKind FromFlags(bool newFormula, bool newTable, bool metric = false)
         {
             if (metric)
             {
