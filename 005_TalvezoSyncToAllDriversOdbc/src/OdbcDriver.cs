@@ -5,7 +5,6 @@ using System.Data.Odbc;
 using System.Data.SqlClient;
 using System.Threading;
 using Microsoft.AnalysisServices.AdomdClient;
-using Talvezo.SyncToAll.Drivers.Abstractions;
 
 namespace Talvezo.SyncToAll.Drivers.Odbc
 {

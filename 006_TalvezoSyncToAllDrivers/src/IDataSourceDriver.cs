@@ -6,6 +6,8 @@ namespace Talvezo.SyncToAll.Drivers
     {
         Filebox,
         Outbox,
+        // The name the ODBC driver gives its filebox target.
+        DataSource = Filebox,
     }
 
     public interface IDataSourceDriver
@@ -65,6 +67,9 @@ namespace Talvezo.SyncToAll.Drivers
         Info,
         Warn,
         Error,
+        // The names the outbox writer uses: Diagnostic is the chattiest level, Warning is Warn.
+        Diagnostic,
+        Warning = Warn,
     }
 
     // A driver can live in its own AppDomain, so its callbacks into the host
