@@ -200,7 +200,7 @@ namespace DiagTool
                         }
                         catch (Exception ex)
                         {
-                            LogHelper.Error(String.Format("Error scanning {0}, message={1}", line, ex.Message));
+                            LogHelper.Error(String.Format("Error scanning {0}, message={1}", line.Path, ex.Message));
                         }
 
                         var res = TryGetInode(line.Path);
@@ -240,7 +240,7 @@ namespace DiagTool
                         // The identifiers are compared as strings, so the config must store them
                         // in the same ToString form as the freshly read values for an unchanged
                         // folder to be skipped.
-                        if (cfg.INode == res.INode.ToString() && cfg.Drive.ToString() == res.DeviceId.ToString())
+                        if (cfg.INode == res.INode.ToString() && cfg.Drive == res.DeviceId.ToString())
                         {
                             LogHelper.Info("Inode and drive are same -> do nothing");
                             continue;
@@ -272,9 +272,8 @@ namespace DiagTool
                         }
 
                         // The UPDATE is logged in dry runs too, so a dry run lists the statements
-                        // a real run would produce. In a dry run cfg still holds the old drive and
-                        // inode, while parentINode is always freshly read.
-                        updates.Add("UPDATE public.\"Documents_location\" set device='" + SqlQuote(cfg.Drive) + "', inode='" + SqlQuote(cfg.INode) + "', parent_inode='" + SqlQuote(parentINode) + "' where uuid = '" + SqlQuote(cfg.FolderID) + "'; ");
+                        // a real run would produce: the values are the freshly read ones, not cfg's.
+                        updates.Add("UPDATE public.\"Documents_location\" set device='" + SqlQuote(res.DeviceId.ToString()) + "', inode='" + SqlQuote(res.INode.ToString()) + "', parent_inode='" + SqlQuote(parentINode) + "' where uuid = '" + SqlQuote(cfg.FolderID) + "'; ");
                     }
                     catch (Exception ex)
                     {

@@ -145,6 +145,12 @@ namespace Talvezo.DotNet.Utils.IO
             return path;
         }
 
+        /// <summary>The folders under root (root itself included), with no filters.</summary>
+        public static List<string> GetFilesOrDirsRecursive(this string root, bool recursive = true)
+        {
+            return GetFilesOrDirsRecursive(root, WILDCARD, null, null, false, null, recursive);
+        }
+
         /// <summary>
         /// Walks depth-first with a stack. searchPattern filters subfolders to descend into, and
         /// the regexes filter results against full paths. Files mode returns matching files of each
