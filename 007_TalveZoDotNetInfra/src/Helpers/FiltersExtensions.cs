@@ -1,6 +1,6 @@
 using System.Linq;
 using Talvezo.DotNet.Models.Filters;
-using Talvezo.DotNet.Models.Filters.FilterStorage;
+using static Talvezo.DotNet.Models.Filters.FilterStorage;
 using Talvezo.DotNet.Models.Ribbons;
 using Talvezo.DotNet.Utils.Extensions;
 

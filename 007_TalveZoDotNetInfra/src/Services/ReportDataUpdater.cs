@@ -98,12 +98,12 @@ namespace TalveZo.DotNet.Infra.Services
                         if (newStyle != null)
                         {
                             _cellWrapper.SetStyle(cell, newStyle);
-                            _cellWrapper.SetStyle(cell, cellStyleData: null, cellData: cellData, true);
+                            _cellWrapper.SetStyle(cell, styleData: null, cellData: cellData, true);
                         }
                     }
                     else
                     {
-                        _cellWrapper.SetStyle(cell, cellStyleData, cellData);
+                        _cellWrapper.SetStyle(cell, cellStyleData, cellData, false);
                     }
 
                     if (cellData.ConditionalFormatting != null)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Talvezo.DotNet.Utils.Extensions
 {
@@ -42,6 +43,51 @@ namespace Talvezo.DotNet.Utils.Extensions
         public static object GetValueOrDefault(this IDictionary dictionary, object key, object def)
         {
             return dictionary != null && dictionary.Contains(key) ? dictionary[key] : def;
+        }
+
+        /// <summary>Removes every entry whose key starts with the prefix, calling onRemoved with each removed value.</summary>
+        public static void RemoveStartsWith<TValue>(this IDictionary<string, TValue> dictionary, string prefix, Action<TValue> onRemoved = null)
+        {
+            foreach (var key in dictionary.Keys.Where(k => k.StartsWith(prefix, StringComparison.Ordinal)).ToList())
+            {
+                var value = dictionary[key];
+                dictionary.Remove(key);
+                onRemoved?.Invoke(value);
+            }
+        }
+
+        /// <summary>Sorts the numbers and splits them into runs of consecutive values: 5, 6, 7, 10 gives [5, 6, 7] and [10].</summary>
+        public static List<List<int>> FindConsecutiveSequences(this IEnumerable<int> numbers)
+        {
+            var sequences = new List<List<int>>();
+            foreach (var n in numbers.Distinct().OrderBy(n => n))
+            {
+                if (sequences.Count == 0 || sequences[sequences.Count - 1].Last() != n - 1)
+                    sequences.Add(new List<int>());
+                sequences[sequences.Count - 1].Add(n);
+            }
+            return sequences;
+        }
+
+        /// <summary>Sorts the keys in place (ordinal), moving the values with them; empty keys go to the end.</summary>
+        public static void Sort2ArraysIgnoreEmpty<T>(this string[] keys, T[] values)
+        {
+            var pairs = keys.Select((k, i) => new KeyValuePair<string, T>(k, values[i]))
+                .OrderBy(p => string.IsNullOrEmpty(p.Key) ? 1 : 0)
+                .ThenBy(p => p.Key, StringComparer.Ordinal)
+                .ToList();
+            for (int i = 0; i < pairs.Count; i++)
+            {
+                keys[i] = pairs[i].Key;
+                values[i] = pairs[i].Value;
+            }
+        }
+
+        /// <summary>Splits each value on the separator and returns the distinct non-empty parts in first-seen order.</summary>
+        public static IEnumerable<string> SplitAndMergeUnique<T>(this IEnumerable<T> values, string separator)
+        {
+            return values.SelectMany(v => (v?.ToString() ?? "").Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries))
+                .Distinct();
         }
     }
 }
