@@ -30,11 +30,20 @@ namespace SyncInterfaces.Models
         [XmlElement]
         public bool FolderEnabled { get; set; } = true;
 
+        [JsonConverter(typeof(DeclaredNameEnumConverter))]
         public enum FolderStatus
         {
             ONLINE,
             OFFLINE,
             NOT_TESTED,
+            // Names the service (015), the agent (010) and the testers (020) use for the same states.
+            Online = ONLINE,
+            Sync = ONLINE,
+            Active = ONLINE,
+            Offline = OFFLINE,
+            NotAccessible = OFFLINE,
+            FolderNotExist = OFFLINE,
+            New = NOT_TESTED,
         }
 
         public int Id

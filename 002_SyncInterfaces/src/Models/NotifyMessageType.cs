@@ -7,6 +7,7 @@ namespace SyncInterfaces.Models {
     /// one breaks peers that still send the old text.
     /// </summary>
     [DataContract]
+    [Newtonsoft.Json.JsonConverter(typeof(DeclaredNameEnumConverter))]
     public enum NotifyMessageType {
 
         /// <summary>
@@ -149,5 +150,75 @@ namespace SyncInterfaces.Models {
 
         [EnumMember(Value = "TestWorkingDirPermissionReply")]
         testWorkingDirPermissionReply = 45,
+
+        [EnumMember(Value = "FolderIndexingStarted")]
+        FolderIndexingStarted = 46,
+
+        [EnumMember(Value = "HistoryChanged")]
+        HISTORY_CHANGED = 47,
+
+        [EnumMember(Value = "ServicePipeConnected")]
+        App_ServicePipeConnected = 48,
+
+        // Names the service (015), the agent (010) and the environment testers (020) use for the
+        // messages above: one value per message, so a request reaches its handler.
+        ProcessFolder = indexing,
+        ADD_DIRECTORIES = indexing,
+        SYNC_FOLDER = indexing,
+        FileProcessStarted = syncing,
+        SYNCING_FILE = syncing,
+        DoTestFolders = testDirs,
+        FoldersReportRequest = testDirs,
+        DoTestFoldersResult = testDirsReply,
+        FoldersReportReply = testDirsReply,
+        DoTestService = testService,
+        ReplyLogin = login,
+        Logout = logOut,
+        ReplyLogout = logOutReply,
+        CloseApp = shutDown,
+        SYNC_DONE = syncCompleted,
+        AddFileConfirmation = fileConnected,
+        RemoveFileConfirmation = fileDisconnected,
+        FolderIndexingCompleted = idle,
+        ListenOnDir = idle,
+        GetManagedFiles = managedFilesList,
+        ReplyManagedFiles = managedFilesListReply,
+        AddFiles = fileAddedLocally,
+        RemoveFiles = fileRemovedLocally,
+        FILES_REMOVED = fileDisconnectedFromServer,
+        FILES_ADDED = fileConnectedFromServer,
+        GetUserData = userData,
+        ReplyUserData = userDataReply,
+        DoTestCredentials = testCredentials,
+        LoginRequest = testCredentials,
+        DoTestCredentialsResult = testCredentialsReply,
+        // Own wire names: "LoginReply" and "TestDownloadUploadReply" are already taken above.
+        [EnumMember(Value = "CredentialsTestReply")]
+        LoginReply = testCredentialsReply,
+        DoTestDomainAndHealth = testDomainAndHealth,
+        DomainStatusRequest = testDomainAndHealth,
+        DoTestDomainAndHealthResult = testDomainAndHealthReply,
+        DomainStatusReply = testDomainAndHealthReply,
+        DoFullTestFolders = testFullDirs,
+        FoldersFullReportRequest = testFullDirs,
+        DoFullTestFoldersResult = testFullDirsReply,
+        FoldersFullReportReply = testFullDirsReply,
+        ServiceStarting = startingUp,
+        SETTINGS_CHANGED = forcePolling,
+        FOLDER_SETTING_CHANGED = forcePolling,
+        UPDATE_V2_FLOW = forcePolling,
+        TestUploadDownload = testDownloadUpload,
+        TestDownloadUploadRequest = testDownloadUpload,
+        TestUploadDownloadReply = testDownloadUploadReply,
+        [EnumMember(Value = "DownloadUploadTestReply")]
+        TestDownloadUploadReply = testDownloadUploadReply,
+        CancelTests = cancelRunningTests,
+        ResyncDirectoryPermissions = reSyncDirectoryPermissions,
+        ReSyncDirectoryPermissionResult = reSyncDirectoryPermissionsReply,
+        WorkingDirPermission = testWorkingDirPermission,
+        WorkingDirectoryPermissionRequest = testWorkingDirPermission,
+        WorkingDirPermissionReply = testWorkingDirPermissionReply,
+        WorkingDirectoryPermissionReply = testWorkingDirPermissionReply,
+        NEW_FILES_PROCESS = FolderIndexingStarted,
     }
 }

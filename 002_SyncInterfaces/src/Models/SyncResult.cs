@@ -7,6 +7,7 @@ namespace SyncInterfaces.Models {
     /// existing values fixed.
     /// </summary>
     [DataContract]
+    [Newtonsoft.Json.JsonConverter(typeof(DeclaredNameEnumConverter))]
     public enum SyncResult {
 
         [EnumMember(Value = "Success")]
@@ -50,5 +51,35 @@ namespace SyncInterfaces.Models {
 
         [EnumMember(Value = "UnknownFolderId")]
         UnknownFolderId = 13,
+
+        // Members the services name (015 syncers and sync manager).
+        [EnumMember(Value = "NotValid")]
+        NotValid = 14,
+
+        [EnumMember(Value = "FileLockedByServer")]
+        FileLockedByServer = 15,
+
+        [EnumMember(Value = "SyncStart")]
+        SyncStart = 16,
+
+        [EnumMember(Value = "InitFail")]
+        InitFail = 17,
+
+        [EnumMember(Value = "ErrorSending")]
+        ErrorSending = 18,
+
+        [EnumMember(Value = "SyncDirNotExist")]
+        SyncDirNotExist = 19,
+
+        [EnumMember(Value = "FileNotExist")]
+        FileNotExist = 20,
+
+        [EnumMember(Value = "FileIdNotExist")]
+        FileIdNotExist = 21,
+
+        /// <summary>
+        /// Same result as Success.
+        /// </summary>
+        Ok = Success,
     }
 }

@@ -38,5 +38,36 @@ namespace SyncInterfaces.Models
 		/// </summary>
 		[EnumMember(Value = "QueryingLocalDB")]
 		QueryingLocalDB,
+
+		// Members the services name (008, 011, 015), appended so stored values keep their numbers.
+		[EnumMember(Value = "Pending")]
+		Pending,
+
+		[EnumMember(Value = "New")]
+		New,
+
+		[EnumMember(Value = "Completed")]
+		Completed,
+
+		[EnumMember(Value = "CompletedAfterDelete")]
+		CompletedAfterDelete,
+
+		[EnumMember(Value = "Query")]
+		Query,
+
+		[EnumMember(Value = "Init")]
+		Init,
+
+		[EnumMember(Value = "Running")]
+		Running,
+
+		[EnumMember(Value = "Error")]
+		Error,
+
+		[EnumMember(Value = "Conflict")]
+		Conflict,
+
+		[EnumMember(Value = "Created")]
+		Created,
 	}
 }
