@@ -40,7 +40,7 @@ namespace TalveZo.Dotnet.Infra.Services
 
         public bool IsBudgetNameRange(string name, int budgetId)
         {
-            return name.Contains($"dr_budget_{budgetId}");
+            return name.Contains($"dr_budget_{budgetId}_") || name.EndsWith($"dr_budget_{budgetId}");
         }
     }
 }

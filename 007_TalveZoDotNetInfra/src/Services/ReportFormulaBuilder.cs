@@ -51,10 +51,10 @@ namespace TalveZo.Dotnet.Infra.Services
 
                 formulaStr.Append(formula.Function);
                 formulaStr.Append(OpenParenthesisLiteral);
-                string parameterStr = null;
 
                 foreach (var parameter in formula.Parameters)
                 {
+                    string parameterStr = null;
                     if (parameter.Type.IsNullOrWhiteSpace())
                     {
                         continue;

@@ -35,7 +35,7 @@ namespace TalveZo.Dotnet.Infra.Services
 
         public bool IsReportNameRange(string name, int reportId)
         {
-            return name.Contains($"dr_report_{reportId}");
+            return name.Contains($"dr_report_{reportId}_") || name.EndsWith($"dr_report_{reportId}");
         }
     }
 }
