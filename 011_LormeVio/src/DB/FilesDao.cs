@@ -249,7 +249,7 @@ namespace LormeVio.DB
                   ex.LogExceptionWarn("RunSqlWithParams error.");
                }
                return false;
-            }, period: DateUtils.Seconds2, count: 10);
+            }, sleepPeriod: DateUtils.Seconds2, tryCount: 10);
 
          return recordsCount;
       }
@@ -337,7 +337,7 @@ namespace LormeVio.DB
                , new[]
                  {
                     new SQLiteParameter("@OldStatus", (int)SyncStatus.Query),
-                    new SQLiteParameter("@NewStatus", DbType.AnsiString)
+                    new SQLiteParameter("@NewStatus", (int)SyncStatus.NotStarted)
                  }
             );
             LogHelper.Info($"ResetAllQueryDB -> count={count}");
