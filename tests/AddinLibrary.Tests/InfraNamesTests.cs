@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using TalveZo.DotNet.Infra.Abstracts;
@@ -6,7 +7,12 @@ using TalveZo.DotNet.Infra.Services;
 using TalveZo.Dotnet.Infra.DependencyInjection;
 using TalveZo.Dotnet.Infra.Services;
 using Talvezo.DotNet.Infra.Helpers;
+using Talvezo.DotNet.Models;
+using Talvezo.DotNet.Models.DynamicRanges;
 using Talvezo.DotNet.Models.ReportBuilder;
+using Talvezo.DotNet.Models.Ribbons;
+using Talvezo.DotNet.ServerModels;
+using Talvezo.DotNet.Utils.Json;
 using Xunit;
 
 namespace AddinLibrary.Tests
@@ -113,6 +119,31 @@ namespace AddinLibrary.Tests
         public void FeaturesPermissions_WithoutRequestHasNoFeature()
         {
             Assert.False(new FeaturesPermissions(new HttpContextAccessor()).HasFeature("budgets"));
+        }
+    }
+}
+
+namespace AddinLibrary.Tests
+{
+    public class ModelEnumNamesTests
+    {
+        private static string Names<T>(int from, int count) => string.Join(" ", Enumerable.Range(from, count).Select(i => ((T)(object)i).ToString()));
+
+        // The enums carry other model versions' names as second names of the same values; the names written out stay the original ones.
+        [Fact]
+        public void SharedValuesKeepTheirOriginalNames()
+        {
+            Assert.Equal("None Date Time Text Integer Float Bool Unspecified", Names<DataType>(0, 8));
+            Assert.Equal("Legacy Formula Table Metric", Names<WidgetKind>(0, 4));
+            Assert.Equal("widgetFilter globalFilter selectorValue scenario globalFilterV2 tableFilter", Names<RibbonObjectType>(1, 6));
+            Assert.Equal("DoNothing DeleteAllRowsButFirstOne Redraw DisableUpdateData", Names<DynamicRangePostValidationAction>(0, 4));
+            Assert.Equal("{\"Kind\":\"Metric\",\"Type\":\"Text\"}", new KindAndType().Serialize());
+        }
+
+        public class KindAndType
+        {
+            public WidgetKind Kind { get; set; } = WidgetKind.METRIC;
+            public DataType Type { get; set; } = DataType.STRING;
         }
     }
 }

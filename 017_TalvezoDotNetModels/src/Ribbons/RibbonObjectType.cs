@@ -13,7 +13,9 @@ namespace Talvezo.DotNet.Models.Ribbons
         globalFilterV2 = 5,
         tableFilter = 6,
 
-        // Names the add-in's live ribbon objects use for the same types.
+        // Names the add-in's live ribbon objects use for the same types. They stand after the
+        // original names, where Enum.ToString's binary search does not land, so ToString (the
+        // stored RibbonFilter.RibbonObjectType) keeps the original names.
         Filter = widgetFilter,
         GlobalFilter = globalFilter,
         GlobalFilterV2 = globalFilterV2,
