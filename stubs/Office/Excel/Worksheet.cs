@@ -185,6 +185,9 @@ namespace Microsoft.Office.Interop.Excel
                 n.RefAreas.RemoveAll(p => !p.Shift(rows, start, count, cross1, cross2));
                 if (n.RefAreas.Count == 0) { n.RefAreas = null; n.Formula = "=" + A1.QuoteSheet(Name) + "!#REF!"; }
             }
+            foreach (var sheet in Book.SheetList)
+                foreach (var cell in sheet.Grid.Cells.Values.Where(c => c.Formula != null))
+                    cell.Formula = A1.AdjustFormula(cell.Formula, Name, sheet == this, rows, start, count, cross1, cross2);
             Tables.RemoveAll(t => !t.Area.Shift(rows, start, count, cross1, cross2));
             if (!ActiveCellArea.Shift(rows, start, count, cross1, cross2)) ActiveCellArea = new Area(1, 1, 1, 1);
         }

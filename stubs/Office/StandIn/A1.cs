@@ -236,6 +236,47 @@ namespace OfficeStandIn
             }));
         }
 
+        static readonly Regex SheetRefRx = new Regex(@"(?<![A-Za-z0-9_.$\]])(?:('(?:[^']|'')+'|[A-Za-z_][A-Za-z0-9_.]*)!)?(\$?[A-Za-z]{1,3}\$?\d{1,7})(?::(\$?[A-Za-z]{1,3}\$?\d{1,7}))?(?![A-Za-z0-9_(!])");
+        static readonly Regex OneRefRx = new Regex(@"^(\$?)([A-Za-z]{1,3})(\$?)(\d{1,7})$");
+
+        /// <summary>
+        /// Moves the references of a formula that point at cells of the given sheet after an insert or delete there,
+        /// as Excel does (a reference whose cells were all deleted becomes #REF!). ownSheet: the formula sits on that sheet.
+        /// </summary>
+        public static string AdjustFormula(string formula, string sheet, bool ownSheet, bool rows, int start, int count, int cross1, int cross2)
+        {
+            if (string.IsNullOrEmpty(formula) || formula[0] != '=') return formula;
+            var sb = new StringBuilder();
+            int i = 0;
+            while (i < formula.Length)
+            {
+                int q = formula.IndexOf('"', i);
+                int end = q < 0 ? formula.Length : q;
+                sb.Append(SheetRefRx.Replace(formula.Substring(i, end - i), m =>
+                {
+                    string prefix = m.Groups[1].Value;
+                    string name = prefix.StartsWith("'") ? prefix.Substring(1, prefix.Length - 2).Replace("''", "'") : prefix;
+                    bool mine = prefix.Length == 0 ? ownSheet : string.Equals(name, sheet, StringComparison.OrdinalIgnoreCase);
+                    if (!mine) return m.Value;
+                    Match a = OneRefRx.Match(m.Groups[2].Value), b = OneRefRx.Match(m.Groups[3].Success ? m.Groups[3].Value : m.Groups[2].Value);
+                    if (!a.Success || !b.Success) return m.Value;
+                    var area = new Area(int.Parse(a.Groups[4].Value, CultureInfo.InvariantCulture), ColNumber(a.Groups[2].Value), int.Parse(b.Groups[4].Value, CultureInfo.InvariantCulture), ColNumber(b.Groups[2].Value));
+                    if (area.C2 > MaxCols) return m.Value;
+                    string head = prefix.Length > 0 ? prefix + "!" : "";
+                    if (!area.Shift(rows, start, count, cross1, cross2)) return head + "#REF!";
+                    string one(Match x, int r, int c) => x.Groups[1].Value + ColName(c) + x.Groups[3].Value + r;
+                    return head + one(a, area.R1, area.C1) + (m.Groups[3].Success ? ":" + one(b, area.R2, area.C2) : "");
+                }));
+                if (q < 0) break;
+                int close = formula.IndexOf('"', q + 1);
+                while (close >= 0 && close + 1 < formula.Length && formula[close + 1] == '"') close = formula.IndexOf('"', close + 2);
+                close = close < 0 ? formula.Length - 1 : close;
+                sb.Append(formula, q, close - q + 1);
+                i = close + 1;
+            }
+            return sb.ToString();
+        }
+
         public static string ToR1C1(string formula, int row, int col)
         {
             if (string.IsNullOrEmpty(formula) || formula[0] != '=') return formula;

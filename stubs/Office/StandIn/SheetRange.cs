@@ -693,7 +693,7 @@ namespace OfficeStandIn
                         {
                             var cell = kv.Value;
                             if (!cell.HasContent || (cell.Formula != null) != formulas) continue;
-                            if ((filter & KindOf(cell.Value)) != 0) found.Add(new Area(kv.Key.r, kv.Key.c, kv.Key.r, kv.Key.c));
+                            if (A1.IsMissing(Value) || (filter & KindOf(cell.Value)) != 0) found.Add(new Area(kv.Key.r, kv.Key.c, kv.Key.r, kv.Key.c));
                         }
                         break;
                 }
@@ -709,7 +709,7 @@ namespace OfficeStandIn
                 case bool _: return 4;
                 case string _: return 2;
                 case int i when i <= -2146826200 && i >= -2146826300: return 16;
-                case null: return 23;
+                case null: return 0;
                 default: return 1;
             }
         }
