@@ -320,21 +320,25 @@ namespace OfficeStandIn
             set { Sheet.CheckFormat(this); double v = Convert.ToDouble(value, CultureInfo.InvariantCulture); foreach (var l in LinesOf(true, true)) l.Size = v; }
         }
 
-        /// <summary>Hidden works on whole rows or whole columns only, as in Excel.</summary>
+        /// <summary>Hidden works on whole rows or whole columns (or the Rows/Columns of a range) only, as in Excel.</summary>
         private bool RowsNotCols
         {
             get
             {
                 Area a = First;
-                if (a.IsEntireRows) return true;
-                if (a.IsEntireCols) return false;
+                if (a.IsEntireRows || Of == Kind.Rows) return true;
+                if (a.IsEntireCols || Of == Kind.Columns) return false;
                 throw A1.Fail("Unable to use the Hidden property: the range must span whole rows or whole columns");
             }
         }
 
         public dynamic Hidden
         {
-            get { bool rows = RowsNotCols; return LinesOf(rows, false).All(l => l.Hidden); }
+            get
+            {
+                var lines = LinesOf(RowsNotCols, false).ToList();
+                return lines.All(l => l.Hidden) ? true : lines.Any(l => l.Hidden) ? (bool?)null : false;
+            }
             set { bool rows = RowsNotCols; Sheet.CheckFormat(this); bool v = Convert.ToBoolean(value); foreach (var l in LinesOf(rows, true)) l.Hidden = v; }
         }
 
