@@ -731,7 +731,7 @@ namespace WELRAREX
                                 else if (folderSettings.AutoSync && folderSettings.FolderIncludeSub)
                                 {
                                     // maybe the file is missing from the directory.. (he has autoSync at sub folder setting)
-                                    config = SyncFileConfig.WriteIniFromSyncLocation(location);
+                                    config = SyncFileConfig.WriteIniFromSyncLocation(location, folderSettings.AutoSync, null);
                                 } else
                                 {
                                     LogHelper.Info($"Folder {location} is not managed -> AutoSync={folderSettings.AutoSync} FolderIncludeSub={folderSettings.FolderIncludeSub}");

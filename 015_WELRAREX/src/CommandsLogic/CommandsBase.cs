@@ -27,7 +27,7 @@ namespace WELRAREX.CommandsLogic
 
         protected bool DeleteLocalSqLiteFile()
         {
-            string installDir = RegistryUtils.Read3264ValueAsString(RegistryUtils.RegistryHiveExtended.HKEY_LOCAL_MACHINE, AppContext.RegPathSyncApp, "InstallDir");
+            string installDir = RegistryUtils.Read3264ValueAsString(RegistryUtils.RegistryHiveExtended.LocalMachine, AppContext.RegPathSyncApp, "InstallDir");
             // Without an install directory there is no path to delete, so the command reports
             // failure instead of deleting a relative path.
             if (installDir.IsNullOrWhiteSpace())
@@ -42,7 +42,7 @@ namespace WELRAREX.CommandsLogic
 
         protected bool RunApp()
         {
-            string installDir = RegistryUtils.Read3264ValueAsString(RegistryUtils.RegistryHiveExtended.HKEY_LOCAL_MACHINE, AppContext.RegPathSyncApp, "InstallDir");
+            string installDir = RegistryUtils.Read3264ValueAsString(RegistryUtils.RegistryHiveExtended.LocalMachine, AppContext.RegPathSyncApp, "InstallDir");
 
             // If the registry read returns nothing, the exe name is combined on its own and the
             // start attempt depends on the working directory.

@@ -5,7 +5,6 @@ using System.Net;
 using System.Threading;
 using Newtonsoft.Json;
 using StringUtils = Talvezo.DotNet.Utils.Extensions.StringUtils;
-using WebUtils = Talvezo.DotNet.Utils.WebUtils;
 using System.Linq;
 using Talvezo.DotNet.Utils.Extensions;
 using Talvezo.DotNet.Utils.RestSharp;
@@ -130,8 +129,8 @@ namespace WELRAREX.CommandsLogic
                         return false;
                     },
                     sleepPeriod: DateUtils.Seconds5,
-                    retriesCount: 5,
-                    retryConditionCallback: (idx) => !_ended);
+                    tryCount: 5,
+                    retryCallback: (idx) => !_ended);
 
                 if (!operationResult)
                 {
@@ -192,8 +191,8 @@ namespace WELRAREX.CommandsLogic
                         return false;
                     },
                     sleepPeriod: DateUtils.Seconds5,
-                    retriesCount: 5,
-                    retryConditionCallback: (idx) => !_ended);
+                    tryCount: 5,
+                    retryCallback: (idx) => !_ended);
 
                 if (!result)
                 {

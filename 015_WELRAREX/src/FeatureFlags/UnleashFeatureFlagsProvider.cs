@@ -68,7 +68,7 @@ namespace WELRAREX.FeatureFlags
                 _current = new BackendProxyFeatureFlags(
                     new SyncServerBackendApiClient(appContext),
                     opts,
-                    cachedContext: null);
+                    nowUtc: null);
 
                 return _current;
             }
@@ -100,7 +100,7 @@ namespace WELRAREX.FeatureFlags
             return new BackendProxyFeatureFlags(
                 new SyncServerBackendApiClient(appContext),
                 opts,
-                cachedContext: null);
+                nowUtc: null);
         }
     }
 }

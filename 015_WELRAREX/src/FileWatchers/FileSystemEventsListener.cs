@@ -5,9 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Principal;
 using System.Timers;
-using WELRAREX.Interfaces;
-using WELRAREX.Network;
-using WELRAREX.Utils;
 using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Date;
 using Talvezo.DotNet.Utils.Extensions;
@@ -17,7 +14,6 @@ using SyncInterfaces.Models;
 using Talvezo.DotNet.Utils.Json;
 using Talvezo.DotNet.WinUtils.IO;
 using WELRAREX.MessageHandlers;
-using WELRAREX.Services;
 
 namespace WELRAREX.FileWatchers
 {

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using WELRAREX.Utils;
 using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Logging;
 using SyncInterfaces.Models;

@@ -61,7 +61,7 @@ namespace WELRAREX.FileWatchers
 
             //  Check the FolderSettings paths are accessible
 
-            var errorPaths = CheckPermissionsAndFolderOnline().Where(folder => folder.Status == FolderSettings.FolderStatus.FolderNotExist);
+            var errorPaths = CheckPermissionsAndFolderOnline(true).Where(folder => folder.Status == FolderSettings.FolderStatus.FolderNotExist);
             errorPaths.ToList().ForEach(k => LogHelper.Error($"Folder {k.FolderPath} is not accessible."));
 
             LogHelper.Info("UpdateRootSyncPathsInServer");
@@ -113,7 +113,7 @@ namespace WELRAREX.FileWatchers
         {
             lock (_lockUpdateDir)
             {
-                var current = Folders.ToServerSyncPathsStatus().ToJson();
+                var current = FolderSettings.ToServerSyncPathsStatus(Folders).Serialize();
                 // The status JSON is sent only when it differs from the last one the server
                 // accepted, and the cache is updated only on success, so a failed send is retried
                 // on the next call. The lock keeps the compare, send and store steps together so
@@ -167,7 +167,7 @@ namespace WELRAREX.FileWatchers
                     index++;
                     AppContext.NotifyAPI?.SendMessage(
                         NotifyMessage.Create(Guid.NewGuid().ToString(), NotifyMessageType.SYNC_FOLDER,
-                            sourceFolder.ToJson()), -1);
+                            sourceFolder.Serialize()), -1);
 
                     LogHelper.Info($"Root folder {index} of {sourceFoldersList.Count} {sourceFolder.FolderPath}");
 

@@ -14,13 +14,9 @@ using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.Utils.Json;
 using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.Utils.RestSharp;
-using Talvezo.DotNet.Utils.Retry;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.WinUtils.Interop.Office;
 using Talvezo.DotNet.WinUtils.IO;
-using WELRAREX.Models;
 using LormeVio.Providers;
-using LormeVio.Utils;
 using RestSharp;
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;
@@ -608,7 +604,7 @@ namespace WELRAREX.FileWatchers
             // After a rename, cached sync state and stamps are reset so the next poll rebuilds the
             // full list from the server.
             this.ResetUpdateList();
-            return false;
+            return true;
         }
 
         private void ResetUpdateList()

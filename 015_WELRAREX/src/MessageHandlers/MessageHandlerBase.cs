@@ -21,7 +21,7 @@ namespace WELRAREX.MessageHandlers
         {
             LogHelper.Debug($"{nameof(ReplyGeneric)} {replyMessage}");
             var mesg = NotifyMessage.Create(Id, replyMessage, data);
-            mesg.Update(succes: success, errorMsg: errorMsg);
+            mesg.Update(success: success, errorMessage: errorMsg);
             AppContext.NotifyAPI.SendMessage(mesg, pipeId);
         }
     }

@@ -1,11 +1,9 @@
 using System;
-using WELRAREX.Network;
 using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Date;
 using Talvezo.DotNet.Utils.Logging;
 using SyncInterfaces.Models;
 using System.Threading.Tasks;
-using AddinInterfaces.Interfaces.Remoting;
 using AddinInterfaces.Models;
 using WELRAREX.FileWatchers;
 

@@ -50,7 +50,7 @@ namespace WELRAREX.Syncers
             LogHelper.Info($"{GetType().Name}.{nameof(UploadFile)} - Starting with {TryCount} retries, and {PollingIntervalInSeconds} seconds intervals");
 
             Retry.DoWithRetry(
-                action: () =>
+                callMethod: () =>
                 {
                     try
                     {
@@ -90,7 +90,7 @@ namespace WELRAREX.Syncers
 
                     return lastSuccess;
                 },
-                delay: TimeSpan.FromSeconds(PollingIntervalInSeconds),
+                sleepPeriod: TimeSpan.FromSeconds(PollingIntervalInSeconds),
                 tryCount: TryCount,
                 retryCallback: idx =>
                 {
@@ -111,7 +111,7 @@ namespace WELRAREX.Syncers
 
                     return true;
                 },
-                onFinished: (tries) =>
+                onFinishedCallback: (tries) =>
                 {
                     LogHelper.Info($"{GetType().Name}.{nameof(UploadFile)} - result = {this.LastHttpStatusCode}, num of tries = {tries}");
                 }
