@@ -131,7 +131,7 @@ namespace VelnoFen
 
                         return false;
                     }, DateUtils.Seconds5, retries,
-                    (idx) => { return !_ended || retries != 1; }))
+                    (idx) => { return !_ended && retries != 1; }))
             {
 
                 // res still holds the last error, so callers read the failure from res.Data and
