@@ -4,6 +4,7 @@ namespace SyncToAllServiceCommon.Models
     /// <summary>
     /// Status of a connection test, read from "status".
     /// </summary>
+    [DataContract]
     public class TestConnectionDataResponseDetails
     {
         [DataMember(Name = "status")]
