@@ -13,7 +13,8 @@ namespace ExcelExtensions
         /// </summary>
         Range = 0,
         Chart = 1,
-        All = 2
+        All = 2,
+        None = 3
     }
 
     /// <summary>

@@ -144,7 +144,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionError(ex, nameof(TryGetName));
+                ex.LogExceptionError(nameof(TryGetName));
             }
             return null;
         }
@@ -166,7 +166,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionError(ex, $"{nameof(TryRenameChart)} {name}");
+                ex.LogExceptionError($"{nameof(TryRenameChart)} {name}");
             }
             return null;
         }
@@ -186,7 +186,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionError(ex, nameof(TryGetChartTitle));
+                ex.LogExceptionError(nameof(TryGetChartTitle));
             }
             return null;
         }
@@ -203,7 +203,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionError(ex, nameof(TrySelect));
+                ex.LogExceptionError(nameof(TrySelect));
             }
             return null;
         }
@@ -234,7 +234,7 @@ namespace ExcelExtensions
                     }
                     catch (Exception ex)
                     {
-                        LogExceptionWarn(ex, nameof(TryCopyAsPicture));
+                        ex.LogExceptionWarn(nameof(TryCopyAsPicture));
                     }
 
                     Thread.Sleep(100);
@@ -242,7 +242,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionError(ex, nameof(TryCopyAsPicture));
+                ex.LogExceptionError(nameof(TryCopyAsPicture));
             }
             return copied;
         }
@@ -256,7 +256,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionError(ex, nameof(TryGetRange));
+                ex.LogExceptionError(nameof(TryGetRange));
             }
 
             return null;

@@ -89,7 +89,7 @@ namespace ExcelExtensions
             catch (Exception e)
             {
                 // A failure part way returns the options read so far.
-                LogExceptionWarn(e, nameof(GetFilters));
+                e.LogExceptionWarn(nameof(GetFilters));
             }
 
             return filterOptions;

@@ -36,7 +36,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionWarn(ex, nameof(ClearTableSort));
+                ex.LogExceptionWarn(nameof(ClearTableSort));
             }
         }
 
@@ -54,7 +54,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionWarn(ex, nameof(ClearTableFilters));
+                ex.LogExceptionWarn(nameof(ClearTableFilters));
             }
         }
 
@@ -71,7 +71,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionWarn(ex, nameof(ReApplyTableFilter));
+                ex.LogExceptionWarn(nameof(ReApplyTableFilter));
             }
         }
 
@@ -83,7 +83,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionWarn(ex, nameof(SafeDeleteListObject));
+                ex.LogExceptionWarn(nameof(SafeDeleteListObject));
             }
         }
 
@@ -95,7 +95,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionWarn(ex, nameof(SafeRenameListObject));
+                ex.LogExceptionWarn(nameof(SafeRenameListObject));
             }
         }
 
@@ -114,7 +114,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionDebug(ex, nameof(GetListObjectByName));
+                ex.LogExceptionDebug(nameof(GetListObjectByName));
             }
 
             return null;
@@ -133,7 +133,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionWarn(ex, nameof(SafeDeleteObjectByName));
+                ex.LogExceptionWarn(nameof(SafeDeleteObjectByName));
             }
         }
 
@@ -146,7 +146,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionWarn(ex, nameof(SafeGetParentSheet));
+                ex.LogExceptionWarn(nameof(SafeGetParentSheet));
             }
 
             return null;
@@ -168,7 +168,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionWarn(ex, nameof(TryCopyPasteAsValuesForList));
+                ex.LogExceptionWarn(nameof(TryCopyPasteAsValuesForList));
             }
         }
 
@@ -181,7 +181,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionWarn(ex, nameof(GetListRowCell));
+                ex.LogExceptionWarn(nameof(GetListRowCell));
             }
 
             return null;
@@ -200,7 +200,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionWarn(ex, nameof(TryAddColumn));
+                ex.LogExceptionWarn(nameof(TryAddColumn));
             }
             return null;
         }

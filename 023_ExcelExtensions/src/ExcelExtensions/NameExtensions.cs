@@ -29,7 +29,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionError(ex, nameof(SafeDelete));
+                ex.LogExceptionError(nameof(SafeDelete));
             }
 
             return false;
@@ -48,7 +48,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionError(ex, nameof(ContainsSheetName));
+                ex.LogExceptionError(nameof(ContainsSheetName));
             }
 
             return false;
@@ -66,7 +66,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionError(ex, nameof(ContainsSheetName));
+                ex.LogExceptionError(nameof(ContainsSheetName));
             }
 
             return false;

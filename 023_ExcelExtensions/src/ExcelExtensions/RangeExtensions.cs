@@ -35,7 +35,7 @@ namespace ExcelExtensions
         /// </summary>
         /// <param name="name"></param>
         /// <returns></returns>
-        public static string SafeNameForNamedRange(string name)
+        public static string SafeNameForNamedRange(this string name)
         {
             // Spaces and the listed symbols are removed, not replaced. A null input returns null.
             return name != null ? Regex.Replace(name, _specialCharsRemoveRegEx, "") : null;
@@ -1198,7 +1198,7 @@ namespace ExcelExtensions
                 foreach (Range cell in range)
                 {
                     LogHelper.Debug(
-                        $"Dump {cell.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing]} val={cell.Value[Type.Missing]} val2={cell.Value2} formula={cell.Formula}");
+                        $"Dump {cell.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing]} val={cell.get_Value(Type.Missing)} val2={cell.Value2} formula={cell.Formula}");
                 }
             }
             catch
@@ -1219,7 +1219,7 @@ namespace ExcelExtensions
                         return total;
                     }
 
-                    var val = cell.Value[Type.Missing];
+                    var val = cell.get_Value(Type.Missing);
                     // Text and empty cells are skipped. The value is passed through the caller's
                     // check before it is added.
                     if (val == null || val is string)
@@ -1227,7 +1227,7 @@ namespace ExcelExtensions
                         continue;
                     }
 
-                    object value = cell.Value[Type.Missing];
+                    object value = cell.get_Value(Type.Missing);
                     total += check(value.ToDoubleOrZero());
                 }
                 catch (Exception ex)

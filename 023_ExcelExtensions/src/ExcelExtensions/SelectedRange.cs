@@ -35,7 +35,7 @@ namespace ExcelExtensions
             }
             catch (Exception ex)
             {
-                LogExceptionError(ex, nameof(Rename));
+                ex.LogExceptionError(nameof(Rename));
             }
             return renamed;
         }

@@ -93,7 +93,7 @@ namespace ExcelExtensions
                         var currentRange = selection as Range;
                         if (_cellsSelectionValidator != null)
                         {
-                            valid = _cellsSelectionValidator(currentRange, out errMsg);
+                            valid = _cellsSelectionValidator(currentRange, ref errMsg);
                         }
 
                         // An invalid range leaves the address empty while errMsg carries the
@@ -126,7 +126,7 @@ namespace ExcelExtensions
             }
             finally
             {
-                _timer.SafeEnable();
+                _timer.SafeEnable(true);
             }
         }
 

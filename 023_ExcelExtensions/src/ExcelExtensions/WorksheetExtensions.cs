@@ -1,4 +1,4 @@
-using CommonExcelObjects;
+using static ExcelExtensions.CommonExcelObjects;
 using System;
 using System.Collections.Generic;
 using System.Linq;
