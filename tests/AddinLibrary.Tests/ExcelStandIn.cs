@@ -1,0 +1,16 @@
+using System.IO;
+using Microsoft.Office.Interop.Excel;
+using Talvezo.DotNet.Utils.Logging;
+
+namespace AddinLibrary.Tests
+{
+    /// <summary>The 023 tests' host: a logger (the add-in host starts one) and a new stand-in workbook.</summary>
+    internal static class ExcelStandIn
+    {
+        static ExcelStandIn() => LogHelper.InitLogger("AddinLibrary.Tests", Path.GetTempPath());
+
+        public static void Init() { }
+
+        public static Worksheet NewSheet() => (Worksheet)new Application().Workbooks.Add().Worksheets[1];
+    }
+}
