@@ -103,7 +103,7 @@ namespace ExcelExtensions
         {
             foreach (FilterOption option in options.Where(a => a.On))
             {
-                var columnInNewTable = list.ListColumns[option.ColumnName];
+                var columnInNewTable = list.ListColumns.GetListColumn(option.ColumnName);
                 if (columnInNewTable != null)
                 {                    
                     LogHelper.Debug($"ApplyFilterOptions->name={columnInNewTable.Name}, adr={RangeExtensions.TryGetAddress(list.Range)}");

@@ -136,7 +136,7 @@ namespace ExcelExtensions
                 listObject.Sort.SortFields.Clear();
                 foreach (SortOption option in options)
                 {
-                    if (listObject.ListColumns[option.ColumnName] != null)
+                    if (listObject.ListColumns.GetListColumn(option.ColumnName) != null)
                     {
                         Range address = parent.Range[option.Address];
                         // Always sorts on values with normal data handling; the saved SortOn and
