@@ -6,7 +6,6 @@ using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Extensions;
 using Talvezo.DotNet.Utils.Json;
 using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.WinUtils.EnterpriseServices.Attributes;
 using WELRAREX;
 using LormeVio;
 using SyncToAllServiceCommon.Models;

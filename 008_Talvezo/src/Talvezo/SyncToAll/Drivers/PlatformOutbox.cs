@@ -34,7 +34,7 @@ namespace Talvezo.SyncToAll.Drivers
 
         /// <summary>Completes a configuration: an outbox driver, no "outbox_sas" of its own -> its platform outbox, fetched per run through <paramref name="mint"/>: one call to the platform's outbox-SAS endpoint. Everything else comes back unchanged. <paramref name="dataQueryId"/> is the data query the run is about.</summary>
         /// <exception cref="PlatformOutboxException">The function returned no SAS.</exception>
-        public static string WithOutboxSas(string configJson, string type, int dataQueryId, Func<int, string> mint)
+        public static string WithOutboxSas(this string configJson, string type, int dataQueryId, Func<int, string> mint)
         {
             if (mint == null) { throw new ArgumentNullException(nameof(mint)); }
             if (!IsOutboxType(type)) { return configJson; }
