@@ -126,6 +126,8 @@ namespace SyncToAll
             {
                 exDrv.LogExceptionError("OnStop, drivers shutdown");
             }
+
+            base.OnStop();
         }
 
         /// <summary>

@@ -37,6 +37,21 @@ namespace SQLSyncBL
             FileWatcherProvider.ForceRun(customSyncObject);
         }
 
+        /// <summary>
+        /// The server log queue belongs to the whole service and every integration shares it, so
+        /// stopping one integration starts the queue again after the base stop has ended it.
+        /// </summary>
+        public override bool Stop()
+        {
+            var logs = AppContext?.LogsManager;
+            bool result = base.Stop();
+            if (logs != null && logs.Init(AppContext))
+            {
+                AppContext.LogsManager = logs;
+            }
+            return result;
+        }
+
         protected override bool SyncFile(SyncItemRequest r)
         {
             if (!FileWatcherProvider.IsValidFileForSync(r.FilePath))
@@ -152,7 +167,7 @@ namespace SQLSyncBL
             try
             {
                 // Without forcing, a path already queued is not added twice.
-                if (!forceEvenIfIsSynced && _syncRequests.Exists(file))
+                if (!forceEvenIfIsSynced && _syncRequests.Exists(connection.FileBoxId.ToString()))
                 {
                     return;
                 }

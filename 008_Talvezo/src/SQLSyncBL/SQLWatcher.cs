@@ -137,7 +137,7 @@ namespace SQLSyncBL
                 string key = customSyncObject.FileBoxId.ToString();
                 LogHelper.Info("Delete key=" + key);
                 // Removing the local record first means the run starts from no stored state;
-                // DoQuery then writes a fresh Pending record.
+                // DoQuery then writes a fresh Query record.
                 AppContext.FilesDao.Delete(key);
                 DoQuery(customSyncObject);
             }
@@ -368,7 +368,7 @@ namespace SQLSyncBL
         }
 
         /// <summary>
-        /// Tracks the run in the local files store under the filebox id: Pending while it runs,
+        /// Tracks the run in the local files store under the filebox id: Query while it runs,
         /// NotStarted after a failure. On success the record is left as written here.
         /// </summary>
         private void DoQuery(CustomSyncObject customSyncObject)
@@ -379,7 +379,7 @@ namespace SQLSyncBL
             }
             string key = customSyncObject.FileBoxId.ToString();
             DateTime now = DateTime.UtcNow;
-            AppContext.FilesDao.AddOrUpdate(DBFile.Create(key, SyncStatus.Pending, customSyncObject.FileBoxId, now, now));
+            AppContext.FilesDao.AddOrUpdate(DBFile.Create(key, SyncStatus.Query, customSyncObject.FileBoxId, now, now));
 
             DriverRunContext context = CreateRunContext(customSyncObject);
 

@@ -20,5 +20,9 @@ namespace SyncToAllServiceCommon
         /// Named pipe the service listens on; both ends must use this exact string.
         /// </summary>
         public override string PipeName => "drspsyncpipeC027DA432";
+        /// <summary>
+        /// This service's own install key (InstallDir), not the file sync service's.
+        /// </summary>
+        public override string RegPath => @"HKEY_LOCAL_MACHINE\SOFTWARE\" + ApplicationName;
     }
 }
