@@ -111,12 +111,12 @@ namespace UpdaterBL.Commands
 					multiParamResult.Success = false;
 					multiParamResult.Data = ("Error copy file from " + upgradeVersionDetails.file_path + " to " + targetFullPath);
 				}
-				return targetFullPath;
+				return ok ? targetFullPath : null;
 			}
 
 			int idx = 1;
 			bool doRetry = true;
-			Retry.DoWithRetry(() =>
+			bool downloaded = Retry.DoWithRetry(() =>
 			{
 				try
 				{
@@ -138,6 +138,8 @@ namespace UpdaterBL.Commands
 
 						FilesUtils.SafeDeleteFile(targetFullPath);
 						client.DownloadFile(downUri, targetFullPath);
+						// A downloaded file has no execute bit on Unix, where the installer could not be started without it.
+						if (Environment.OSVersion.Platform == PlatformID.Unix) Mono.Unix.Native.Syscall.chmod(targetFullPath, Mono.Unix.Native.NativeConvert.FromOctalPermissionString("0755"));
 						LogHelper.Info(string.Format("Download finished, file is at {0}, size={1}", targetFullPath, FilesUtils.GetFileSize(targetFullPath)));
 					}
 
@@ -163,7 +165,7 @@ namespace UpdaterBL.Commands
 			DateUtils.Seconds30, 10,
 			(i) => doRetry);
 
-			return targetFullPath;
+			return downloaded ? targetFullPath : null;
 		}
 	}
 }
