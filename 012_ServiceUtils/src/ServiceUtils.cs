@@ -155,7 +155,7 @@ public static class ServiceUtils {
 								autosync = d["autosync"] ?? false,
 								nodeId = d["nodeId"] ?? "",
 								version = d["version"] ?? "",
-								status = d["status"] ?? ""
+								status = d["status"] ?? default(FolderSettings.FolderStatus)
 							};
 
 							// Entries with a blank path are dropped. Any entry that throws while

@@ -52,7 +52,15 @@ namespace Talvezo.DotNet.WinUtils.Pipes
 
         protected void PipeConnected(IAsyncResult ar)
         {
-            serverPipeStream.EndWaitForConnection(ar);
+            try
+            {
+                serverPipeStream.EndWaitForConnection(ar);
+            }
+            catch (ObjectDisposedException)
+            {
+                // Closed (service stop) before any client came.
+                return;
+            }
             Connected?.Invoke(this, EventArgs.Empty);
             asyncReaderStart?.Invoke(this);
         }
