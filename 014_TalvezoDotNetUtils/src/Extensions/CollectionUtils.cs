@@ -30,6 +30,15 @@ namespace Talvezo.DotNet.Utils.Extensions
             return true;
         }
 
+        /// <summary>Adds the entry unless the dictionary already holds the key; true when it was added.</summary>
+        public static bool AddIfNotExists<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)
+        {
+            if (dictionary.ContainsKey(key))
+                return false;
+            dictionary.Add(key, value);
+            return true;
+        }
+
         public static IEnumerable<T> DistinctBy<T, TKey>(this IEnumerable<T> items, Func<T, TKey> keySelector)
         {
             var seen = new HashSet<TKey>();
