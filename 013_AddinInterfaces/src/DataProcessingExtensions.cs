@@ -4,7 +4,6 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Net;
-using AddinInterfaces.Extensions;
 using AddinInterfaces.Functions;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models;
@@ -15,7 +14,6 @@ using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Date;
 using Talvezo.DotNet.Utils.Extensions;
 using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.Trace;
 using Talvezo.DotNet.WinUtils;
 using Newtonsoft.Json.Linq;
 using XlConsolidationFunction = Microsoft.Office.Interop.Excel.XlConsolidationFunction;
@@ -602,7 +600,7 @@ namespace AddinInterfaces
                 .BuildFunctionData(function, response, keyToAddress);
         }
 
-        public static object ToNormalizedValue(object val, bool excludeArrayNullValues = false)
+        public static object ToNormalizedValue(this object val, bool excludeArrayNullValues = false)
         {
             if (val == null)
             {

@@ -2,15 +2,12 @@ using System;
 using System.Collections.Generic;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.Functions;
-using AddinInterfaces.Models.Schema;
 using AddinInterfaces.Models.Widgets;
 using Talvezo.DotNet.ServerModels;
 using System.IO;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Caller;
 using Talvezo.DotNet.Utils.Logging;
 using Talvezo.DotNet.Utils.Extensions;
-using ExcelExtensions.ExcelUtils;
 
 namespace AddinInterfaces
 {

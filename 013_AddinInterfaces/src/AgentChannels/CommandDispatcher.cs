@@ -112,8 +112,8 @@ namespace AddinInterfaces.AgentChannels
                         fileName: request.FileName,
                         sequence: 0,
                         code: AgentErrorCode.CapabilityNotAvailable,
-                        error: message,
-                        result: new
+                        message: message,
+                        data: new
                         {
                             addinVersion = CapabilityDescriptor.Default.AddinVersion,
                             requiredAddinVersion = minVersion,
@@ -179,7 +179,7 @@ namespace AddinInterfaces.AgentChannels
                 // touches a workbook.
                 if (ct.IsCancellationRequested)
                 {
-                    tcs.TrySetResult(AgentCommandResponse.Cancelled(request.RequestId, request.CommandId, request.FileName));
+                    tcs.TrySetResult(AgentCommandResponse.Cancelled(request.RequestId, request.CommandId, request.FileName, sequence + 1));
                     return;
                 }
 

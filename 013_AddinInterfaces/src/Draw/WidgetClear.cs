@@ -5,6 +5,7 @@ using AddinInterfaces.Models.Widgets;
 using Talvezo.DotNet.Utils.Logging;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
+using Filter = AddinInterfaces.Models.Filters.Filter;
 
 namespace AddinInterfaces.Draw;
 

@@ -4,25 +4,13 @@ using System.Runtime.InteropServices;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.NameRanges;
 using AddinInterfaces.Models;
-using TalveZo.Interfaces.CommonEvents;
-using Talvezo.DotNet.Infra.DataWebInterfaces;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.Models.Datasource.Logic;
 using Talvezo.DotNet.Models.Filters;
-using Talvezo.DotNet.Models.Types;
-using Talvezo.DotNet.Models.WidgetModels;
-using Talvezo.DotNet.Models.WidgetModels.BICards;
-using Talvezo.DotNet.Models.WidgetModels.Dimension;
-using Talvezo.DotNet.Models.WidgetModels.Entities;
-using Talvezo.DotNet.Models.WidgetModels.Table;
-using Talvezo.DotNet.Models.WidgetModels.TextWidgets;
 using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.WinUtils.Common;
 using ExcelExtensions;
 using Microsoft.Office.Interop.Excel;
 using Range = Microsoft.Office.Interop.Excel.Range;
-using Reference = TalveZo.Interfaces.CommonEvents.Reference;
 
 namespace AddinInterfaces.Draw;
 

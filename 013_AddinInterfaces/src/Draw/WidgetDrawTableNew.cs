@@ -210,7 +210,7 @@ namespace AddinInterfaces.Draw
             if (columnsCountToDelete == totalCols)
             {
                 LogHelper.Info("DeleteOldColumns --> all columns were deleted, recreate table");
-                _pivotCell = _worksheet[pivotAddress];
+                _pivotCell = _worksheet.Range[pivotAddress];
                 _table = null;
                 _table = GetOrCreateListForWidgetRange(_pivotCell);
             }
@@ -242,7 +242,7 @@ namespace AddinInterfaces.Draw
                 // down and 2 columns right.
                 var cellEnd = _pivotCell.Offset[1, Widget.WidgetDataForTable.OrderedFields.Count - 1];
                 LogHelper.Info("Data end for table: " + cellEnd.TryGetAddress());
-                var rangeHeader = _worksheet[_pivotCell, cellEnd];
+                var rangeHeader = _worksheet.Range[_pivotCell, cellEnd];
                 LogHelper.Info("Table header range: " + rangeHeader.TryGetAddress());
 
                 _table = GetOrCreateListForWidgetRange(rangeHeader);
@@ -426,7 +426,7 @@ namespace AddinInterfaces.Draw
                 // With no table present, one is created over the header plus one row, _totalCols
                 // wide. If _totalCols is 0, the offset is -1.
                 var xlActiveCell = _pivotCell.Offset[1, _totalCols - 1];
-                var cell = _worksheet[_pivotCell, xlActiveCell];
+                var cell = _worksheet.Range[_pivotCell, xlActiveCell];
                 _table = GetOrCreateListForWidgetRange(cell);
                 SetEmpty();
                 return;
@@ -473,7 +473,7 @@ namespace AddinInterfaces.Draw
             {
                 // Clears from the second data row down to the old last row. A one-row table still
                 // yields a single-row range, offset 2.
-                var ra = _worksheet[_pivotCell.Offset[2], _pivotCell.Offset[prevRowsCount == 1 ? 2 : prevRowsCount, prevCols]];
+                var ra = _worksheet.Range[_pivotCell.Offset[2], _pivotCell.Offset[prevRowsCount == 1 ? 2 : prevRowsCount, prevCols]];
                 LogHelper.Info("Try to delete " + ra.TryGetAddress());
                 ra.TryClearContentAndFormats();
             }
@@ -490,7 +490,7 @@ namespace AddinInterfaces.Draw
                 // The empty marker is written only across the managed columns of the first data
                 // row. Custom columns stay untouched.
                 var offset = _pivotCell.Offset[1, _numberOfManagedCols - 1];
-                var rv = _worksheet[_pivotCell.Offset[1], offset];
+                var rv = _worksheet.Range[_pivotCell.Offset[1], offset];
                 LogHelper.Info("Try to set empty " + rv.TryGetAddress());
                 rv.TrySetValue(EmptyRowValue);
             }
@@ -520,7 +520,7 @@ namespace AddinInterfaces.Draw
                 var valuesRowsCount = Widget.WidgetDataForTable.Data.Count;
                 var dataCell = _pivotCell.Offset[valuesRowsCount, _totalCols - 1];
                 var managedCell = _pivotCell.Offset[valuesRowsCount, _numberOfManagedCols - 1];
-                var rangeFromFirstCellToLast = _worksheet[_pivotCell, dataCell];
+                var rangeFromFirstCellToLast = _worksheet.Range[_pivotCell, dataCell];
 
                 _table = GetOrCreateListForWidgetRange(rangeFromFirstCellToLast);
                 if (_table == null)
@@ -599,7 +599,7 @@ namespace AddinInterfaces.Draw
                 // _totalCols. For example, 10 old rows and 4 new clear rows 5 to 10.
                 if ((prevRowsCount + 1) > rangeCount)
                 {
-                    var ra = _worksheet[_pivotCell.Offset[valuesRowsCount + 1], _pivotCell.Offset[prevRowsCount, _totalCols]];
+                    var ra = _worksheet.Range[_pivotCell.Offset[valuesRowsCount + 1], _pivotCell.Offset[prevRowsCount, _totalCols]];
                     LogHelper.Info("Try to delete " + ra.TryGetAddress());
                     ra.TryClearContentAndFormats();
                 }
@@ -626,7 +626,7 @@ namespace AddinInterfaces.Draw
 
                 if (_table.DataBodyRange != null)
                 {
-                    var managedRange = _worksheet[_pivotCell.Offset[1], managedCell];
+                    var managedRange = _worksheet.Range[_pivotCell.Offset[1], managedCell];
                     var addressStr = managedRange.TryGetAddress();
                     LogHelper.Info($"managedRange = {addressStr} - array max len={_staticBufferArray.GetLength(0)}X{_staticBufferArray.GetLength(1)}");
                     LogHelper.Info($"managedRange = {addressStr} - data len={valuesRowsCount}X{_numberOfManagedCols}");

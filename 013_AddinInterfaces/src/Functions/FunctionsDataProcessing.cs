@@ -178,7 +178,7 @@ namespace AddinInterfaces.Functions
                         NumOfCalculatedResultsSent = clientKeyToNumOfValuesSentMap.ContainsKey(q.Key)
                             ? clientKeyToNumOfValuesSentMap[q.Key]
                             : 0,
-                        RequestSummary = perfData?.Build()
+                        RequestSummary = perfData?.Build(2)
                     };
                 }).ToList();
                 // Zero when there is no processed result.

@@ -8,6 +8,7 @@ using Talvezo.DotNet.Models;
 using Talvezo.DotNet.Models.Filters;
 using Talvezo.DotNet.Models.PublishItems;
 using Talvezo.DotNet.Models.ReportBuilder;
+using RibbonFilters = AddinInterfaces.Models.RibbonFilters;
 
 namespace AddinInterfaces.Interfaces
 {

@@ -1,5 +1,4 @@
 using System;
-using static AddinInterfaces.Managers.DatePickerManager;
 
 namespace AddinInterfaces.Interfaces
 {

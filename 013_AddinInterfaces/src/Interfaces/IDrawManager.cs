@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using AddinInterfaces.Draw;
 using AddinInterfaces.Models;
 using AddinInterfaces.Models.DynamicRanges;
-using AddinInterfaces.Models.DynamicRanges.Data;
 using AddinInterfaces.Models.ForecastModule;
 using AddinInterfaces.Models.Widgets;
-using static AddinInterfaces.Managers.DynamicRanges.DynamicRangesService;
 
 namespace AddinInterfaces.Interfaces;
 

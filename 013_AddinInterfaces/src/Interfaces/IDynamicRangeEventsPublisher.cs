@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using AddinInterfaces.Interfaces.Data;
 using AddinInterfaces.Models.DynamicRanges;
-using AddinInterfaces.Models.DynamicRanges.Data;
 
 namespace AddinInterfaces.Interfaces;
 

@@ -27,10 +27,10 @@ namespace AddinInterfaces.Interfaces
         /// <summary>
         /// Stops the timing pair for a data call, using the value counts and the request result.
         /// </summary>
-        void StopFunctionDataPerformance((FunctionPerformanceSummaryAggregate, FunctionPerformanceSummary)
+        void StopFunctionDataPerformance((FunctionPerformanceSummaryAggregate Aggregate, FunctionPerformanceSummary Summary)
                 performanceParams,
             Dictionary<string, long> clientKeyToNumOfValuesSentMap,
             CacheKey serverCacheKey,
-            (WidgetProcessedData, MultiParamResultHttp) result);
+            (WidgetProcessedData Result, MultiParamResultHttp Status) result);
     }
 }

@@ -1,4 +1,3 @@
-using Talvezo.DotNet.Models.FileTransfer;
 
 namespace AddinInterfaces.Interfaces
 {

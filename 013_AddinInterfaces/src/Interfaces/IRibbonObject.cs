@@ -1,5 +1,4 @@
 using AddinInterfaces.Models;
-using AddinInterfaces.Models.Objects;
 using Talvezo.DotNet.Models.Ribbons;
 
 namespace AddinInterfaces.Interfaces

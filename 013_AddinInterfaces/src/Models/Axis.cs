@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
-using AddinInterfaces.Models.Schema;
 using AddinInterfaces.Models.Tables;
 using AddinInterfaces.Models.Widgets;
 using Talvezo.DotNet.Models;

@@ -6,6 +6,8 @@ namespace AddinInterfaces.Models
     public enum CalculateModeFlag
     {
         auto,
+        // the name another version of the add-in uses for auto
+        automatic = auto,
         autoNoDataTables,
         manual
     }

@@ -1,5 +1,4 @@
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Models.ActionsLog;
 using AddinInterfaces.Models.Widgets;
 using AddinInterfaces.AgentChannels;
 using Microsoft.Office.Core;

@@ -1,4 +1,3 @@
-using AddinInterfaces.Helpers;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Filters;
 using Talvezo.DotNet.Models.Ribbons;

@@ -1,4 +1,3 @@
-using AddinInterfaces.Models.Types;
 using Talvezo.DotNet.Utils;
 using System;
 using System.Collections.Generic;
@@ -8,7 +7,6 @@ using SyncInterfaces.Interfaces;
 using System.Linq;
 using Talvezo.DotNet.Utils.Extensions;
 using Talvezo.DotNet.Models;
-using Talvezo.DotNet.WinUtils.Themes;
 using System.Drawing;
 using System.IO;
 using AddinInterfaces.Models.Filters;

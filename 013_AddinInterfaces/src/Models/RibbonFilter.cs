@@ -53,7 +53,7 @@ namespace AddinInterfaces.Models
                     }
                     // Dereferences Widget right after the null log, so a null Widget still throws
                     // here.
-                    NamedRange = Filter.GenerateValueNamedRange(filterValues.Widget.Key, filterValues.Filter.Id);
+                    NamedRange = Filters.Filter.GenerateValueNamedRange(filterValues.Widget.Key, filterValues.Filter.Id);
                     WidgetIndex = filterValues.Widget.Index;
                     WidgetSchemaId = filterValues.Widget.SchemaId;
                 }
@@ -196,7 +196,7 @@ namespace AddinInterfaces.Models
 
         public virtual FilterBaseInfo ToFilterBaseInfo(string file)
         {
-            return new FilterBaseInfo(new WidgetBaseInfo(file, WidgetSchemaId, WidgetIndex), Id, IsGlobal);
+            return new FilterBaseInfo(new WidgetBaseInfo(file, WidgetSchemaId, WidgetIndex, false, false), Id, IsGlobal);
         }
 
         public void SetUnderlyingObject(object o)

@@ -33,7 +33,7 @@ namespace AddinInterfaces.Models
         {
             // Passes the filter Id as the widget schema id with index 0 and marks the info as a
             // table.
-            return new FilterBaseInfo(new WidgetBaseInfo(file, Id, 0), Id, false) { IsTable = true };
+            return new FilterBaseInfo(new WidgetBaseInfo(file, Id, 0, false, true), Id, false) { IsTable = true };
         }
     }
 }

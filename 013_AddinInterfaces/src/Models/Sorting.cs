@@ -12,6 +12,8 @@ public class Sorting : ISafeJsonValues
     public enum SortingType
     {
         smallestToLargest,
+        // the name another version of the add-in uses for the ascending order
+        alphabetical = smallestToLargest,
         largestToSmallest,
         dateString,
         custom

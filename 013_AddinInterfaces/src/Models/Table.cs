@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using SyncInterfaces.Interfaces;
-using AddinInterfaces.Extensions;
 using Talvezo.DotNet.Utils.Extensions;
 
 namespace AddinInterfaces.Models

@@ -4,7 +4,6 @@ using SyncInterfaces.Interfaces;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using AddinInterfaces.Extensions;
 using System;
 
 namespace AddinInterfaces.Models

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AddinInterfaces.Models.OfficeOpenXML;
 using SyncInterfaces.Interfaces;
 using Talvezo.DotNet.Utils.Date;
 using Talvezo.DotNet.Utils.Extensions;

@@ -1,8 +1,8 @@
 using System.Runtime.Serialization;
 using AddinInterfaces.Models.Performance;
-using Talvezo.DotNet.Models.Enum;
 using Talvezo.DotNet.Utils.Extensions;
 using SyncInterfaces.Interfaces;
+using Talvezo.DotNet.Utils.Models;
 
 namespace AddinInterfaces.Models
 {

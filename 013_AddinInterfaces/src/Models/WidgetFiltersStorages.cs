@@ -2,7 +2,6 @@ using Talvezo.DotNet.Models.Filters;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;
-using Talvezo.DotNet.Utils.Enums;
 using System.Runtime.Serialization;
 using FilterStorage = Talvezo.DotNet.Models.Filters.FilterStorage;
 using SyncInterfaces.Interfaces;

@@ -1,4 +1,3 @@
-using Talvezo.DotNet.Models.Config;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

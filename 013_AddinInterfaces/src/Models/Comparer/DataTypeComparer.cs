@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Talvezo.DotNet.Utils.Date;
 using Talvezo.DotNet.Utils.Extensions;
+using Talvezo.DotNet.Utils.Models;
 
 namespace AddinInterfaces.Models.Comparer
 {

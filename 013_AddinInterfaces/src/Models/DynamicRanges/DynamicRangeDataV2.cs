@@ -3,8 +3,7 @@ using System.Runtime.Serialization;
 using Talvezo.DotNet.Models;
 using Talvezo.DotNet.Utils.Extensions;
 using SyncInterfaces.Models;
-using SyncInterfaces.Models.DataRequests;
-using SyncInterfaces.Models.DataRequests.Filters;
+using Talvezo.DotNet.Utils.Models;
 
 namespace AddinInterfaces.Models.DynamicRanges
 {

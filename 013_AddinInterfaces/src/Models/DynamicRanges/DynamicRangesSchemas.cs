@@ -7,6 +7,7 @@ using Talvezo.DotNet.Models.ForecastModule;
 using Talvezo.DotNet.Utils.Extensions;
 using ExcelExtensions;
 using SyncInterfaces.Interfaces;
+using Talvezo.DotNet.Utils.Models;
 
 namespace AddinInterfaces.Models.DynamicRanges
 {

@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using SyncInterfaces.Models.DocumentLocation;
 
 namespace AddinInterfaces.Models.Electron
 {

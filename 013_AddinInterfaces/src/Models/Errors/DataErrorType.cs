@@ -43,6 +43,7 @@ namespace AddinInterfaces.Models.Errors
         metricNotDrillable,
         metricUnreachedFilters,
         metricCatalog,
-        dynamicRangeFetchFailed
+        dynamicRangeFetchFailed,
+        invalidDate
     }
 }

@@ -170,7 +170,7 @@ namespace AddinInterfaces.Models.Filters
             // args[1]; a non-numeric id becomes 0.
             if (isTable || isFunction)
             {
-                return new FilterBaseInfo(new WidgetBaseInfo(file, (args[0].ToString()), isFunction), 
+                return new FilterBaseInfo(new WidgetBaseInfo(file, (args[0].ToString()), isFunction, isTable), 
                     ((args[1].ToString()).ToIntOrZero())
                 ) {IsTable = isTable, IsFunction = isFunction};
             }
@@ -179,7 +179,7 @@ namespace AddinInterfaces.Models.Filters
             // global id in args[0].
             if (!isGlobal)
             {
-                return new FilterBaseInfo(new WidgetBaseInfo(file, (args[0].ToString()), false), 
+                return new FilterBaseInfo(new WidgetBaseInfo(file, (args[0].ToString()), false, false), 
                     ((args[2].ToString()).ToIntOrZero()));
             }
             else

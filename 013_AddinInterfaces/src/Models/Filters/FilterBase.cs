@@ -2,7 +2,6 @@ using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using AddinInterfaces.Interfaces; 
 using Talvezo.DotNet.Models; 
-using Talvezo.DotNet.Utils.CachedData;
 using Talvezo.DotNet.Utils.Extensions;
 using Newtonsoft.Json.Linq; 
 using System.Collections.Generic; 

@@ -1,4 +1,4 @@
-using Talvezo.DotNet.Models.Filters.FilterStorage;
+using static Talvezo.DotNet.Models.Filters.FilterStorage;
 using Talvezo.DotNet.Utils.Extensions;
 using System;
 using System.Runtime.Serialization;

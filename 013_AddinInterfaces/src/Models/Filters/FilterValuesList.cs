@@ -138,7 +138,7 @@ namespace AddinInterfaces.Models.Filters
             return new FilterValuesList(this.Where(a => ids.Contains(a.Filter.Id)));
         }
 
-        public void RemoveFilter(IRunningAppContextArgs args, int id, bool removeNamedRange, NameRanges.INameRangesManager nameRangesManager)
+        public void RemoveFilter(IRunningAppContextArgs args, int id, bool removeNamedRange, Interfaces.NameRanges.INameRangesManager nameRangesManager)
         {
             FilterValues filterValues = this.FirstOrDefault(a => a.Filter.Id == id);
             if (filterValues == null) return;

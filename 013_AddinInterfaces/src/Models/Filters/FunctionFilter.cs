@@ -1,5 +1,5 @@
 using System.Runtime.Serialization;
-using Talvezo.DotNet.Models.Filters.FilterStorage;
+using static Talvezo.DotNet.Models.Filters.FilterStorage;
 
 namespace AddinInterfaces.Models.Filters
 {

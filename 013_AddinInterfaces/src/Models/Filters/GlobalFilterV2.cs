@@ -1,8 +1,7 @@
-using Talvezo.DotNet.Models.Filters.FilterStorage;
+using static Talvezo.DotNet.Models.Filters.FilterStorage;
 using Talvezo.DotNet.Utils.Extensions;
 using Newtonsoft.Json;
 using System.Runtime.Serialization;
-using Talvezo.DotNet.Models.Tables.ValueConfigs;
 using Talvezo.DotNet.Models.Filters;
 
 namespace AddinInterfaces.Models.Filters;

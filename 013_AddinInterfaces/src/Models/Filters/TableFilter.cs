@@ -1,6 +1,5 @@
 using Talvezo.DotNet.Models.Filters;
-using Talvezo.DotNet.Models.Filters.FilterStorage;
-using Talvezo.DotNet.Models.Tables.ValueConfigs;
+using static Talvezo.DotNet.Models.Filters.FilterStorage;
 using Talvezo.DotNet.Utils.Extensions;
 using System;
 

@@ -22,7 +22,7 @@ namespace AddinInterfaces.Models.Metrics
             : base(
                 type: DataErrorType.metricUnreachedFilters,
                 file: file,
-                dataErrorLocation: $"{group.MetricKeyAndType}|{group.Filter}")
+                id: $"{group.MetricKeyAndType}|{group.Filter}")
         {
             Severity = DataErrorSeverity.warning;
             Subject = group.MetricName;

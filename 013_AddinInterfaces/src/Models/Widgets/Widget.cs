@@ -1,37 +1,24 @@
 using AddinInterfaces.Functions;
 using AddinInterfaces.Interfaces.NameRanges;
 using AddinInterfaces.Interfaces;
-using AddinInterfaces.Interop.ExcelObjects;
 using AddinInterfaces.Models.Filters;
 using AddinInterfaces.Models.Functions;
-using Talvezo.DotNet.AddinModels.Sheets;
 using Talvezo.DotNet.Infra.Constants;
 using Talvezo.DotNet.Infra.Helpers;
-using Talvezo.DotNet.Infra.Models;
-using Talvezo.DotNet.Infra.ServerConstants;
 using Talvezo.DotNet.Models.Filters;
-using Talvezo.DotNet.Models.Functions.Filters;
-using Talvezo.DotNet.ServerErrorCodes;
 using Talvezo.DotNet.ServerModels;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Converters;
 using Talvezo.DotNet.Utils.Date;
 using Talvezo.DotNet.Utils.Extensions;
 using Talvezo.DotNet.Utils.Hashing;
 using Talvezo.DotNet.Utils.Json;
 using Talvezo.DotNet.Utils.Logging;
-using Talvezo.DotNet.Utils.StringParser;
-using Talvezo.DotNet.WinUtils.Builder;
-using Excel;
 using ExcelExtensions;
-using Id.SchemaDataModels;
 using Microsoft.Extensions.Logging;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
-using SyncInterfaces.ExcelObjects;
 using Talvezo.DotNet.Infra;
 using Talvezo.DotNet.WinUtils;
-using Talvezo.DotNet.Models.Widgets;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
@@ -539,7 +526,7 @@ namespace AddinInterfaces.Models.Widgets
             };
 
             object globalFiltersMini = ctrl.WP.GetMergedGlobalFilters(FilePath, TemplateIdOrZero).ToServerGlobalFilterObject();
-            object widgetFiltersMini = CustomWidgetFilters.ToServerFilterObject(inWidget: true);
+            object widgetFiltersMini = CustomWidgetFilters.ToServerFilterObject(drilldownFilter: null);
 
             var globalFiltersHash = Sha256Utils.CalculateSha256Short(JsonUtils.Serialize(globalFiltersMini));
             var widgetFiltersHash = Sha256Utils.CalculateSha256Short(JsonUtils.Serialize(widgetFiltersMini));

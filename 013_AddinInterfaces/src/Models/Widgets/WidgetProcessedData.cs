@@ -2,6 +2,7 @@ using AddinInterfaces.Models.Functions;
 using AddinInterfaces.Models.Performance;
 using System;
 using System.Collections.Generic;
+using Talvezo.DotNet.Utils.Models;
 
 namespace AddinInterfaces.Models.Widgets;
 

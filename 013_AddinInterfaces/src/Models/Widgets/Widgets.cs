@@ -1,6 +1,5 @@
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Models.Filters;
-using AddinInterfaces.Models.Helpers;
 using AddinInterfaces.Models.Performance;
 using Talvezo.DotNet.ServerModels;
 using Talvezo.DotNet.Utils;
@@ -339,7 +338,7 @@ namespace AddinInterfaces.Models.Widgets
                         {
                             LogHelper.Info(file + ", adding widget axis for widget " + pair.Value.Key);
                             Filter widgetAxis = new Filter(axis) { WidgetKey = pair.Value.Key };
-                            result.Add(new FilterValues(pair.Value, widgetAxis));
+                            result.Add(new FilterValues(widgetAxis) { Widget = pair.Value });
                         }
                     }
                 }
@@ -359,7 +358,7 @@ namespace AddinInterfaces.Models.Widgets
                     Filter f = pair.Value.Schema.GetFilterById(includedId);
                     if (f != null)
                     {
-                        result.Add(new FilterValues(pair.Value, f, f.ValuesAsString));
+                        result.Add(new FilterValues(pair.Value, f, f.ValuesAsString, null, null, false, false));
                     }
                     else if (!pair.Value.Schema.AllAxises.IsNullOrEmpty())
                     {
@@ -368,7 +367,7 @@ namespace AddinInterfaces.Models.Widgets
                         {
                             Filter widgetFilter = new Filter(axis) { WidgetKey = pair.Value.Key };
                             widgetFilter.TableId = pair.Value.TemplateIdOrZero;
-                            result.Add(new FilterValues(pair.Value, widgetFilter));
+                            result.Add(new FilterValues(widgetFilter) { Widget = pair.Value });
                         }
                     }
                 }

@@ -1,5 +1,4 @@
 using Talvezo.DotNet.Utils.Extensions;
-using Talvezo.DotNet.Utils.LambdaHelpers;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
