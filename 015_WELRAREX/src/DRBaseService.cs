@@ -397,6 +397,9 @@ namespace WELRAREX
         public void CloseApp()
         {
             LogHelper.Info("Trying to close the app.");
+            // Off Windows (Mono) kernel32/user32 are missing and there is no console to post Enter
+            // to, so the process ends as a Windows service does when no window is found.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) Environment.Exit(0);
             var proc = Process.GetCurrentProcess();
             var pId = proc.MainWindowHandle;
             LogHelper.Info("Process Main window handle is {0}, name is {1}", pId, proc.ProcessName);

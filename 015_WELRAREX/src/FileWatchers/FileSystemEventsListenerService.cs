@@ -187,7 +187,7 @@ namespace WELRAREX.FileWatchers
                             LogHelper.Info($"Root folder -> auto sync, getting full directories list. Please wait...");
                             subFolders.AddRange(
                                     DirectoryUtils.GetFilesOrDirsRecursive(sourceFolder.FolderPath, DirectoryUtils.WILDCARD, sourceFolder.IncludeRegEx, sourceFolder.ExcludeRegEx,
-                                        true, ExcelUtils.EXCEL_EXT_WILDCARDS, true)
+                                        true, ExcelUtils.EXCEL_EXT_WILDCARDS, true, null, true)
                                 );
                         }
                     }
@@ -199,7 +199,7 @@ namespace WELRAREX.FileWatchers
                                 DirectoryUtils.GetFilesOrDirsRecursive(sourceFolder.FolderPath, DirectoryUtils.WILDCARD, sourceFolder.IncludeRegEx, sourceFolder.ExcludeRegEx,
                                                                                 true,
                                                                                 new List<string> {AppContext.DrIniFile},
-                                                                                sourceFolder.FolderIncludeSub)
+                                                                                sourceFolder.FolderIncludeSub, null, true)
                             );
                     }
 

@@ -515,7 +515,7 @@ namespace WELRAREX.FileWatchers
                             LogHelper.Info("Changing ini file directory from " + syncCfgFile.Directory + " to " +
                                            thisDirectory);
                             syncCfgFile.Directory = thisDirectory;
-                            syncCfgFile.SaveToFile(dir, SyncFileConfig.INI_FILE_NAME);
+                            syncCfgFile.SaveToFile(thisDirectory, SyncFileConfig.INI_FILE_NAME);
                         }
 
                     }
