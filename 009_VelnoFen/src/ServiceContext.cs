@@ -116,7 +116,7 @@ namespace VelnoFen
 
             //load Config file
             var fullConfigPath = Path.Combine(WorkingDir, ConfigFileName);
-            if (configSettings == null && File.Exists(fullConfigPath))
+            if (File.Exists(fullConfigPath))
             {
                 // The settings file is encrypted, so it is decrypted with the fixed password
                 // before XML deserialization.
