@@ -322,7 +322,7 @@ namespace Talvezo.SyncToAll.Drivers
             var manifest = entry.Manifest;
             var setup = new AppDomainSetup
             {
-                ApplicationBase = entry.Folder.TrimEnd('\\') + "\\",
+                ApplicationBase = entry.Folder.TrimEnd('\\', '/') + Path.DirectorySeparatorChar,
                 ApplicationName = "Driver." + manifest.Type,
                 // Drivers are never downloaded.
                 DisallowCodeDownload = true
