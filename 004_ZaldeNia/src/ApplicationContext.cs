@@ -3,7 +3,6 @@ using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.WinUtils;
 using RestSharp;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.Logger;
 using SyncInterfaces.Models;
 using SyncInterfaces.Urls;
 using System;

@@ -1,16 +1,12 @@
 using WELRAREX;
 using Talvezo.DotNet.Utils;
-using Talvezo.DotNet.Utils.TalveZoApi;
-using Talvezo.DotNet.Utils.File;
 using Talvezo.DotNet.Utils.IO;
-using Talvezo.DotNet.Utils.Logger;
 using Talvezo.DotNet.WinUtils;
 using RestSharp;
 using SyncInterfaces.Models;
 using SyncInterfaces.Urls;
 using System.Collections.Concurrent;
 using System.Net.Http;
-using static SyncInterfaces.Sync.SyncBase;
 
 namespace ZaldeNia
 {
