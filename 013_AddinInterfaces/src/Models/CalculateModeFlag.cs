@@ -5,9 +5,10 @@ namespace AddinInterfaces.Models
     /// </summary>
     public enum CalculateModeFlag
     {
-        auto,
-        // the name another version of the add-in uses for auto
+        // automatic: the name another version of the add-in uses for auto. Declared where
+        // Enum.ToString's binary search lands on auto, so ToString/JSON keep the original name.
         automatic = auto,
+        auto = 0,
         autoNoDataTables,
         manual
     }

@@ -12,7 +12,8 @@ public class Sorting : ISafeJsonValues
     public enum SortingType
     {
         smallestToLargest,
-        // the name another version of the add-in uses for the ascending order
+        // alphabetical: the name another version of the add-in uses for the ascending order.
+        // Declared where Enum.ToString's binary search lands on smallestToLargest.
         alphabetical = smallestToLargest,
         largestToSmallest,
         dateString,
