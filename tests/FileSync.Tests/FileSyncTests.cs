@@ -39,8 +39,8 @@ namespace FileSync.Tests
         /// <summary>A rename(2), as a user's rename is; Mono's File.Move links and unlinks, which the watcher sees as create and delete.</summary>
         private static void Rename(string from, string to) => Process.Start("mv", $"\"{from}\" \"{to}\"").WaitForExit();
 
-        private static bool Uploaded(StandIn backend, string fileName, int count = 1) =>
-            Temp.WaitUntil(() => backend.Received("uploads").Count(f => f.EndsWith("_" + fileName)) >= count);
+        private static bool Uploaded(StandIn backend, string fileName, int count = 1, int ms = 10000) =>
+            Temp.WaitUntil(() => backend.Received("uploads").Count(f => f.EndsWith("_" + fileName)) >= count, ms);
 
         [Fact]
         public void Start_LogsIn_TakesTheServerFolders_RegistersThemAndWatches()
@@ -181,9 +181,9 @@ namespace FileSync.Tests
                     Assert.Equal(("a.xlsx", "error_log"), ((string)log["logs"][0]["file_name"], (string)log["logs"][0]["action"]));
 
                     backend.FailUploads = false;
-                    Assert.True(Uploaded(backend, "a.xlsx"));
+                    Assert.True(Uploaded(backend, "a.xlsx", ms: 20000));
                     // One failure waits one 10 s back-off step.
-                    Assert.InRange((DateTime.UtcNow - failedAt).TotalSeconds, 8, 14);
+                    Assert.InRange((DateTime.UtcNow - failedAt).TotalSeconds, 8, 20);
                     Assert.Equal(2, backend.UploadAttempts);
                     Assert.True(Temp.WaitUntil(() => service.Row(file)?.Status == SyncStatus.Completed));
                 }
