@@ -30,6 +30,7 @@ namespace BackendServer
     {
         private readonly int _port;
         private readonly string _authorization;
+        private readonly string _session;
         private readonly object _lock = new object();
         private readonly Dictionary<string, int> _documents = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         private int _commandsCacheId;
@@ -39,6 +40,8 @@ namespace BackendServer
             _port = port;
             Store = new Store(stateDir);
             _authorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password));
+            // DRFileSyncApp (004) sends no Basic header: it carries the add-in's web session as cookies
+            _session = password;
         }
 
         public Store Store { get; }
@@ -57,7 +60,7 @@ namespace BackendServer
                 }
                 var path = "/" + request.Url.AbsolutePath.Trim('/');
                 var open = path == "/health" || path.StartsWith("/files/", StringComparison.Ordinal);
-                reply = open || request.Headers["Authorization"] == _authorization
+                reply = open || request.Headers["Authorization"] == _authorization || request.Cookies["sessionid"]?.Value == _session
                     ? Dispatch(request.HttpMethod, path, request.QueryString, request.ContentType, body)
                     : Reply.Text(401, "Unauthorized");
                 if (reply.Status == 401)

@@ -5,7 +5,8 @@
 // Start:  mono BackendServer.exe <port> <stateDir> <user> <password>
 //         Listens on http://127.0.0.1:<port>/. Every path except GET /health and GET /files/<name>
 //         needs "Authorization: Basic base64(<user>:<password>)" (the programs' HttpBasicAuthenticator
-//         and AuthenticationHeaderValue send it); anything else gets 401.
+//         and AuthenticationHeaderValue send it), or the add-in session cookie "sessionid=<password>"
+//         (DRFileSyncApp sends the session the add-in logs it in with); anything else gets 401.
 //
 // State folder (<stateDir>); every file is optional, a missing seed gives the reply noted.
 //   seed/login.json              reply to POST /api/badge/login        (default {"permissions":[]})

@@ -67,7 +67,7 @@ namespace WELRAREX.FileWatchers
         {
             _ended = false;
             InitExistingSyncLocationsFromServer();
-            // Both server initialisers return false here, and the results are ignored.
+            // The locations initialiser returns false here; both results are ignored.
             InitFilesToWatchFromServer();
             return true;
         }
@@ -79,7 +79,7 @@ namespace WELRAREX.FileWatchers
 
         protected override bool InitFilesToWatchFromServer(List<string> addedFiles = null)
         {
-            return false;
+            return base.InitFilesToWatchFromServer(addedFiles);
         }
 
         protected override void UpdateFolders()
