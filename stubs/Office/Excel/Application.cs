@@ -26,7 +26,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic ActiveSheet => ActiveWorkbook?.ActiveWorksheet;
         public Range ActiveCell => ActiveWorkbook?.ActiveWorksheet is Worksheet ws ? new SheetRange(ws, ws.ActiveCellArea) : null;
         public dynamic Selection => ActiveWorkbook?.ActiveWorksheet is Worksheet ws ? (object)(ws.SelectionRange?.Parts.Count > 0 ? ws.SelectionRange : ActiveCell) : null;
-        /// <summary>The stand-in holds no charts, so no chart is ever active.</summary>
+        /// <summary>No chart is ever active here (activating a chart object does nothing).</summary>
         public Chart ActiveChart => null;
         public Window ActiveWindow { get; }
         public Names Names => ActiveWorkbook?.Names ?? throw A1.Fail("No workbook is open");

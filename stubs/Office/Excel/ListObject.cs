@@ -67,7 +67,7 @@ namespace Microsoft.Office.Interop.Excel
             set
             {
                 string n = Convert.ToString(value, CultureInfo.InvariantCulture);
-                Names.Validate(n);
+                NameCollection.Validate(n);
                 if (!string.Equals(n, _name, StringComparison.OrdinalIgnoreCase) && Sheet.Book.HasTableOrName(n)) throw A1.Fail("A table or name with that name already exists: " + n);
                 _name = n;
             }

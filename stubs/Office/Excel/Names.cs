@@ -54,7 +54,7 @@ namespace OfficeStandIn
 
         public Application Application => _book.Application;
         public dynamic Parent => (object)Scope ?? _book;
-        public int Index => new Names(_book, null).Ordered().IndexOf(this) + 1;
+        public int Index => new NameCollection(_book, null).Ordered().IndexOf(this) + 1;
         public bool Visible { get; set; } = true;
         public XlXLMMacroType MacroType { get; set; } = XlXLMMacroType.xlNotXLM;
         public string Comment { get; set; } = "";
@@ -66,7 +66,7 @@ namespace OfficeStandIn
             set
             {
                 string local = A1.SplitSheet(Convert.ToString(value, CultureInfo.InvariantCulture), out _);
-                Names.Validate(local);
+                NameCollection.Validate(local);
                 if (_book.NameList.Any(n => n != this && n.Scope == Scope && n.Is(local))) throw A1.Fail("The name already exists: " + local);
                 Local = local;
             }
@@ -166,18 +166,20 @@ namespace OfficeStandIn
     }
 }
 
-namespace Microsoft.Office.Interop.Excel
+namespace OfficeStandIn
 {
+    using Microsoft.Office.Interop.Excel;
+
     /// <summary>
     /// Names seen from a workbook (all its names; Item looks for workbook names, or "Sheet1!name" for a sheet's)
     /// or from a worksheet (that sheet's own names).
     /// </summary>
-    public class Names : IEnumerable
+    public sealed class NameCollection : Names
     {
         private readonly Workbook _book;
         private readonly Worksheet _sheet;
 
-        internal Names(Workbook book, Worksheet sheet) { _book = book; _sheet = sheet; }
+        internal NameCollection(Workbook book, Worksheet sheet) { _book = book; _sheet = sheet; }
 
         internal List<DefinedName> Ordered() => _book.NameList.Where(n => _sheet == null || n.Scope == _sheet)
             .OrderBy(n => n.Local, StringComparer.OrdinalIgnoreCase).ThenBy(n => n.Scope?.Index ?? 0).ToList();
@@ -236,6 +238,18 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public IEnumerator GetEnumerator() => Ordered().GetEnumerator();
+    }
+}
+
+namespace Microsoft.Office.Interop.Excel
+{
+    /// <summary>Excel's Names collection (an interface, as in Excel's interop, so a caller may hand out its own selection of names).</summary>
+    public interface Names : IEnumerable
+    {
+        int Count { get; }
+        Name Item(object Index = null, object IndexLocal = null, object RefersTo = null);
+        Name Add(object Name = null, object RefersTo = null, object Visible = null, object MacroType = null, object ShortcutKey = null, object Category = null,
+            object NameLocal = null, object RefersToLocal = null, object CategoryLocal = null, object RefersToR1C1 = null, object RefersToR1C1Local = null);
     }
 
     /// <summary>Excel's IName: the shape a project class may implement.</summary>

@@ -33,7 +33,7 @@ namespace Microsoft.Office.Interop.Excel
         public bool ProtectStructure { get; private set; }
         public Sheets Sheets => new Sheets(this);
         public Worksheets Worksheets => new Worksheets(this);
-        public Names Names => new Names(this, null);
+        public Names Names => new NameCollection(this, null);
         public dynamic ActiveSheet => ActiveWorksheet;
         public Styles Styles => new Styles(_styles);
         /// <summary>The stand-in holds no data connections: enumerating gives nothing.</summary>

@@ -16,6 +16,7 @@ namespace Microsoft.Office.Interop.Excel
         private string _name;
         private readonly List<WeakReference<SheetRange>> _live = new List<WeakReference<SheetRange>>();
         internal readonly List<ListObject> Tables = new List<ListObject>();
+        internal readonly List<ChartObject> Charts = new List<ChartObject>();
         internal AutoFilterStandIn SheetFilter;
         internal SheetRange SelectionRange;
         internal Area ActiveCellArea = new Area(1, 1, 1, 1);
@@ -63,7 +64,7 @@ namespace Microsoft.Office.Interop.Excel
         public Range get_Range(object Cell1, object Cell2 = null) => Cells.get_Range(Cell1, Cell2);
         public Range CircularReference => null;
 
-        public Names Names => new Names(Book, (Worksheet)this);
+        public Names Names => new NameCollection(Book, (Worksheet)this);
         public ListObjects ListObjects => new ListObjects((Worksheet)this);
         public Shapes Shapes { get; } = new Shapes();
 
@@ -83,7 +84,12 @@ namespace Microsoft.Office.Interop.Excel
             throw A1.Fail("Unable to get the PivotTables property: no pivot table " + Index);
         }
 
-        public dynamic ChartObjects(object Index = null) => throw new NotImplementedException("The Office stand-in holds no charts");
+        /// <summary>The sheet's embedded charts, or one of them by 1-based index or name.</summary>
+        public dynamic ChartObjects(object Index = null)
+        {
+            var charts = new ChartObjects((Worksheet)this);
+            return A1.IsMissing(Index) ? charts : (object)charts.Item(Index);
+        }
 
         public void Activate() => Book.ActiveWorksheet = (Worksheet)this;
         public void Select(object Replace = null) => Activate();
@@ -272,12 +278,70 @@ namespace Microsoft.Office.Interop.Excel
         public string Value { get; set; }
     }
 
-    /// <summary>The stand-in holds no charts; a Chart is never handed out by it.</summary>
+    /// <summary>
+    /// The embedded charts of a sheet. A chart here holds only its name and title: nothing is plotted,
+    /// and a chart does not come along when its sheet is copied.
+    /// </summary>
+    public class ChartObjects : IEnumerable
+    {
+        private readonly Worksheet _sheet;
+        internal ChartObjects(Worksheet sheet) { _sheet = sheet; }
+
+        public int Count => _sheet.Charts.Count;
+
+        /// <summary>A new empty chart named "Chart N" (the position and size are not kept).</summary>
+        public ChartObject Add(double Left, double Top, double Width, double Height)
+        {
+            int i = 1;
+            while (_sheet.Charts.Any(c => c.Name == "Chart " + i)) i++;
+            var chart = new ChartObject(_sheet, "Chart " + i);
+            _sheet.Charts.Add(chart);
+            return chart;
+        }
+
+        public ChartObject Item(object Index) => (Index is string n
+            ? _sheet.Charts.FirstOrDefault(c => string.Equals(c.Name, n, StringComparison.OrdinalIgnoreCase))
+            : _sheet.Charts.ElementAtOrDefault(Convert.ToInt32(Index, CultureInfo.InvariantCulture) - 1)) ?? throw A1.BadIndex(Convert.ToString(Index));
+
+        public IEnumerator GetEnumerator() => _sheet.Charts.ToList().GetEnumerator();
+    }
+
+    public class ChartObject
+    {
+        private readonly Worksheet _sheet;
+        internal ChartObject(Worksheet sheet, string name)
+        {
+            _sheet = sheet;
+            Name = name;
+            Chart = new Chart(this);
+        }
+
+        public dynamic Parent => _sheet;
+        public string Name { get; set; }
+        public Chart Chart { get; }
+        /// <summary>Selecting, activating and copying as a picture do nothing here (there is no window or clipboard picture).</summary>
+        public dynamic Select(object Replace = null) => true;
+        public dynamic Activate() => true;
+        public dynamic CopyPicture(XlPictureAppearance Appearance = XlPictureAppearance.xlPrinter, XlCopyPictureFormat Format = XlCopyPictureFormat.xlPicture) => true;
+        public dynamic Delete() => _sheet.Charts.Remove(this);
+    }
+
     public class Chart
     {
-        public dynamic Parent => throw new NotImplementedException("The Office stand-in holds no charts");
-        public bool HasTitle => throw new NotImplementedException("The Office stand-in holds no charts");
-        public dynamic ChartTitle => throw new NotImplementedException("The Office stand-in holds no charts");
+        private readonly ChartTitleStandIn _title = new ChartTitleStandIn();
+        internal Chart(ChartObject host) { Parent = host; }
+
+        /// <summary>The chart object that holds the chart.</summary>
+        public dynamic Parent { get; }
+        public bool HasTitle { get; set; }
+        /// <summary>Excel refuses the title of a chart that has none.</summary>
+        public dynamic ChartTitle => HasTitle ? _title : throw A1.Fail("Unable to get the ChartTitle property of the Chart class");
+    }
+
+    /// <summary>A chart's title (Excel's ChartTitle; 023 declares that interface name itself).</summary>
+    public sealed class ChartTitleStandIn
+    {
+        public string Text { get; set; } = "Chart Title";
     }
 
     public class FormatCondition
