@@ -18,8 +18,10 @@ namespace FileSync.Tests
     /// The file sync service's jobs against the backend stand-in, on folders and .xlsx files each
     /// test makes. One class, so the services never run side by side.
     /// </summary>
-    public class FileSyncTests
+    public class FileSyncTests : IDisposable
     {
+        public void Dispose() => Directory.Delete(Temp.Root, true);
+
         private static string Folders(params object[] folders) => JsonConvert.SerializeObject(folders);
 
         private static object AutoSyncFolder(int id, string path) => new { id, path, autosync = true, subfolders = true, version = "1" };

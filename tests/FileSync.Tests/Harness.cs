@@ -181,8 +181,11 @@ namespace FileSync.Tests
 
     internal static class Temp
     {
+        /// <summary>Every folder a test makes lies under this one, deleted after each test.</summary>
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "filesync-tests-" + Guid.NewGuid().ToString("N"));
+
         public static string NewDir(string name) =>
-            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "filesync-" + name + "-" + Guid.NewGuid().ToString("N"))).FullName;
+            Directory.CreateDirectory(Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N"))).FullName;
 
         public static bool WaitUntil(Func<bool> condition, int ms = 10000)
         {
