@@ -69,8 +69,8 @@ namespace AddinInterfaces.Draw
                 {
                     // Both ranges are released in finally so a failed Cut or Insert does not leak
                     // COM references.
-                    Marshal.ReleaseComObject(sourceRange);
-                    Marshal.ReleaseComObject(destinationRange);
+                    if (Marshal.IsComObject(sourceRange)) Marshal.ReleaseComObject(sourceRange);
+                    if (Marshal.IsComObject(destinationRange)) Marshal.ReleaseComObject(destinationRange);
                 }
                 DrawHeaderCycles++;
                 // Excel gets to process pending events on every second move. This keeps the UI
@@ -114,9 +114,9 @@ namespace AddinInterfaces.Draw
                 {
                     if (cell != null)
                     {
-                        Marshal.ReleaseComObject(cell);
+                        if (Marshal.IsComObject(cell)) Marshal.ReleaseComObject(cell);
                     }
-                    Marshal.ReleaseComObject(columnRange);
+                    if (Marshal.IsComObject(columnRange)) Marshal.ReleaseComObject(columnRange);
                 }
             }
             return targetByPosition;
