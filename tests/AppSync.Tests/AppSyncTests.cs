@@ -16,13 +16,14 @@ namespace AppSync.Tests
     public class AppSyncTests : IDisposable
     {
         private readonly StandIn _backend = new StandIn();
-        private readonly App _app = new App();
+        private readonly App _app;
         private readonly string _folderId = Guid.NewGuid().ToString();
         private readonly string _dir = Temp.NewDir("files");
         private readonly string _file;
 
         public AppSyncTests()
         {
+            try { _app = new App(); } catch { _backend.Dispose(); throw; }
             // a folder the add-in connected a workbook in: its ini carries the server's folder id
             SyncFileConfig.WriteIniFromSyncLocation(_dir, false, new SyncLocation { uuid = _folderId, path = _dir });
             _file = Path.Combine(_dir, "q1.xlsx");
@@ -33,6 +34,8 @@ namespace AppSync.Tests
         {
             _app.Dispose();
             _backend.Dispose();
+            foreach (var dir in new[] { _dir, _app.Context.AppStoragePath, _backend.State })
+                try { Directory.Delete(dir, true); } catch (IOException) { }
         }
 
         private JArray Connected(bool archived = false) => new JArray(new JObject
