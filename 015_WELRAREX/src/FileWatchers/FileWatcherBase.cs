@@ -1315,9 +1315,9 @@ namespace WELRAREX.FileWatchers
                     try
                     {
                         var uri = new Uri(downloadFile.url);
-                        // The client is built from scheme and host only, and the URL's path is
+                        // The client is built from scheme, host and port, and the URL's path is
                         // passed as the request resource.
-                        var client = new RestClient(uri.Scheme + "://" + uri.Host);
+                        var client = new RestClient(uri.GetLeftPart(UriPartial.Authority));
                         File.WriteAllBytes(tmpLocalFile, client.DownloadData(
                             new RestRequestEx(uri.LocalPath, Method.GET, AppContext.RequestSettings)));
                         if (!File.Exists(tmpLocalFile))
