@@ -24,5 +24,19 @@ namespace EnvTest.Testers
 
         protected override NotifyMessageType SendNotifyMessage => NotifyMessageType.DomainStatusRequest;
         protected override NotifyMessageType ReplyNotifyMessage => NotifyMessageType.DomainStatusReply;
+
+        /// <summary>
+        /// The service's reply carries the host it checked in ErrorMessage on success (Data is
+        /// empty), so that is what the result reports.
+        /// </summary>
+        protected override EnvTestResult AfterGotData()
+        {
+            var result = base.AfterGotData();
+            if (result.Success)
+            {
+                result.Info = _result.ErrorMessage;
+            }
+            return result;
+        }
     }
 }
