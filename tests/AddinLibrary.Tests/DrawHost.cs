@@ -4,6 +4,8 @@ using System.Linq;
 using System.Threading;
 using AddinInterfaces.Interfaces;
 using AddinInterfaces.Interfaces.NameRanges;
+using AddinInterfaces.Models;
+using AddinInterfaces.Models.Errors;
 using Microsoft.Office.Interop.Excel;
 
 namespace AddinLibrary.Tests
@@ -23,6 +25,9 @@ namespace AddinLibrary.Tests
         public readonly INameRangesManager Names;
         public readonly IUIContext UI = HandedIn<IUIContext>.With();
         public readonly CancellationTokenSource Cts = new CancellationTokenSource();
+        public readonly ControlObjects Ctrl;
+        public readonly HashSet<string> Flags = new HashSet<string>();
+        public readonly DataErrors Errors = new DataErrors();
 
         public DrawHost()
         {
@@ -37,6 +42,18 @@ namespace AddinLibrary.Tests
                 ("DeleteNameRanges", a => ((HashSet<string>)a[1]).Select(Delete).ToList()),
                 ("TryDeleteNames", a => AllNames().Where(n => n.StartsWith(((_Worksheet)a[1]).Name + "!" + a[2])).Select(Delete).ToList()),
                 ("GetNameValuesByPredicate", a => AllNames().Where((Func<string, bool>)a[1]).ToList()));
+            Ctrl = new ControlObjects
+            {
+                UI = UI,
+                NameRangesManager = Names,
+                CalculationModeSwitcher = new CalculationModeSwitcher(),
+                DataStorage = HandedIn<IDataStorage>.With(("IsEnableDynamicRangeRefresh", a => true)),
+                PerformanceManager = HandedIn<IPerformanceSummaryManager>.With(),
+                AddinManager = HandedIn<IAddinManager>.With(("HasFeatureFlag", a => Flags.Contains((string)a[0]))),
+                DataErrorsAPI = HandedIn<IDataErrorsAPI>.With(("Get", a => Errors), ("Add", a => { Errors[Errors.Count.ToString()] = (DataError)a[0]; return null; })),
+                DataErrorsTester = HandedIn<IDataErrorsTester>.With(),
+                Functions = HandedIn<ICustomFunctions>.With(),
+            };
         }
 
         public Worksheet Sheet => (Worksheet)Book.Worksheets[1];

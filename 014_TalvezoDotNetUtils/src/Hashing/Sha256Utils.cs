@@ -21,9 +21,13 @@ namespace Talvezo.DotNet.Utils.Hashing
             return sb.ToString();
         }
 
+        /// <summary>
+        /// Hex SHA-256 of the text, cut to 40 characters: the pivot column names of table widgets
+        /// carry it, and 007's FIELD_PIVOT_ID_NON_DATE_REG_EX reads exactly 40 characters back.
+        /// </summary>
         public static string Hash(this string text)
         {
-            return CalculateSha256Short(text);
+            return CalculateSha256(text).Substring(0, 40);
         }
     }
 }

@@ -592,6 +592,9 @@ namespace OfficeStandIn
             int width = down ? s.Rows : s.Cols;
             int target = down ? at.R1 : at.C1;
             int srcStart = down ? s.R1 : s.C1;
+            // names that point inside the cut block go along with it, as in Excel
+            var moving = Sheet.Book.NameList.Where(n => n.RefSheet == Sheet && n.RefAreas != null && n.RefAreas.All(s.Contains))
+                .Select(n => (name: n, areas: n.RefAreas.Select(p => p.Clone()).ToList())).ToList();
             if (down) Sheet.ShiftCells(true, s.R1, -s.Rows, s.C1, s.C2); else Sheet.ShiftCells(false, s.C1, -s.Cols, s.R1, s.R2);
             if (target > srcStart) target -= width;
             Area dest = down ? new Area(target, s.C1, target + s.Rows - 1, s.C2) : new Area(s.R1, target, s.R2, target + s.Cols - 1);
@@ -602,6 +605,12 @@ namespace OfficeStandIn
                 var cell = kv.Value.Clone();
                 if (cell.Formula != null) cell.Formula = A1.ShiftFormula(cell.Formula, r - (s.R1 + kv.Key.Item1), c - (s.C1 + kv.Key.Item2));
                 G.Set(r, c, cell);
+            }
+            foreach (var (name, areas) in moving)
+            {
+                name.RefSheet = Sheet;
+                name.RefAreas = areas.Select(p => new Area(p.R1 - s.R1 + dest.R1, p.C1 - s.C1 + dest.C1, p.R2 - s.R1 + dest.R1, p.C2 - s.C1 + dest.C1)).ToList();
+                name.Formula = null;
             }
         }
 
