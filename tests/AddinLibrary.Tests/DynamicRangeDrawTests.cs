@@ -5,6 +5,7 @@ using AddinInterfaces.ForecastModule;
 using AddinInterfaces.Models.DynamicRanges;
 using AddinInterfaces.Models.Errors;
 using ExcelExtensions;
+using ExcelExtensions.FeatureFlags;
 using Talvezo.DotNet.Infra.Services;
 using Talvezo.DotNet.Utils.Models;
 using Xunit;
@@ -12,6 +13,7 @@ using Xunit;
 namespace AddinLibrary.Tests
 {
     /// <summary>013 dynamic ranges as the add-in creates, refreshes and zero-suppresses them, on a stand-in workbook.</summary>
+    [Collection("ExcelFeatureFlags")]
     public class DynamicRangeDrawTests
     {
         private readonly DrawHost _host = new DrawHost();
@@ -71,6 +73,28 @@ namespace AddinLibrary.Tests
             Assert.Equal("North|10;South|20;|;Total|", _host.Text("A2:B5"));
             Assert.Equal("=B2*2,=B3*2,", Formulas("C2:C4"));
             Assert.Equal(("=Sheet1!$A$2:$B$3", "=Sheet1!$C$2:$C$3"), (_host.RefersTo("DR_DYNT_LIST_7"), _host.RefersTo("DR_DYNT_RANGE_7")));
+        }
+
+        [Fact]
+        public void ZeroRowsAreSuppressedInBatchesWithTheAnchorRowFlagsOn()
+        {
+            DynamicRangeFeatureFlags.Initialize(flag => flag.StartsWith("dynamic_range__"));
+            try
+            {
+                Redraw(new object[] { "North", 10 }, new object[] { "Empty", 0 }, new object[] { "South", 20 }, new object[] { "Nil", 0 });
+                Assert.Equal("North|10;Empty|0;South|20;Nil|0;|;Total|", _host.Text("A2:B7"));
+
+                Assert.True(_draw.RemoveDynamicRangeAbsoluteRows(_host.Context, new DynamicRangesSchemas { _schema },
+                    new Dictionary<int, HashSet<int>> { [7] = new HashSet<int> { 3, 5 } }, new Dictionary<int, HashSet<int>> { [7] = new HashSet<int> { 2, 3, 4, 5 } }));
+
+                Assert.Equal("North|10;South|20;|;Total|", _host.Text("A2:B5"));
+                Assert.Equal("=B2*2,=B3*2,", Formulas("C2:C4"));
+                Assert.Equal(("=Sheet1!$A$2:$B$3", "=Sheet1!$C$2:$C$3"), (_host.RefersTo("DR_DYNT_LIST_7"), _host.RefersTo("DR_DYNT_RANGE_7")));
+            }
+            finally
+            {
+                DynamicRangeFeatureFlags.Initialize(null);
+            }
         }
 
         [Fact]

@@ -14,6 +14,7 @@ using Xunit;
 namespace AddinLibrary.Tests
 {
     /// <summary>013 table widgets as the add-in draws and clears them, on a stand-in workbook.</summary>
+    [Collection("ExcelFeatureFlags")]
     public class WidgetDrawTests
     {
         private readonly DrawHost _host = new DrawHost();
