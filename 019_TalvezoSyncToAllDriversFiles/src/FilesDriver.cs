@@ -81,7 +81,7 @@ namespace Talvezo.SyncToAll.Drivers.Files
             {
                 written = RunScript(script, args, profile.MaxFileBytes);
             }
-            catch (Exception ex) when (ex is FilesSpecException || ex is IOException || ex is UnauthorizedAccessException)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
                 sink.Fail(ex.Message);
                 return;
