@@ -32,11 +32,13 @@ namespace AddinLibrary.Tests
             Assert.True(_draw.CreateDynamicRange(_host.Context, _schema, new SelectedRange(sheet.Range["A2:B2"]), new SelectedRange(sheet.Range["C2"])));
         }
 
-        private bool Redraw(params object[][] rows)
+        private bool Redraw(params object[][] rows) => Redraw(false, rows);
+
+        private bool Redraw(bool forecastMode, params object[][] rows)
         {
             _schema.Data = new DynamicRangeData();
             _schema.Data.AddRange(rows.Select(r => new DataObjectList(r)));
-            return _draw.RedrawDynamicRange(_host.Context, _schema, false);
+            return _draw.RedrawDynamicRange(_host.Context, _schema, forecastMode);
         }
 
         private string Formulas(string address) => string.Join(",", _host.Sheet.Range[address].Cells.Cast<Microsoft.Office.Interop.Excel.Range>().Select(c => (string)c.Formula));
@@ -60,6 +62,21 @@ namespace AddinLibrary.Tests
             Assert.Equal("West|5;|;Total|", _host.Text("A2:B4"));
             Assert.Equal("=B2*2,,", Formulas("C2:C4"));
             Assert.Equal(("=Sheet1!$A$2:$B$2", "=Sheet1!$C$2"), (_host.RefersTo("DR_DYNT_LIST_7"), _host.RefersTo("DR_DYNT_RANGE_7")));
+        }
+
+        [Fact]
+        public void ForecastModeKeepsEachRowsInputsWithItsRow()
+        {
+            // the formula band takes a second column, where the user types a forecast per region
+            _draw.CreateDynamicRange(_host.Context, _schema, new SelectedRange(_host.Sheet.Range["A2:B2"]), new SelectedRange(_host.Sheet.Range["C2:D2"]));
+            Redraw(new object[] { "North", 10 }, new object[] { "South", 20 });
+            _host.Sheet.Range["D2:D3"].Value2 = new object[,] { { 100 }, { 200 } };
+
+            // rows are told apart by their list values: a row keeps its inputs wherever it moves
+            Assert.True(Redraw(true, new object[] { "South", 20 }, new object[] { "West", 5 }, new object[] { "North", 10 }));
+
+            Assert.Equal("South|20||200;West|5||;North|10||100", _host.Text("A2:D4"));
+            Assert.Equal("=B2*2,=B3*2,=B4*2", Formulas("C2:C4"));
         }
 
         [Fact]
