@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using Talvezo.DotNet.Utils;
 using SyncInterfaces.Models;
 using Talvezo.DotNet.Utils.Logging;
-using WELRAREX.Utils;
 using Talvezo.DotNet.Utils.IO;
 using Talvezo.DotNet.Utils.Json;
 using Talvezo.DotNet.WinUtils;
@@ -143,7 +142,7 @@ namespace FileSyncAgent
 
         private void menuItem_Diagnostics(object sender, EventArgs e)
         {
-            ProcessUtils.RunProcess(Path.Combine(AppContext.WorkingDir, AppContext.DiagnosticsTool));
+            ProcessUtils.RunProcess(Path.Combine(AppContext.WorkingDir, AppContext.DiagnosticsTool), "", true, false);
         }
 
         private void menuItem_DebugLogs(object sender, EventArgs e)
@@ -427,7 +426,7 @@ namespace FileSyncAgent
             // At startup the dialog opens only when no user name is configured. From the menu it
             // always opens unless it is already open.
             if (_openedCredentialsForm != null || 
-                   (init && !string.IsNullOrWhiteSpace(AppContext.ConfigSettings.UserName)))
+                   (init && !string.IsNullOrWhiteSpace(AppContext.ConfigSettings?.UserName)))
             {
                 return;
             }
@@ -477,7 +476,7 @@ namespace FileSyncAgent
         }
 
         /// <summary>
-        /// Only the message type is forwarded, under a new Guid; other fields of msg are not sent.
+        /// The message type and data are forwarded under a new Guid.
         /// Nothing is sent before the pipe is set up, and write errors are logged rather than
         /// thrown.
         /// </summary>
@@ -488,7 +487,7 @@ namespace FileSyncAgent
                 try 
                 {
                     LogHelper.Info($"send message {msg.MessageType}");
-                    _pipeClient.WriteString(JsonUtils.Serialize(NotifyMessage.Create(Guid.NewGuid().ToString(), msg.MessageType))); 
+                    _pipeClient.WriteString(JsonUtils.Serialize(NotifyMessage.Create(Guid.NewGuid().ToString(), msg.MessageType, msg.Data))); 
                 }
                 catch (Exception ex) 
                 { 

@@ -27,16 +27,16 @@ public partial class FoldersConfiguration
 
     private void InitializeComponent()
     {
-            this.foldersDataGrid = new CommonUI.FoldersDataGridView();
+            this.foldersDataGrid = new FoldersDataGridView();
             this.buttonSave = new System.Windows.Forms.Button();
             this.buttonSaveAndValidate = new System.Windows.Forms.Button();
-            this.labelCheckStatusMessage = new CommonUI.StatusLabel();
+            this.labelCheckStatusMessage = new StatusLabel();
             this.panel1 = new System.Windows.Forms.Panel();
             this.label2 = new System.Windows.Forms.Label();
             this.label3 = new System.Windows.Forms.Label();
             this.buttonRestartService = new System.Windows.Forms.Button();
             this.label1 = new System.Windows.Forms.Label();
-            this.progressBarValidating = new CommonUI.MovingProgress();
+            this.progressBarValidating = new MovingProgress();
             this.buttonDirectoriesDiag = new System.Windows.Forms.Button();
             this.buttonRefresh = new System.Windows.Forms.Button();
             this.buttonCheckFolder = new System.Windows.Forms.Button();

@@ -19,7 +19,6 @@ using RestSharp;
 using ServiceUtils;
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;
-using SyncToAll;
 using IEnvTest = SyncInterfaces.Interfaces.IEnvTest;
 
 namespace FileSyncAgent;
@@ -175,7 +174,8 @@ public partial class FoldersConfiguration : FormWithTestsBase
 
                     if(mappings.Count == 0)
                     {
-                        ServiceUtils.ServiceUtils.LoadLegacyFolders(AppContext.FolderSettings);
+                        _folders.Clear();
+                        _folders.AddRange(ServiceUtils.ServiceUtils.LoadLegacyFolders(AppContext.FolderSettings) ?? new List<FolderSettings>());
                     }
                     else
                     {
@@ -404,7 +404,7 @@ public partial class FoldersConfiguration : FormWithTestsBase
             }
 
             FilesUtils.SaveAllTextToFile(resPath, builder.ToString(), false);
-            ProcessUtils.RunProcess("notepad.exe", resPath);
+            ProcessUtils.RunProcess("notepad.exe", resPath, true, false);
             labelCheckStatusMessage.SetMessage(Properties.Resources.TestResultOK);
         }
         catch (Exception e)

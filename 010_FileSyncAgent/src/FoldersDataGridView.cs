@@ -231,7 +231,8 @@ namespace FileSyncAgent
                     }
                     else
                     {
-                        if (!NetUtils.IsPathInNetworkFormat(path))
+                        // Unix has no UNC paths; there a folder is given by its full path.
+                        if (!NetUtils.IsPathInNetworkFormat(path) && !(System.IO.Path.DirectorySeparatorChar == '/' && System.IO.Path.IsPathRooted(path)))
                         {
                             e.Cancel = true;
                             Rows[e.RowIndex].ErrorText = Properties.Resources.FolderMustBeUNCPath;
