@@ -58,12 +58,14 @@ namespace AddinLibrary.Tests
             Assert.Equal("=Sheet1!$C$4", _host.RefersTo(EndName(42)));
             Assert.Contains("dr_control_table_42_1", _host.AllNames());
 
-            // the server now sorts Feb before Jan and sends two rows: columns move, the third row goes
+            // the server now sorts Feb before Jan and sends two rows: columns move (the user's fill on Feb with it), the third row goes
+            _host.Sheet.Range["C1"].Interior.Color = 255;
             Assert.True(Draw(Table(42, new[] { "Feb", "Jan" }, new object[] { "East", 7, 8 }, new object[] { "North", 9, 10 })));
 
             Assert.Equal("$A$1:$C$3", table.Range.Address);
             Assert.Equal("Region|Feb|Jan;East|8|7;North|10|9;||", _host.Text("A1:C4"));
             Assert.Single(_host.AllNames(), n => n.StartsWith("dr_tbl_pvt_42_2_") && _host.RefersTo(n) == "=Sheet1!$B$1");
+            Assert.Equal(255, (int)_host.Sheet.Range["B1"].Interior.Color);
             Assert.Equal("=Sheet1!$C$3", _host.RefersTo(EndName(42)));
         }
 
