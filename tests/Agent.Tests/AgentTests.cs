@@ -219,5 +219,94 @@ namespace Agent.Tests
                 }
             }
         }
+
+        [Fact]
+        public void FoldersScreen_RunsTheEnvironmentTests_AndShowsEachResult()
+        {
+            using (var backend = new StandIn())
+            {
+                var watch = Temp.NewDir("watch");
+                var missing = watch + "-missing";
+                backend.Seed("directories.json", Folders(watch, missing));
+                using (var service = new SyncService(backend))
+                {
+                    Assert.True(service.Start());
+                    var context = new TestAgentContext(service.Context);
+                    var form = OpenFolders(context);
+                    try
+                    {
+                        Assert.True(Temp.WaitUntil(() => GridFolders(form).Count == 2));
+
+                        // The folder tests, as the screen runs them after the Windows service check.
+                        Ui.Do(() => Ui.Call(form, "RunTests", new List<string> { "Sync Folders", "Sync Folders Full Report" }));
+                        var report = Path.Combine(context.LogPath, "FolderResults.log");
+                        Assert.True(Temp.WaitUntil(() => File.Exists(report) && Ui.Do(() => Ui.Field<Button>(form, "buttonSave").Enabled), 30000));
+                        Assert.Equal(new[] { "The service can reach this folder.", "The service can not reach this folder." },
+                            Ui.Do(() => Grid(form).Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).Select(r => r.Cells["Status"].ToolTipText).ToArray()));
+                        var lines = File.ReadAllLines(report);
+                        Assert.Equal("Count=2, Errors=1", lines[1]);
+                        Assert.Contains(lines, l => l.StartsWith($"True\t{watch}\t"));
+                        Assert.Contains(lines, l => l.StartsWith($"False\t{missing}\t"));
+
+                        // The buttons' runs start with that check, which Mono lacks: the run stops there,
+                        // saying so, and the screen is usable again.
+                        Ui.Post(() => Ui.Field<Button>(form, "buttonCheckFolder").PerformClick());
+                        var dialog = Ui.WaitForm<CommonUI.CheckFolderDialog>();
+                        Ui.Do(() => dialog.DialogResult = DialogResult.OK);
+                        Assert.StartsWith("Checking every folder", Ui.Answer("Yes"));
+                        Assert.True(Temp.WaitUntil(() => Status(form).StartsWith($"{context.ServiceName} is not running."), 40000));
+                        Assert.True(Temp.WaitUntil(() => Ui.Do(() => Ui.Field<Button>(form, "buttonCheckFolder").Enabled)));
+                    }
+                    finally
+                    {
+                        Close(form, context);
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void Menu_SwitchesTheServiceDebugLogs_AndZipsTheLogs()
+        {
+            using (var backend = new StandIn())
+            using (var service = new SyncService(backend))
+            {
+                Assert.True(service.Start());
+                var context = new TestAgentContext(service.Context);
+                // The agent runs in the service's folder, beside the service's config.
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, context.SyncAppDotNetConfig), Path.Combine(context.WorkingDir, context.SyncAppDotNetConfig));
+                File.WriteAllText(Path.Combine(context.LogPath, "service.log"), "a log line");
+                var cwd = Environment.CurrentDirectory;
+                Environment.CurrentDirectory = context.WorkingDir;
+                var agent = StartAgent(context);
+                try
+                {
+                    var menu = Ui.Do(() => Ui.Field<ContextMenu>(agent, "contextMenu1"));
+                    MenuItem Item(Menu m, string text) => m.MenuItems.Cast<MenuItem>().Select(i => i.Text == text ? i : Item(i, text)).FirstOrDefault(i => i != null);
+                    bool PopupAndCheck() => Ui.Do(() => { Ui.Call(menu, "OnPopup", EventArgs.Empty); return Item(menu, "Debug Logs").Checked; });
+
+                    Assert.False(PopupAndCheck());
+                    Ui.Do(() => Item(menu, "Debug Logs").PerformClick());
+                    Assert.True(PopupAndCheck());
+                    Assert.Equal("DEBUG", ServiceUtils.ServiceUtils.GetDebugFileState(context.SyncAppDotNetConfig));
+                    Ui.Do(() => Item(menu, "Debug Logs").PerformClick());
+                    Assert.False(PopupAndCheck());
+
+                    // The zip is made; Explorer, which would show it, is not on this system.
+                    Ui.Post(() => Item(menu, "Zip Logs").PerformClick());
+                    Assert.StartsWith("Error zipping logs message=", Ui.Answer("OK"));
+                    var zip = Directory.GetFiles(context.ZippedLogPath, "*.zip").Single();
+                    using (var archive = System.IO.Compression.ZipFile.OpenRead(zip))
+                    {
+                        Assert.Contains(archive.Entries, e => e.Name == "service.log");
+                    }
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = cwd;
+                    Close(agent, context);
+                }
+            }
+        }
     }
 }
