@@ -48,6 +48,7 @@ namespace Agent.Tests
         private static string TypeFolder(FoldersConfiguration form, int row, string text) => Ui.Do(() =>
         {
             var grid = Grid(form);
+            // The grid skips the check while the pointer is over its Delete column.
             Cursor.Position = new System.Drawing.Point(0, 0);
             grid.CurrentCell = grid.Rows[row].Cells[0];
             grid.BeginEdit(true);

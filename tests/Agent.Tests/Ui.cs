@@ -64,7 +64,7 @@ namespace Agent.Tests
             return found;
         }
 
-        /// <summary>Answers the open message box with the button of that text and gives its message.</summary>
+        /// <summary>Answers the open message box (Mono's MessageBoxForm) with the button of that text and gives its message.</summary>
         public static string Answer(string button)
         {
             var box = WaitForm<Form>(f => f.GetType().Name == "MessageBoxForm");
