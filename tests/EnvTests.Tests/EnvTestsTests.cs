@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 using SyncInterfaces.Models;
 using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Json;
+using FileSync.Tests;
 using Xunit;
 
 namespace EnvTests.Tests
@@ -29,6 +30,7 @@ namespace EnvTests.Tests
             backend.Seed("directories.json", Folders(folders));
             using (var service = new SyncService(backend))
             {
+                Assert.True(service.Start());
                 var run = new Run(service.Context, test);
                 before?.Invoke(run);
                 var result = run.Go()[test].LastResult;

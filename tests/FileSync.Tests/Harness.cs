@@ -62,7 +62,12 @@ namespace FileSync.Tests
 
         public string Host => $"http://127.0.0.1:{Port}";
 
-        public void Seed(string name, string json) => File.WriteAllText(Path.Combine(Dir, "seed", name), json);
+        public void Seed(string name, string json)
+        {
+            var path = Path.Combine(Dir, "seed", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, json);
+        }
 
         /// <summary>What the stand-in kept under received/&lt;kind&gt;, oldest first.</summary>
         public List<string> Received(string kind)
