@@ -25,12 +25,13 @@ namespace EnvTests.Tests
             JsonConvert.SerializeObject(paths.Select((path, i) => new { id = i + 1, path, autosync = true, subfolders = true, version = "1" }));
 
         /// <summary>Runs one tester against a started service whose server lists the given folders.</summary>
-        private static EnvTestResult RunAgainstService(StandIn backend, string test, string[] folders, Action<Run> before = null, Action<SyncService> after = null)
+        private static EnvTestResult RunAgainstService(StandIn backend, string test, string[] folders, Action<Run> before = null, Action<SyncService> after = null, Action<SyncService> started = null)
         {
             backend.Seed("directories.json", Folders(folders));
             using (var service = new SyncService(backend))
             {
                 Assert.True(service.Start());
+                started?.Invoke(service);
                 var run = new Run(service.Context, test);
                 before?.Invoke(run);
                 var result = run.Go()[test].LastResult;
@@ -125,7 +126,9 @@ namespace EnvTests.Tests
             {
                 backend.Seed("files/a.xlsx", "first test file");
                 backend.Seed("files/b.xlsx", "second test file");
-                var result = RunAgainstService(backend, TestConstants.DOWNLOAD_UPLOAD_TEST, new[] { Temp.NewDir("watch") });
+                // A cancel sent during an earlier run (the CancelTests message) does not fail this one.
+                var result = RunAgainstService(backend, TestConstants.DOWNLOAD_UPLOAD_TEST, new[] { Temp.NewDir("watch") },
+                    started: s => s.Watcher.CancelRunningTests());
                 Assert.True(result.Success, result.Info);
                 Assert.Equal("2 files tested OK", result.Info);
                 Assert.Equal(new[] { "first test file", "second test file" }, backend.Received("test_upload").Select(File.ReadAllText).OrderBy(t => t));

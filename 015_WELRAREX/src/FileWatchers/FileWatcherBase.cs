@@ -1401,6 +1401,8 @@ namespace WELRAREX.FileWatchers
         public MultiParamResult DoTestDownloadUpload(int retries)
         {
             LogHelper.Info("Start DoTestDownloadUpload");
+            // A cancel stops the test that runs when it comes, not the ones after it.
+            _cancelRunningTests = false;
 
             var rv = MultiParamResult.Create(false, null);
             var downloadList = this.GetDownloadList(rv);
