@@ -271,12 +271,37 @@ namespace BackendServer
         /// </summary>
         private void PollList(JObject reply, string kind, double clientStamp)
         {
-            var file = Store.Seed(kind + "_list.json");
-            var stamp = File.Exists(file) ? Math.Floor((File.GetLastWriteTimeUtc(file) - new DateTime(1970, 1, 1)).TotalSeconds) : 0;
-            var changed = File.Exists(file) && stamp > clientStamp;
-            reply[kind + "_list"] = changed ? JToken.Parse(File.ReadAllText(file)) : new JArray();
+            // The sync list also holds the files uploaded to a folder (received/sync_list.json), as the server lists them.
+            var files = new[] { Store.Seed(kind + "_list.json"), Store.Received(kind + "_list.json") }.Where(File.Exists).ToList();
+            var stamp = files.Count > 0 ? files.Max(f => Math.Floor((File.GetLastWriteTimeUtc(f) - new DateTime(1970, 1, 1)).TotalSeconds)) : 0;
+            var changed = files.Count > 0 && stamp > clientStamp;
+            reply[kind + "_list"] = changed ? new JArray(files.SelectMany(f => JArray.Parse(File.ReadAllText(f)))) : new JArray();
             reply[kind + "_last_update_stamp"] = stamp;
             reply[kind + "_response_code"] = changed ? 200 : 304;
+        }
+
+        /// <summary>A file uploaded to a sync folder (location_uuid, path, filename) joins the sync list, unless listed already.</summary>
+        private void AddToSyncList(JObject fields, int documentId)
+        {
+            string location = (string)fields["location_uuid"], path = (string)fields["path"], name = (string)fields["filename"];
+            if (location == null || path == null || name == null)
+            {
+                return;
+            }
+            var file = Store.Received("sync_list.json");
+            var list = JArray.Parse(Store.ReadOrNull(file) ?? "[]");
+            var seeded = JArray.Parse(Store.ReadOrNull(Store.Seed("sync_list.json")) ?? "[]");
+            if (list.Concat(seeded).Any(e => string.Equals((string)e["location"], location, StringComparison.OrdinalIgnoreCase)
+                                             && string.Equals((string)e["filename"], name, StringComparison.OrdinalIgnoreCase)))
+            {
+                return;
+            }
+            list.Add(new JObject
+            {
+                ["id"] = documentId.ToString(), ["location"] = location, ["uuid"] = location, ["filename"] = name,
+                ["path"] = path, ["auto_sync"] = true, ["is_archive"] = false
+            });
+            Store.Write(file, list.ToString());
         }
 
         private string MergeLocations(string machine, JObject sent)
@@ -325,6 +350,7 @@ namespace BackendServer
                     }
                 }
                 Store.Write(Store.Received("uploads", versionId + "_" + Store.Safe(fileName) + ".fields.json"), fields.ToString());
+                AddToSyncList(fields, documentId);
             }
 
             var now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;

@@ -34,6 +34,8 @@
 //   received/polling/last_file.json, last_integrations.json   last poll body of each kind
 //   received/uploads/<version>_<file>            uploaded file (raw bytes of the multipart file part)
 //   received/uploads/<version>_<file>.fields.json  the other form fields plus the query string
+//   received/sync_list.json                      the files uploaded to a sync folder, served in the file poll's
+//                                                "sync_list" after the seeded ones
 //   received/test_upload/<ts>_<file>             files of POST api/test_upload
 //   received/relocate/<ts>.json                  PUT relocate_filebox bodies
 //   received/logs/<ts>.json                      POST add_log bodies
