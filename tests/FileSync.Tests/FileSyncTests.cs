@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SyncInterfaces.Models;
 using Talvezo.DotNet.Utils.Json;
+using Talvezo.DotNet.Utils.Logging;
 using Xunit;
 
 namespace FileSync.Tests
@@ -20,6 +21,8 @@ namespace FileSync.Tests
     /// </summary>
     public class FileSyncTests : IDisposable
     {
+        static FileSyncTests() => LogHelper.InitLogger("FileSync.Tests", Path.Combine(Path.GetTempPath(), "FileSync.Tests.log"));
+
         public void Dispose() => Directory.Delete(Temp.Root, true);
 
         private static string Folders(params object[] folders) => JsonConvert.SerializeObject(folders);
@@ -177,8 +180,8 @@ namespace FileSync.Tests
                     Assert.True(Temp.WaitUntil(() => service.Row(file)?.Status == SyncStatus.NotStarted));
                     var failedAt = DateTime.UtcNow;
                     Assert.Equal(1, backend.UploadAttempts);
-                    // What the logs timer does every 10 s.
-                    Assert.True(service.Context.LogsManager.Flush());
+                    // What the logs timer does every 10 s; the failure's log entry is added after its row's status.
+                    Assert.True(Temp.WaitUntil(() => service.Context.LogsManager.Flush() || backend.Received("logs").Any()));
                     var log = JObject.Parse(File.ReadAllText(backend.Received("logs").Single()));
                     Assert.Equal(("a.xlsx", "error_log"), ((string)log["logs"][0]["file_name"], (string)log["logs"][0]["action"]));
 
