@@ -1,6 +1,8 @@
 using System.IO;
 using Talvezo.DotNet.Utils.Logging;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Base.Tests
 {
     internal static class TestLog
