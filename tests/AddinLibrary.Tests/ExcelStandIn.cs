@@ -2,6 +2,9 @@ using System.IO;
 using Microsoft.Office.Interop.Excel;
 using Talvezo.DotNet.Utils.Logging;
 
+// Mono 6.8 crashes natively now and then when test classes start side by side.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AddinLibrary.Tests
 {
     /// <summary>The 023 tests' host: a logger (the add-in host starts one) and a new stand-in workbook.</summary>

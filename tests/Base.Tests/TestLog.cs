@@ -1,6 +1,7 @@
 using System.IO;
 using Talvezo.DotNet.Utils.Logging;
 
+// Mono 6.8 crashes natively now and then when test classes start side by side.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Base.Tests

@@ -17,6 +17,9 @@ using SyncToAllServiceCommon;
 using Talvezo.DotNet.Utils.Logging;
 using Talvezo.SyncToAll.Drivers;
 
+// Mono 6.8 crashes natively now and then when test classes start side by side.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SqlSync.Tests
 {
     // The backend stand-in (stubs/BackendServer) on a free loopback port, its state in a temp folder.
