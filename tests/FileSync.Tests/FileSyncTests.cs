@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SyncInterfaces.Models;
 using Talvezo.DotNet.Utils.Json;
-using Talvezo.DotNet.Utils.Logging;
 using Xunit;
 
 namespace FileSync.Tests
@@ -21,7 +20,7 @@ namespace FileSync.Tests
     /// </summary>
     public class FileSyncTests : IDisposable
     {
-        static FileSyncTests() => LogHelper.InitLogger("FileSync.Tests", Path.Combine(Path.GetTempPath(), "FileSync.Tests.log"));
+        static FileSyncTests() => SyncService.InitLog();
 
         public void Dispose() => Directory.Delete(Temp.Root, true);
 

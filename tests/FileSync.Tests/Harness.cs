@@ -107,7 +107,9 @@ namespace FileSync.Tests
     /// </summary>
     internal sealed class SyncService : IDisposable
     {
-        static SyncService() => LogHelper.InitLogger("FileSync.Tests", Path.Combine(Path.GetTempPath(), "FileSync.Tests.log"));
+        static SyncService() => InitLog();
+
+        public static void InitLog() => LogHelper.InitLogger("FileSync.Tests", Path.Combine(Path.GetTempPath(), "FileSync.Tests.log"));
 
         public readonly TestContext Context;
         public readonly FileSystemEventsListenerService Watcher;
