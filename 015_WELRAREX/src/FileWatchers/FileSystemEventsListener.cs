@@ -70,6 +70,8 @@ namespace WELRAREX.FileWatchers
         {
             _serverFilesSyncTimer = new System.Timers.Timer(DEFAULT_SERVER_POLLING_INTERVAL_MILLI);
             _localFilesPollingTimer = new Timer(DEFAULT_FILES_POLLING_INTERVAL_MILLI);
+            _serverFilesSyncTimer.Elapsed += OnUpdateFilesFromServerTimer;
+            _localFilesPollingTimer.Elapsed += OnFilesPollingEvent;
         }
 
         /// <summary>
@@ -84,13 +86,11 @@ namespace WELRAREX.FileWatchers
             // false makes it one-shot, so a timer-driven run starts only after the previous one
             // has re-armed it.
             _serverFilesSyncTimer.AutoReset = false;
-            _serverFilesSyncTimer.Elapsed += OnUpdateFilesFromServerTimer;
             _serverFilesSyncTimer.Enabled = true;
 
-            // The handler is attached and the timer enabled before the direct call below. That
-            // call restarts the 30 s countdown when it finishes.
+            // The timer is enabled before the direct call below. That call restarts the 30 s
+            // countdown when it finishes.
             _localFilesPollingTimer.AutoReset = false;
-            _localFilesPollingTimer.Elapsed += OnFilesPollingEvent;
             _localFilesPollingTimer.Enabled = true;
             // do first check local files
             OnFilesPollingEvent(null, null);
