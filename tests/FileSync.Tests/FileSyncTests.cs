@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using LormeVio.DB;
@@ -10,6 +11,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SyncInterfaces.Models;
 using Talvezo.DotNet.Utils.Json;
+using WELRAREX.FeatureFlags;
 using Xunit;
 
 namespace FileSync.Tests
@@ -270,6 +272,60 @@ namespace FileSync.Tests
                         pipe.Send(NotifyMessageType.CancelTests);
                         Assert.Equal("I am ok", pipe.Ask(NotifyMessageType.DoTestService, NotifyMessageType.DoTestService).Data);
                     }
+                }
+            }
+        }
+
+        [Fact]
+        public void PipeLogin_RestartsTheService_WhichThenPollsTheServerOncePerInterval()
+        {
+            using (var backend = new StandIn())
+            {
+                backend.Seed("directories.json", Folders(AutoSyncFolder(1, Temp.NewDir("watch"))));
+                using (var service = new SyncService(backend))
+                {
+                    service.Watcher.ServerPollingIntervalMilli = 1000;
+                    Assert.True(service.Start());
+                    using (var pipe = new PipeTalk(service.Context.PipeName))
+                    {
+                        Assert.True(pipe.Ask(NotifyMessageType.ReplyLogin, NotifyMessageType.ReplyLogin, JsonUtils.Serialize(new ConfigSettings { UserName = "sync", Host = backend.Host })).Success);
+
+                        // Each poll re-arms the one-shot timer at its end: about one poll an interval.
+                        // A handler attached again at the restart would make it two.
+                        var before = backend.FilePolls;
+                        Thread.Sleep(6 * 1000);
+                        var perInterval = (backend.FilePolls - before) / 6.0;
+                        Assert.InRange(perInterval, 0.5, 1.5);
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void FeatureFlags_OnTheServiceContext_AreReadFromTheServer_AndCached()
+        {
+            using (var backend = new StandIn())
+            {
+                backend.Seed("feature_flags.json", "{\"drill\":true,\"budgets\":false}");
+                var context = new TestContext(Temp.NewDir("service"));
+                context.CommitConfigFile(new ConfigSettings { Host = backend.Host, UserName = "sync", Password = "pw" });
+                Assert.True(context.Init(null));
+                try
+                {
+                    var flags = FeatureFlagsBootstrap.Initialize(context);
+                    var user = new FeatureFlagsContext(1, 1, "local");
+                    Assert.Equal((true, false, false), (flags.IsEnabled("drill", user), flags.IsEnabled("budgets", user), flags.IsEnabled("nosuch", user)));
+
+                    // An answer is kept for its TTL; an invalidated cache asks the server again.
+                    backend.Seed("feature_flags.json", "{\"drill\":false}");
+                    Assert.True(flags.IsEnabled("drill", user));
+                    FeatureFlagsBootstrap.InvalidateInstance();
+                    Assert.False(flags.IsEnabled("drill", user));
+                }
+                finally
+                {
+                    FeatureFlagsBootstrap.Reset();
+                    context.ShutDown();
                 }
             }
         }

@@ -23,7 +23,8 @@ namespace FileSync.Tests
 {
     /// <summary>
     /// The backend stand-in (stubs/BackendServer) served from the test process on a free loopback
-    /// port. While FailUploads is set, uploads get a 500 before reaching it.
+    /// port. While FailUploads is set, uploads get a 500 before reaching it. FilePolls counts the
+    /// file polls it answers.
     /// </summary>
     internal sealed class StandIn : IDisposable
     {
@@ -32,6 +33,7 @@ namespace FileSync.Tests
         public readonly int Port = FreePort();
         public volatile bool FailUploads;
         public int UploadAttempts;
+        public int FilePolls;
 
         public StandIn(string user = "sync", string password = "pw")
         {
@@ -44,6 +46,7 @@ namespace FileSync.Tests
                 {
                     HttpListenerContext c;
                     try { c = _listener.GetContext(); } catch { return; }
+                    if (c.Request.Url.AbsolutePath.Contains("sync_service_polling")) Interlocked.Increment(ref FilePolls);
                     if (c.Request.Url.AbsolutePath.Contains("sync_upload_version"))
                     {
                         Interlocked.Increment(ref UploadAttempts);
