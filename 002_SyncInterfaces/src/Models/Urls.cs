@@ -229,12 +229,12 @@ namespace SyncInterfaces.Models
             return $"/api/documents/{documentId}/versions";
         }
         /// <summary>
-        /// Sheet name and coordinate are HTML-encoded, not URL-encoded, so characters such as
-        /// "&amp;" or "#" in a sheet name reach the query in that form.
+        /// Sheet name and coordinate are URL-encoded, so characters such as
+        /// "&amp;" or "#" in a sheet name cannot split or truncate the query.
         /// </summary>
         public string GetLogicalId(int documentVersionId, string sheetName, string coordinate)
         {
-            return $"/api/cells/cell2lid?document_version_id={documentVersionId}&sheet_name={sheetName.HtmlEncode()}&coordinate={coordinate.HtmlEncode()}";
+            return $"/api/cells/cell2lid?document_version_id={documentVersionId}&sheet_name={WebUtility.UrlEncode(sheetName)}&coordinate={WebUtility.UrlEncode(coordinate)}";
         }
         public string GetTemplate(int id)
         {
@@ -334,7 +334,7 @@ namespace SyncInterfaces.Models
         /// <summary>
         /// Builds the latest-version lookup. The cycle is Base64 of its UTF-8 bytes so any text
         /// survives the query, e.g. cycle "Q1" and time 1700000000 give
-        /// "?cycle=UTE=&amp;date_tag_value=1700000000".
+        /// "?cycle=UTE%3D&amp;date_tag_value=1700000000".
         /// </summary>
         public string GetLatestForDocument(int documentId, long? timeValue, string cycle)
         {
@@ -343,7 +343,7 @@ namespace SyncInterfaces.Models
             if (!cycle.IsNullOrEmpty())
             {
                 byte[] plainTextBytes = System.Text.Encoding.UTF8.GetBytes(cycle);
-                url.Append("?cycle=" + Convert.ToBase64String(plainTextBytes));
+                url.Append("?cycle=" + WebUtility.UrlEncode(Convert.ToBase64String(plainTextBytes)));
             }
 
             if (timeValue.HasValue)
