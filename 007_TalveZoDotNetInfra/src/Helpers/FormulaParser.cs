@@ -62,7 +62,7 @@ namespace Talvezo.DotNet.Infra.Helpers
 
             // The final ")" is excluded. If the closing bracket is missing, the last character is
             // cut instead.
-            return formula.Substring(startIndex, index - startIndex - 1);
+            return index > startIndex ? formula.Substring(startIndex, index - startIndex - 1) : string.Empty;
         }
 
         private static List<string> SplitParameters(string parameters)
