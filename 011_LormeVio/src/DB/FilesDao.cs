@@ -122,7 +122,7 @@ namespace LormeVio.DB
          {
             sqlcmd.Parameters.AddRange(new[] { new SQLiteParameter("@Path", path) });
 
-            SQLiteDataReader reader = sqlcmd.ExecuteReader();
+            using (SQLiteDataReader reader = sqlcmd.ExecuteReader())
 
             // Modified and ModifiedStatus are stored as Unix timestamps, which is why they are
             // read with GetInt64 and converted back to UTC.
@@ -259,15 +259,15 @@ namespace LormeVio.DB
          try
          {
             LogHelper.Info("DeleteByLocationAndFile in FilesDao file=" + file + " folderId=" + folderId);
-            // The leading % matches any path ending with file. For example, "a.xlsx" also matches
-            // "\dir\data.xlsx" when the FolderId is equal. Any % or _ inside file also acts as a
-            // wildcard.
+            // Matches a path equal to file or ending with a separator followed by file, when the
+            // FolderId is equal. Any % or _ inside file also acts as a wildcard.
             return RunSqlWithParams("DELETE from " + _tableName +
-                                    " WHERE [Path] LIKE @Path" +
+                                    " WHERE ([Path] = @File OR [Path] LIKE @Path)" +
                                     " AND [FolderId] = @FolderId"
                                     , new[]
                                        {
-                                          new SQLiteParameter("@Path", "%" + file),
+                                          new SQLiteParameter("@File", file),
+                                          new SQLiteParameter("@Path", "%" + Path.DirectorySeparatorChar + file),
                                           new SQLiteParameter("@FolderId", folderId)
                                        }
                     ) != 0;
@@ -286,13 +286,14 @@ namespace LormeVio.DB
          try
          {
             LogHelper.Info("DeleteByDirectory in FilesDao " + path);
-            // The trailing % deletes every row whose path starts with path. For example, "C:\A"
-            // also removes rows under "C:\AB\". Any % or _ inside path acts as a wildcard.
+            // Deletes the row equal to path and every row under path followed by a separator.
+            // Any % or _ inside path acts as a wildcard.
             return RunSqlWithParams("DELETE from " + _tableName +
-                                                 " WHERE [Path] LIKE @Path"
+                                                 " WHERE [Path] = @Dir OR [Path] LIKE @Path"
                                                   , new[]
                                                     {
-                                                       new SQLiteParameter("@Path", $"{path}%")
+                                                       new SQLiteParameter("@Dir", path),
+                                                       new SQLiteParameter("@Path", $"{path.TrimEnd(Path.DirectorySeparatorChar)}{Path.DirectorySeparatorChar}%")
                                                     }
                     ) != 0;
          }
