@@ -403,7 +403,9 @@ namespace AddinInterfaces
                                 dataRow[columnName] = jProp.Value.Type == JTokenType.String ||
                                                       jProp.Value.Type == JTokenType.Null
                                     ? WebUtility.HtmlDecode(jProp.ToStringValueOrDefaultInvalid())
-                                    : jProp.Value;
+                                    : jProp.Value.Type == JTokenType.Array
+                                        ? ToArrayString(jProp)
+                                        : jProp.Value;
                             }
                             else
                             {
