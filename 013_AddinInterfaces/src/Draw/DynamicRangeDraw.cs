@@ -1735,7 +1735,12 @@ namespace AddinInterfaces.Draw
             // Screen updating is switched off only for the batched path.
             var archivedScreenUpdating = batched ? app.SafeGetScreenUpdating() : null;
             var tailoredProtection =
-                new ProtectionHelper(formulaRange.TryGetParentSheet());
+                new ProtectionHelper(deleteSheet);
+            var listProtection = isFormulaRangeEmpty ||
+                                 string.Equals(listRange.TryGetParentSheetName(), formulaRange.TryGetParentSheetName(),
+                                     StringComparison.OrdinalIgnoreCase)
+                ? null
+                : new ProtectionHelper(listRange.TryGetParentSheet());
             try
             {
                 if (archivedInteractive != null)
@@ -1754,6 +1759,7 @@ namespace AddinInterfaces.Draw
                 }
 
                 tailoredProtection.TryUnprotect();
+                listProtection?.TryUnprotect();
 
                 var removalLog = new StringBuilder();
                 var addresses = batched
@@ -1902,6 +1908,7 @@ namespace AddinInterfaces.Draw
                 
                 // The sheet is protected again only after every change to it, including the
                 // no-data marker.
+                listProtection?.TryProtect();
                 tailoredProtection.TryProtect();
             }
         }
