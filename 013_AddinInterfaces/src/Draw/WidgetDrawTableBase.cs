@@ -40,6 +40,8 @@ public abstract class WidgetDrawTableBase  : WidgetDraw
         LogHelper.Info($"Adding new table to range {Widget.Key}, widgetRange={widgetRange.TryGetAddress()}");
         
         table = AddOrGetTable(_worksheet, widgetRange);
+        if (table == null)
+            return null;
 
         // Naming the new table with the list name lets later calls find it by name instead of
         // adding another.
