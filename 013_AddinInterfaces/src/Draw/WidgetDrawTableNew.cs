@@ -232,7 +232,7 @@ namespace AddinInterfaces.Draw
             {
                 LogHelper.Info("Start DrawHeader -> the table is empty.");
                 _table = _worksheet.ListObjects.GetListObjectByName(Widget.ListName);
-                _numberOfManagedCols = GetManagedColumnCount();
+                _numberOfManagedCols = _table == null ? 0 : GetManagedColumnCount();
                 return;
             }
             else
@@ -534,10 +534,10 @@ namespace AddinInterfaces.Draw
                 _table?.ClearTableFilters();
                 _table?.ClearTableSort();
 
-                // The buffer is shared by all instances and only ever grows. Cells beyond this
-                // draw's rows or columns may keep values from earlier draws, but only the written
-                // area is sent to Excel.
+                // The buffer is shared by all instances and only ever grows. It is cleared before
+                // each draw, and only the written area is sent to Excel.
                 _staticBufferArray = GetOrResize(_staticBufferArray, valuesRowsCount, _numberOfManagedCols);
+                Array.Clear(_staticBufferArray, 0, _staticBufferArray.Length);
                 var pivotIndexes = new Dictionary<string, int>();
                 for (var i = 0; i < Widget.WidgetDataForTable.OrderedFields.Count; i++)
                 {
