@@ -173,14 +173,18 @@ namespace AddinInterfaces.Functions
                     if (!function.AccumulatedServerMissingData.ContainsKey(key))
                         function.AccumulatedServerMissingData[key] = new FlatDataCaseSensitive();
                     // merge missing data, dropping rows that came back with an error code
-                    function.AccumulatedServerMissingData[key] = WithoutRows(function.AccumulatedServerMissingData[key].MergeLeft(data.AccumulatedServerMissingData[key]), data.RowErrorCodes, key);
+                    function.AccumulatedServerMissingData[key] = failedKeys.Contains(key) ? new FlatDataCaseSensitive() : WithoutRows(function.AccumulatedServerMissingData[key].MergeLeft(data.AccumulatedServerMissingData[key]), data.RowErrorCodes, key);
                 }
             }
             else // override
             {
                 // A failed query's slot must not hold its last value.
                 foreach (var key in failedKeys) 
+                {
                     data.AccumulatedServerFlatData[key] = new FlatDataCaseSensitive();
+                    if (data.AccumulatedServerMissingData.ContainsKey(key))
+                        data.AccumulatedServerMissingData[key] = new FlatDataCaseSensitive();
+                }
                 // In override mode the processed maps become the widget's maps by reference, so no
                 // copy is made. Keys that are absent from this pass disappear from the widget.
                 function.AccumulatedServerFlatData = data.AccumulatedServerFlatData;
