@@ -20,6 +20,9 @@ namespace AddinInterfaces.Models.Comparer
             if (one.IsNullOrEmpty() && two.IsNullOrEmpty())
                 return true;
 
+            if (one is null || two is null)
+                return false;
+
             return two.SequenceEqual(one, new ObjectContentAsStringTypeComparer());
         }
 
