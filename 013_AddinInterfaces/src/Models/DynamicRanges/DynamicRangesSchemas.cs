@@ -130,9 +130,9 @@ namespace AddinInterfaces.Models.DynamicRanges
 		public string ObjectType => "Dynamic Range";
 
 		/// <summary>
-		/// Unlike Address, this uses ListRange without a null check.
+		/// Like Address, this checks ListRange for null.
 		/// </summary>
-		public string Description => $"{ObjectType} \"{Name}\" id({Id}) in worksheet {ListRange.Range.TryGetParentSheetName()}";
+		public string Description => $"{ObjectType} \"{Name}\" id({Id}) in worksheet {ListRange?.Range.TryGetParentSheetName()}";
 		public RepairAction Action => RepairAction.Clone;
 
 		/// <summary>
