@@ -364,13 +364,13 @@ namespace AddinInterfaces.Models.Filters
                     string orig = GetOriginalValue(f);
                     if (orig != null)
                     {
-                        // A blank original is sent as is; any other original is sent as a long, or
-                        // zero when it does not parse.
-                        return orig.IsBlankOrNull() ? (object)orig : (object)orig.ToLongOrZero();
+                        // A blank or string original is sent as is; any other original is sent as a
+                        // long, or zero when it does not parse.
+                        return orig.IsBlankOrNull() || Filter.DataType == Talvezo.DotNet.Models.DataType.String ? (object)orig : (object)orig.ToLongOrZero();
                     }
-                    // Values with no mapping are also sent as a long, or zero when they do not
-                    // parse.
-                    return f.ToLongOrZero();
+                    // Values with no mapping are sent as is for string filters, otherwise as a
+                    // long, or zero when they do not parse.
+                    return Filter.DataType == Talvezo.DotNet.Models.DataType.String ? (object)f : (object)f.ToLongOrZero();
                 }).ToList();
             }
             else
