@@ -129,9 +129,9 @@ namespace AddinInterfaces.Models.Functions
             if (!calculatorRule)
                 return FunctionCallError.None;
             // Checked in priority order: missing date, several dates, unsupported range, then bad
-            // date. For example, a blank date beside a second date reports DateRequired, not
-            // MultipleDates.
-            return blank || (!pointInTime && !hasDate)
+            // date. For example, outside point in time, a blank date beside a second date reports
+            // DateRequired, not MultipleDates.
+            return !pointInTime && (blank || !hasDate)
                 ? FunctionCallError.DateRequired
                 : multipleDates
                     ? FunctionCallError.MultipleDates
