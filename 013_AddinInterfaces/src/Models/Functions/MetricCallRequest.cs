@@ -23,7 +23,7 @@ namespace AddinInterfaces.Models.Functions
             Pairs = pairs;
             // The token is always the first argument, followed by name/value pairs. For example,
             // =DR.METRIC("t","[DATE]",45000).
-            Formula = "=" + Verb + "(" + string.Join(",", new[] { token }.Concat(formulaArgs)) + ")";
+            Formula = "=" + Verb + "(" + string.Join(",", new[] { Quote(token) }.Concat(formulaArgs)) + ")";
         }
 
         public string TimeFrameName { get; }
