@@ -23,6 +23,6 @@ namespace AddinInterfaces.Models.Lookups
         public int LutMissesCount { get; set; }
     }
 
-    [DataContract]
+    [CollectionDataContract]
     public class LookupFilesModel : List<LookupFileModel> { }
 }
