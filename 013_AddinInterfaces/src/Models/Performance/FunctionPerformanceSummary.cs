@@ -87,14 +87,16 @@ namespace AddinInterfaces.Models.Performance
                 // Adds to any existing time, so repeated Start/Stop pairs for the same phase
                 // accumulate; e.g. 1.234 + 0.5 rounds to 1.73.
                 CalculateBeforeApi.TotalRefreshTime = (CalculateBeforeApi.TotalRefreshTime + totalTime.TotalSeconds).Round(2);
-                // The counter is not reset here, so a second Stop for the same phase adds the
-                // running total again.
+                // The counter is reset here, so a second Stop for the same phase adds only the
+                // calls counted since the previous Stop.
                 CalculateBeforeApi.NumOfFunctionCalls += _calculationCountPriorApi;
+                _calculationCountPriorApi = 0;
             }
             else if (!isPriorApi && CalculateAfterApi != null)
             {
                 CalculateAfterApi.TotalRefreshTime = (CalculateAfterApi.TotalRefreshTime + totalTime.TotalSeconds).Round(2);
                 CalculateAfterApi.NumOfFunctionCalls += _calculationCountAfterApi;
+                _calculationCountAfterApi = 0;
             }
 
             _performanceMode = PerformanceMode.None;
