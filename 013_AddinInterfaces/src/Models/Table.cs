@@ -53,8 +53,9 @@ namespace AddinInterfaces.Models
                 {
                     // Clear runs before AddRange, so the stored list ends up equal to the incoming
                     // one rather than merged.
+                    var fields = tableConfigStorage.Fields?.ToList();
                     old.Fields.Clear();
-                    old.Fields.AddRange(tableConfigStorage.Fields);
+                    old.Fields.AddRange(fields);
                 }
             }
         }
