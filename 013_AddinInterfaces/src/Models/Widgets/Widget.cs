@@ -376,9 +376,10 @@ namespace AddinInterfaces.Models.Widgets
             // previous entry.
             foreach (string ckey in details.AnsweredClientKeys)
             {
-                // UnreachedFiltersByClientKey and AnsweredClientKeys are read without null checks
-                // in append mode.
-                if (details.UnreachedFiltersByClientKey.TryGetValue(ckey, out List<string> fresh))
+                // AnsweredClientKeys is read without a null check in append mode. A null
+                // UnreachedFiltersByClientKey counts as empty.
+                if (details.UnreachedFiltersByClientKey != null
+                    && details.UnreachedFiltersByClientKey.TryGetValue(ckey, out List<string> fresh))
                 {
                     UnreachedGlobalFilters[ckey] = fresh;
                 }
