@@ -149,7 +149,7 @@ namespace AddinInterfaces.Models.Widgets
         /// Virtual so subclasses can supply a different control range name; table widgets have
         /// their own generator.
         /// </summary>
-        public virtual string WidgetControlNamedRange => GenerateWidgetControlNameRange(SchemaId, Index);
+        public virtual string WidgetControlNamedRange => IsNewTableInfo ? GenerateWidgetTableControlNameRange(SchemaId, Index) : GenerateWidgetControlNameRange(SchemaId, Index);
 
         /// <summary>
         ///  Named range marking the widget's start; table widgets use the table template.
