@@ -28,11 +28,11 @@ namespace Talvezo.DotNet.Utils.ExcelConvertor
 
         public static string TALVEZO_FUNCTION_PREFIX = @"TALVEZO.";
         public static string DR_FUNCTION_PREFIX = @"DR.";
-        public static string TALVEZO_GLOBALFILTER_PREFIX = @".GlobalFilter[(]";
+        public static string TALVEZO_GLOBALFILTER_PREFIX = @".GlobalFilter(";
         public static string DR_GLOBALFILTER_PREFIX = @".GLOBALFILTER(";
-        public static string TALVEZO_GLOBALFILTERDATE_PREFIX = @".GlobalFilterDate[(]";
+        public static string TALVEZO_GLOBALFILTERDATE_PREFIX = @".GlobalFilterDate(";
         public static string DR_GLOBALFILTERDATE_PREFIX = @".GLOBALFILTERDATE(";
-        public static string TALVEZO_GLOBALFILTERNAME_PREFIX = @".GlobalFilterName[(]";
+        public static string TALVEZO_GLOBALFILTERNAME_PREFIX = @".GlobalFilterName(";
         public static string DR_GLOBALFILTERNAME_PREFIX = @".GLOBALFILTERNAME(";
 
         public static string MAC_STRING_IN_STORAGE = "<t>mac</t>";
@@ -102,6 +102,7 @@ namespace Talvezo.DotNet.Utils.ExcelConvertor
                 // A bare `DR.METRIC.YTD` maps straight to the Mac spelling, so an unprefixed
                 // metric call also gets its underscored stem.
                 map[DR_FUNCTION_PREFIX + MetricWinStem + verb] = macSpelling;
+                map[TALVEZO_FUNCTION_PREFIX + MetricWinStem + verb] = macSpelling;
             }
             return map;
         }
