@@ -135,7 +135,7 @@ namespace Talvezo.DotNet.Utils.IO
                 }
 
                 // Try with the first filename format
-                path = GetNextFileOrDir(path + numberPattern, pathExists);
+                path = GetNextFileOrDir(path.Replace("{", "{{").Replace("}", "}}") + numberPattern, pathExists);
             }
             finally
             {
@@ -414,6 +414,7 @@ namespace Talvezo.DotNet.Utils.IO
             ObjectExistsDelegate pathExists = new ObjectExistsDelegate(name => File.Exists(name));
             if (!pathExists(path))
                 return path;
+            path = path.Replace("{", "{{").Replace("}", "}}");
 
             // If path has extension then insert the number pattern just before the extension and return next filename
             if (Path.HasExtension(path))
@@ -433,6 +434,7 @@ namespace Talvezo.DotNet.Utils.IO
             ObjectExistsDelegate pathExists = new ObjectExistsDelegate(name => Directory.Exists(name));
             if (!pathExists(path))
                 return path;
+            path = path.Replace("{", "{{").Replace("}", "}}");
 
             // If path has extension then insert the number pattern just before the extension and return next filename
             if (Path.HasExtension(path))
