@@ -61,7 +61,7 @@ namespace Talvezo.DotNet.Utils.Json
                         if (property.PropertyType == typeof(object))
                         {
                             // Properties typed object get a bare primitive; a nested object or
-                            // array yields null here and its tokens are never consumed.
+                            // array is skipped and yields null here.
                             value = ConvertJsonTokenToPrimitive(ref reader);
                         }
                         // Explicitly handle List<string> to avoid JsonSerializer issues
@@ -242,8 +242,8 @@ namespace Talvezo.DotNet.Utils.Json
                     return nonNullable ? 0L : (long?)null;
 
                 default:
-                    // Booleans, objects and arrays land here without being skipped, so a nested
-                    // container would leave its tokens unread.
+                    // Booleans, objects and arrays land here; a nested container is skipped whole.
+                    reader.Skip();
                     return nonNullable ? 0L : (long?)null;
             }
         }
@@ -267,15 +267,30 @@ namespace Talvezo.DotNet.Utils.Json
                 case JsonTokenType.Null:
                     return null;
                 default:
+                    reader.Skip();
                     return null;
             }
         }
 
         public override void Write(Utf8JsonWriter writer, T value, JsonSerializerOptions options)
         {
-            // Serializing with the same options can pick this converter again for T and recurse,
-            // unless the options do not register it for T.
-            JsonSerializer.Serialize(writer, value, options);
+            // Writes each readable property under its DataMember name, or its property name,
+            // so this converter is not picked again for T itself.
+            writer.WriteStartObject();
+            foreach (var property in value.GetType().GetProperties())
+            {
+                if (!property.CanRead || property.GetIndexParameters().Length > 0)
+                {
+                    continue;
+                }
+
+                var name = property.GetCustomAttributes(typeof(DataMemberAttribute), false)
+                    .Cast<DataMemberAttribute>()
+                    .FirstOrDefault()?.Name ?? property.Name;
+                writer.WritePropertyName(name);
+                JsonSerializer.Serialize(writer, property.GetValue(value), property.PropertyType, options);
+            }
+            writer.WriteEndObject();
         }
     }
 }
