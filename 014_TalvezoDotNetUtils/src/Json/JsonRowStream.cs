@@ -56,6 +56,7 @@ namespace Talvezo.DotNet.Utils.Json
         private readonly ILogger? _logger;
         private int _rowsCount;
         private bool _disposed;
+        private bool _refillRequested;
 
         // Cached JsonSerializerOptions to avoid repeated allocations and converter setup
         private readonly JsonSerializerOptions _jsonSerializerOptions = new JsonSerializerOptions
@@ -201,6 +202,8 @@ namespace Talvezo.DotNet.Utils.Json
             ThrowIfDisposed();
 
             _logger?.LogInformation("JsonRowStream.ReadFields - Starting ReadFields() for type: {MetaType}", typeof(TMeta).Name);
+            long dataPosition = -1;
+            JsonReaderState dataState = default;
 
             while (!_eofReached)
             {
@@ -215,6 +218,7 @@ namespace Talvezo.DotNet.Utils.Json
                     break;
                 }
 
+                var checkpoint = reader;
                 while (reader.Read())
                 {
                     if (reader.TokenType == JsonTokenType.PropertyName)
@@ -228,13 +232,19 @@ namespace Talvezo.DotNet.Utils.Json
                             _logger?.LogDebug("Found fields property: {FieldsProperty}", _fieldsProperty);
                             // This moves onto the value token, so ParseValue reads the full array
                             // or object, including its nested content.
-                            reader.Read(); // Move to the value following the property name
+                            var lookahead = reader;
+                            if (!lookahead.TrySkip() || !reader.Read()) // Move to the value following the property name
+                            {
+                                // The value is cut off at the buffer end, so the pass ends before
+                                // the property name and the next fill reads the rest.
+                                reader = checkpoint;
+                                break;
+                            }
 
                             try
                             {
-                                // ParseValue needs the whole value inside the current span. If the
-                                // value is cut off at the buffer end, an exception is thrown and
-                                // logged, then passed on.
+                                // ParseValue needs the whole value inside the current span, which
+                                // the check above has made sure of.
                                 using var jsonDoc = JsonDocument.ParseValue(ref reader);
                                 _logger?.LogDebug("Parsed JSON document for fields. Root element kind: {ElementKind}", jsonDoc.RootElement.ValueKind);
 
@@ -249,6 +259,16 @@ namespace Talvezo.DotNet.Utils.Json
                                 // deserializing. This lets later reads resume right after it, even
                                 // though JsonDocument has already parsed the value.
                                 _bufferOffset += (int)reader.BytesConsumed;
+
+                                if (dataPosition >= 0)
+                                {
+                                    // The data came first, so reading goes back to its first row.
+                                    _fs.Seek(dataPosition, SeekOrigin.Begin);
+                                    _bytesInBuffer = 0;
+                                    _bufferOffset = 0;
+                                    _readerState = dataState;
+                                    _dataStarted = true;
+                                }
 
                                 // Deserialize using cached options
                                 var result = JsonSerializer.Deserialize<TMeta>(jsonDoc.RootElement, _jsonSerializerOptions);
@@ -266,7 +286,13 @@ namespace Talvezo.DotNet.Utils.Json
                         if (reader.ValueTextEquals(_dataProperty))
                         {
                             _logger?.LogDebug("Found data property: {DataProperty}", _dataProperty);
-                            reader.Read(); // Move to the value following the property name
+                            if (!reader.Read()) // Move to the value following the property name
+                            {
+                                // The value lies past the buffer end, so the pass ends before the
+                                // property name and the next fill reads on.
+                                reader = checkpoint;
+                                break;
+                            }
                             // Any data value that is not an array is rejected at once with
                             // InvalidOperationException.
                             if (reader.TokenType != JsonTokenType.StartArray)
@@ -276,11 +302,14 @@ namespace Talvezo.DotNet.Utils.Json
                                 throw new InvalidOperationException(error);
                             }
 
-                            _dataStarted = true;
-                            _readerState = reader.CurrentState;
-                            _bufferOffset += (int)reader.BytesConsumed;
+                            // The rows are passed over while the fields are looked for. Their
+                            // start is kept so reading can go back there afterwards.
+                            dataPosition = _fs.Position - _bytesInBuffer + _bufferOffset + reader.BytesConsumed;
+                            dataState = reader.CurrentState;
                         }
                     }
+
+                    checkpoint = reader;
                 }
 
                 // Handle end of data - update state and check for progress
@@ -290,6 +319,8 @@ namespace Talvezo.DotNet.Utils.Json
 
                 // Check if we can make progress
                 var remainingBytes = _bytesInBuffer - _bufferOffset;
+                // A pass that consumed nothing stopped at a token cut off by the buffer end.
+                _refillRequested = bytesConsumed == 0;
                 // Every byte was consumed and the file is fully read, so there is nothing left to
                 // parse.
                 if (remainingBytes == 0 && _fs.Position >= _fs.Length)
@@ -422,6 +453,8 @@ namespace Talvezo.DotNet.Utils.Json
                 _readerState = reader.CurrentState;
                 var bytesConsumed = (int)reader.BytesConsumed;
                 _bufferOffset += bytesConsumed;
+                // A pass that consumed nothing stopped at a token cut off by the buffer end.
+                _refillRequested = bytesConsumed == 0;
 
                 // Check if we can make progress
                 var remainingBytes = _bytesInBuffer - _bufferOffset;
@@ -526,6 +559,7 @@ namespace Talvezo.DotNet.Utils.Json
                     return false;
                 }
 
+                var checkpoint = reader;
                 while (reader.Read())
                 {
                     // The property is matched on its raw UTF-8 text and is case-sensitive, unlike
@@ -533,7 +567,13 @@ namespace Talvezo.DotNet.Utils.Json
                     if (reader.TokenType == JsonTokenType.PropertyName && reader.ValueTextEquals(_dataProperty))
                     {
                         _logger?.LogDebug("Found data property in MoveToData()");
-                        reader.Read(); // Move to the value of the data property
+                        if (!reader.Read()) // Move to the value of the data property
+                        {
+                            // The value lies past the buffer end, so the pass ends before the
+                            // property name and the next fill reads on.
+                            reader = checkpoint;
+                            break;
+                        }
                         // The value must be an array, or InvalidOperationException is thrown.
                         if (reader.TokenType != JsonTokenType.StartArray)
                         {
@@ -549,12 +589,16 @@ namespace Talvezo.DotNet.Utils.Json
                         _logger?.LogDebug("Successfully moved to data section");
                         return true;
                     }
+
+                    checkpoint = reader;
                 }
 
                 // Handle end of data - update state and check for progress
                 _readerState = reader.CurrentState;
                 var bytesConsumed = (int)reader.BytesConsumed;
                 _bufferOffset += bytesConsumed;
+                // A pass that consumed nothing stopped at a token cut off by the buffer end.
+                _refillRequested = bytesConsumed == 0;
 
                 // Check if we can make progress
                 var remainingBytes = _bytesInBuffer - _bufferOffset;
@@ -582,8 +626,11 @@ namespace Talvezo.DotNet.Utils.Json
         {
             int remainingBytes = _bytesInBuffer - _bufferOffset;
 
+            var refillRequested = _refillRequested;
+            _refillRequested = false;
+
             // Check if there's enough data to continue processing
-            if (remainingBytes > MinimumBufferThreshold && reader.BytesConsumed < remainingBytes)
+            if (!refillRequested && remainingBytes > MinimumBufferThreshold && reader.BytesConsumed < remainingBytes)
             {
                 // Recreate the reader with the updated buffer state
                 reader = new Utf8JsonReader(
