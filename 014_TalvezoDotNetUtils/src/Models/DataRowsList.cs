@@ -81,7 +81,7 @@ namespace Talvezo.DotNet.Utils.Models
         
         public override int GetHashCode()
         {
-            return base.GetHashCode();    
+            return Count.GetHashCode();    
         }
     }
 }
