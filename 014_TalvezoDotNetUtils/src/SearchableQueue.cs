@@ -10,7 +10,7 @@ namespace Talvezo.DotNet.Utils
     /// </summary>
     public class SearchableQueue<T> where T : ISearchableItem
     {
-        private readonly HashSet<string> _index;
+        private readonly Dictionary<string, int> _index;
 
         private readonly Queue<T> _queue;
 
@@ -21,7 +21,7 @@ namespace Talvezo.DotNet.Utils
         {
             _queue = new();
             // Keys are compared ignoring case, so "AB" and "ab" count as the same key in Exists.
-            _index = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
+            _index = new Dictionary<string, int>(StringComparer.InvariantCultureIgnoreCase);
         }
 
         public T Peek()
@@ -38,7 +38,12 @@ namespace Talvezo.DotNet.Utils
             lock (_lock)
             {
                 var item = _queue.Dequeue();
-                _index.Remove(item.GetKey());
+                var key = item.GetKey();
+                // Each key counts its queued items, so it stays while another item with it waits.
+                if (--_index[key] == 0)
+                {
+                    _index.Remove(key);
+                }
                 return item;
             }
         }
@@ -47,10 +52,9 @@ namespace Talvezo.DotNet.Utils
         {
             lock (_lock)
             {
-                // A key that is already there is not added twice, yet the item is still queued.
-                // Dequeuing either item then removes the shared key while the other is still
-                // waiting.
-                _index.Add(item.GetKey());
+                // A key that is already there is counted once more, and the item is still queued.
+                _index.TryGetValue(item.GetKey(), out var count);
+                _index[item.GetKey()] = count + 1;
                 _queue.Enqueue(item);
             }
         }
@@ -84,7 +88,7 @@ namespace Talvezo.DotNet.Utils
         {
             lock (_lock)
             {
-                return _index.Contains(key);
+                return _index.ContainsKey(key);
             }
         }
     }
