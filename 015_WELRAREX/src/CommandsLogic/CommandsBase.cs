@@ -85,9 +85,12 @@ namespace WELRAREX.CommandsLogic
             try
             {
                 var task = Task.Run(() => OnDoTask(args));
-                // Wait returns false on timeout and is not checked; Result then blocks until
-                // OnDoTask finishes, so TimeoutMilli does not end the wait.
-                task.Wait(this.TimeoutMilli);
+                // Wait returns false on timeout; the command then reports failure instead of
+                // blocking on Result until OnDoTask finishes.
+                if (!task.Wait(this.TimeoutMilli))
+                {
+                    return MultiParamResult.Create(false, "Command timed out after " + this.TimeoutMilli + " ms");
+                }
                 // A fault in OnDoTask surfaces here as an AggregateException, so the reported
                 // message is the wrapper's text, not the inner one.
                 result = task.Result;
