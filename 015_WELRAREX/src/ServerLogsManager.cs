@@ -22,6 +22,7 @@ namespace WELRAREX
         private IAppContext _appContext;
         private List<ServerLog> _logs;
         private Timer _flushTimer;
+        private readonly object _flushLock = new object();
 
         #region implemented abstract members of LogManager
 
@@ -76,11 +77,17 @@ namespace WELRAREX
             LogHelper.Debug("Flush logs");
             try
             {
-                lock (_logs)
+                lock (_flushLock)
                 {
-                    if (!_logs.Any())
+                    List<ServerLog> pending;
+                    lock (_logs)
                     {
-                        return false;
+                        if (!_logs.Any())
+                        {
+                            return false;
+                        }
+
+                        pending = _logs.ToList();
                     }
 
                     var logsToSend = new ServerLogs {machine_id = _appContext.MachineKey, machine_host = _appContext.HostName, device_type = _appContext.DeviceType };
@@ -89,7 +96,7 @@ namespace WELRAREX
                     // logs, then the empty batch 3 stops it.
                     do
                     {
-                        logsToSend.logs = _logs.Skip(iteration * BATCH).Take(BATCH).ToList();
+                        logsToSend.logs = pending.Skip(iteration * BATCH).Take(BATCH).ToList();
                         if (!logsToSend.logs.Any())
                         {
                             break;
@@ -123,7 +130,10 @@ namespace WELRAREX
                     // accepted will be sent again next flush.
                     if (sent)
                     {
-                        _logs.Clear();
+                        lock (_logs)
+                        {
+                            _logs.RemoveRange(0, pending.Count);
+                        }
                     }
                 }
             }
