@@ -77,17 +77,23 @@ namespace Talvezo.DotNet.Models.Filters
             hash.Add(Name, StringComparer.OrdinalIgnoreCase);
             hash.Add(IsExcluded);
 
-            // Fields and values are hashed in list order while Equals ignores order, so two equal
-            // payloads with reordered lists can hash differently.
-            foreach (var field in Fields)
+            // Distinct fields and values are summed so their hash depends neither on list order nor
+            // on repeats, matching Equals.
+            var fieldsHash = 0;
+            foreach (var field in Fields.Distinct())
             {
-                hash.Add(field);
+                fieldsHash = unchecked(fieldsHash + (field?.GetHashCode() ?? 0));
             }
 
-            foreach (var value in Values)
+            hash.Add(fieldsHash);
+
+            var valuesHash = 0;
+            foreach (var value in Values.Distinct())
             {
-                hash.Add(value);
+                valuesHash = unchecked(valuesHash + (value?.GetHashCode() ?? 0));
             }
+
+            hash.Add(valuesHash);
 
             return hash.ToHashCode();
         }
