@@ -85,9 +85,21 @@ namespace Talvezo.DotNet.Models.Filters
 
         public override int GetHashCode()
         {
-            // Uses reference identity, so equal filters can hash differently and are not reliable
-            // as dictionary keys.
-            return base.GetHashCode();
+            // Built only from fields that Equals compares exactly; values are combined in an
+            // order-independent way to match the sorted comparison.
+            unchecked
+            {
+                int hash = IsExcluded ? 1 : 0;
+                hash = hash * 31 + (IsList ? 1 : 0);
+                if (Values != null)
+                {
+                    foreach (var value in Values)
+                    {
+                        hash += value?.ToString()?.GetHashCode() ?? 0;
+                    }
+                }
+                return hash;
+            }
         }
     }
 }
