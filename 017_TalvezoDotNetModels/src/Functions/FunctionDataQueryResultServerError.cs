@@ -25,11 +25,11 @@ public class FunctionDataQueryResultServerError
     }
 
     /// <summary>
-    /// Uses the reference hash, so equal messages do not give equal hashes.
+    /// Uses the hash of Msg, so equal messages give equal hashes.
     /// </summary>
     public override int GetHashCode()
     {
-        return base.GetHashCode();
+        return Msg?.GetHashCode() ?? 0;
     }
 
     public bool Equals(FunctionDataQueryResultServerError other)
