@@ -6,7 +6,7 @@ namespace Talvezo.DotNet.Models.ReportBuilder
         /// Kind names sent as text; the spelling is matched exactly.
         /// </summary>
         public const string Report = "report";
-        public const string Budget = "budegt";
+        public const string Budget = "budget";
         
        
     }
