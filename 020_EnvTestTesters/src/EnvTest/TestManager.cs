@@ -39,10 +39,10 @@ namespace EnvTest
             {
                 foreach (string s in TestsToRun)
                 {
-                    // Names match without case; an unmatched name adds null to Testers, so later
-                    // loops see a null entry.
+                    // Names match without case; an unmatched name is skipped.
                     IEnvTest tester = all.FirstOrDefault(b => b.Name.CmpNoCase(s));
-                    Testers.Add(tester);
+                    if (tester != null)
+                        Testers.Add(tester);
                 }
             }
             else
