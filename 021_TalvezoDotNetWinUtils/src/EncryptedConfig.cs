@@ -15,7 +15,14 @@ namespace Talvezo.DotNet.WinUtils
 
         public bool Write(string path, string password, string text)
         {
-            EncryptFile(path, password, text);
+            try
+            {
+                EncryptFile(path, password, text);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
             return true;
         }
 
@@ -40,7 +47,7 @@ namespace Talvezo.DotNet.WinUtils
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
         }
 
         private string DecryptFile(string inputFile, string password)
