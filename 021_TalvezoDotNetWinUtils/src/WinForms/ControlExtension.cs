@@ -21,7 +21,7 @@ namespace Talvezo.DotNet.WinUtils.WinForms
                 if (!control.IsHandleCreated)
                 {
                     // BeginInvoke throws when no handle exists, so the handle is created first.
-                    control.CreateControl();
+                    IntPtr handle = control.Handle;
                 }
 
                 control.BeginInvoke(action);
