@@ -309,8 +309,33 @@ namespace SyncToAll
                     // the poll or the mutex; their exceptions do not reach the catch below.
                     Task.Run(() =>
                    {
-                       mgr.Init();
-                       mgr.Start();
+                       try
+                       {
+                           mgr.Init();
+                           mgr.Start();
+                       }
+                       catch (Exception exStart)
+                       {
+                           exStart.LogExceptionError($"Failed to start integration {integration.DataQuery.DataQueryId}");
+                           try
+                           {
+                               mgr.Stop();
+                           }
+                           catch (Exception exStop)
+                           {
+                               exStop.LogExceptionWarn("Failed to stop integration after start failure");
+                           }
+
+                           _integrationsSyncMutex.WaitOne();
+                           try
+                           {
+                               _spProviders.Remove(mgr);
+                           }
+                           finally
+                           {
+                               _integrationsSyncMutex.ReleaseMutex();
+                           }
+                       }
                    });
                 }
                 catch (Exception ex)
@@ -391,9 +416,9 @@ namespace SyncToAll
                     // Runs on another thread while this one holds _integrationsSyncMutex, so it
                     // does not acquire the mutex inside InitDataIntegrations.
                     var task = Task.Run(() => InitDataIntegrations());
-                    // Waits at most one minute; if the poll takes longer, the lookup below runs
-                    // against whatever list exists and may log no provider.
-                    task.Wait(DateUtils.MillisecondsInMinute);
+                    // Waits until the poll finishes, so the mutex is not released while the
+                    // reconciliation is still running.
+                    task.Wait();
                     LogHelper.Info($"Filebox={customSyncObject.FileBoxId}, after InitDataIntegrations sync.");
                     provider = _spProviders.FirstOrDefault(a => a.DataContext.FileBoxId == customSyncObject.FileBoxId);
                 }
