@@ -501,7 +501,7 @@ namespace ExcelExtensions
             // Copying with After set to the source places the copy right after it, which is why it
             // is fetched at Index + 1.
             currentSheet.Copy(Type.Missing, currentSheet);
-            Worksheet newSheet = (Worksheet)app.Worksheets[currentSheet.Index + 1];
+            Worksheet newSheet = (Worksheet)((Workbook)currentSheet.Parent).Sheets[currentSheet.Index + 1];
             // There is no try here, unlike the Safe methods. If the rename throws, the exception
             // propagates and the copy stays in the workbook under its automatic name.
             newSheet.Name = newName;
