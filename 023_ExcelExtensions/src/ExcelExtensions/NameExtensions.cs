@@ -41,10 +41,10 @@ namespace ExcelExtensions
             {
                 string refersToString = name?.RefersTo?.ToString() as string;
                 // A sheet name is quoted in a reference when it needs quoting, so both forms are
-                // checked; the unquoted check is a plain prefix, so "Sheet1" also matches
-                // references to "Sheet10".
+                // checked; each check includes the separator after the name, so "Sheet1" does not
+                // match references to "Sheet10".
                 return !string.IsNullOrEmpty(refersToString) &&
-                       (refersToString.StartsWith("='" + sheetName + "'") || refersToString.StartsWith("=" + sheetName));
+                       (refersToString.StartsWith("='" + sheetName + "'!") || refersToString.StartsWith("=" + sheetName + "!") || refersToString.StartsWith("=" + sheetName + ":"));
             }
             catch (Exception ex)
             {
