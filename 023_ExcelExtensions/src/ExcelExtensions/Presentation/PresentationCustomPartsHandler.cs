@@ -90,9 +90,9 @@ namespace ExcelExtensions.Presentation
                 string json = JsonUtils.SerializeJsonOrToString(value, new JsonSerializerSettings());
                 
                 // Deleting first keeps one part per name, because reads return the first match.
-                // The prefix is the open bracket plus the name, with no closing bracket, so a name
-                // that is a prefix of another name can remove the other part.
-                TryDeleteCustomPart(presentation, "<" + customPartName);
+                // The prefix is the open bracket, the name and the closing bracket, so only a part
+                // with exactly this root name is removed.
+                TryDeleteCustomPart(presentation, "<" + customPartName + ">");
                 StringBuilder sb = new StringBuilder();
                 // The JSON goes inside CDATA so that quotes and angle brackets need no XML
                 // escaping. JSON that contains "]]>" would end the section early and break the
@@ -119,7 +119,7 @@ namespace ExcelExtensions.Presentation
             T value = default(T);
             try
             {
-                CustomXMLPart custPart = TryGetGlobalCustomPart(presentation, "<" + customPartName);
+                CustomXMLPart custPart = TryGetGlobalCustomPart(presentation, "<" + customPartName + ">");
                 if (custPart == null)
                 {
                     return value;
