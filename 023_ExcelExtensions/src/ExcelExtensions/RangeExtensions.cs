@@ -1117,7 +1117,8 @@ namespace ExcelExtensions
                     return false;
                 }
 
-                return range.MergeCells;
+                // A range where only some cells are merged returns null, which still means it has merged cells.
+                return !(range.MergeCells is bool merged) || merged;
             }
             catch
             {
@@ -1465,10 +1466,16 @@ namespace ExcelExtensions
                 return false;
             }
 
-            // If the range mixes formulas and values, re-enter the formula without changing the format.
+            // If the range mixes formulas and values, re-enter each formula cell on its own and leave values untouched.
             if (!(hasFormula is bool))
             {
-                cell.Formula = cell.Formula + " ";
+                foreach (Range subCell in cell)
+                {
+                    if (subCell.HasFormulaValue())
+                    {
+                        ForceChangeFormula(subCell);
+                    }
+                }
                 return true;
             }
 
