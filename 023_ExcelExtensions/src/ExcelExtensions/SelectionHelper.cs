@@ -86,7 +86,7 @@ namespace ExcelExtensions
                 {
                     invokeHandler = true;
                     currentType = SelectedRange.TypeName;
-                    Range selection = (Range)_application.Selection;
+                    Range selection = _application.Selection as Range;
                     if (!RangeExtensions.IsNullOrEmpty(selection))
                     {
                         var valid = true;
@@ -149,7 +149,7 @@ namespace ExcelExtensions
                     }
                     else if (_allowedSelectedObjects != AllowedSelectedObjects.Chart)
                     {
-                        Range selection = (Range)_application.Selection;
+                        Range selection = _application.Selection as Range;
                         if (!RangeExtensions.IsNullOrEmpty(selection))
                         {
                             res = new SelectedRange(selection as Range);
