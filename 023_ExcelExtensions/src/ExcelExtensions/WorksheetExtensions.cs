@@ -36,11 +36,13 @@ namespace ExcelExtensions
                 }
 
                 /* Do not regroup - if already exists */
-                if (((bool?)col.Group() == true))
+                if (AreColumnsGrouped(worksheet, startColumn, endColumn))
                 {
                     LogHelper.Info($"{worksheet.Name} start column {startColumn} or end column {endColumn} are already grouped.");
                     return false;
                 }
+
+                col.Group();
 
                 // Hiding applies to the whole columns, not just row 1 of the range, so the grouped
                 // outline collapses or expands with it.
