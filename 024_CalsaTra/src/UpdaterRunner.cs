@@ -15,6 +15,7 @@ namespace CalsaTra
     {
         private readonly UpdaterLogic _updater;
         private readonly System.Timers.Timer _tickTimer = new System.Timers.Timer();
+        private volatile bool _stopped;
 
         public UpdaterRunner(IAppContext cntx, IAppContext sqlSyncContext)
         {
@@ -35,6 +36,8 @@ namespace CalsaTra
 
         public void Stop()
         {
+            _stopped = true;
+            _tickTimer.Stop();
             try
             {
                _updater?.Stop();
@@ -64,8 +67,11 @@ namespace CalsaTra
             finally
             {
                 // Re-armed even after a failed tick, so one error never stops the schedule.
-                _tickTimer.Enabled = true;
-                _tickTimer.Start();
+                if (!_stopped)
+                {
+                    _tickTimer.Enabled = true;
+                    _tickTimer.Start();
+                }
                 LogHelper.Debug("Tick done");
             }
         }
