@@ -52,7 +52,7 @@ namespace Talvezo.DotNet.Models.Filters
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return System.HashCode.Combine(Name == null ? 0 : System.StringComparer.InvariantCultureIgnoreCase.GetHashCode(Name), Id, TemplateId);
         }
     }
 
@@ -82,7 +82,8 @@ namespace Talvezo.DotNet.Models.Filters
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // Summed, so list order does not change the hash, as it does not change Equals.
+            return this.Aggregate(0, (hash, field) => unchecked(hash + (field?.GetHashCode() ?? 0)));
         }
     }
 
