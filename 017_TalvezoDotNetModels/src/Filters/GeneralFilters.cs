@@ -32,7 +32,8 @@ namespace Talvezo.DotNet.Models.Filters
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // Summed, so list order does not change the hash, as it does not change Equals.
+            return this.Aggregate(0, (hash, filter) => unchecked(hash + (filter?.GetHashCode() ?? 0)));
         }
     }
 }
