@@ -112,12 +112,12 @@ public class ReportMetadata
     }
 
     /// <summary>
-    /// Hash is the base reference hash, so two instances that are Equals may hash differently in
-    /// hash-based collections.
+    /// Hash is built from the id, name, template and dynamic flag, which Equals compares exactly,
+    /// so two instances that are Equals hash alike.
     /// </summary>
     public override int GetHashCode()
     {
-        return base.GetHashCode();
+        return System.HashCode.Combine(Id, Name, TemplateId, IsDynamic);
     }
 }
 
@@ -146,7 +146,7 @@ public class ReportOffsetAddressModel
 
     public override int GetHashCode()
     {
-        return base.GetHashCode();
+        return System.HashCode.Combine(RowOffset, ColumnOffset);
     }
 
     /// <summary>
