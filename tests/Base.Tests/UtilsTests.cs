@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Talvezo.DotNet.Utils;
@@ -45,6 +46,13 @@ namespace Base.Tests
             Assert.Equal("AB", queue.Dequeue().Key);
             Assert.False(queue.Exists("AB"));
             Assert.Equal(1, queue.Count());
+
+            // A key queued twice stays until its last item is dequeued.
+            queue.Enqueue(new Item { Key = "cd" });
+            queue.Dequeue();
+            Assert.True(queue.Exists("CD"));
+            queue.Dequeue();
+            Assert.False(queue.Exists("cd"));
         }
 
         [Fact]
@@ -73,6 +81,41 @@ namespace Base.Tests
             Assert.Equal(2, rows.Count);
             Assert.Equal("y", rows[1][1]?.ToString());
             File.Delete(file);
+        }
+
+        [Fact]
+        public void JsonRowStream_ReadsValuesAcrossTheBufferEnd_AndDataBeforeFields()
+        {
+            (string Field, List<List<object>> Rows) Read(string json, int? bufferSize = null)
+            {
+                var file = Path.GetTempFileName();
+                File.WriteAllText(file, json);
+                try
+                {
+                    var read = Task.Run(() =>
+                    {
+                        using var stream = new JsonRowStream<List<Dictionary<string, string>>, List<object>>(file, bufferSize);
+                        return (stream.ReadFields()[0]["name"], stream.ReadNextBatch());
+                    });
+                    Assert.True(read.Wait(TimeSpan.FromSeconds(20)), "the read did not end");
+                    return read.Result;
+                }
+                finally
+                {
+                    File.Delete(file);
+                }
+            }
+
+            string a = new string('a', 5000), b = new string('b', 15000);
+            // A long cell that crosses the end of a 16 KB buffer.
+            var crossing = Read("{\"fields\":[{\"name\":\"f\"}],\"data\":[[\"" + a + "\"],[\"" + b + "\"]]}", 16384);
+            Assert.Equal(new object[] { a, b }, crossing.Rows.Select(r => r[0]));
+            // Fields that cross the buffer end.
+            var deep = Read("{\"pad\":\"" + new string('p', 12000) + "\",\"fields\":[{\"name\":\"" + a + "\"}],\"data\":[[1]]}", 16384);
+            Assert.Equal((a, 1L), (deep.Field, deep.Rows.Single()[0]));
+            // The data before the fields.
+            var first = Read("{\"data\":[[1,\"x\"],[2,\"y\"]],\"fields\":[{\"name\":\"f\"}]}");
+            Assert.Equal(("f", "1x,2y"), (first.Field, string.Join(",", first.Rows.Select(r => $"{r[0]}{r[1]}"))));
         }
     }
 }
