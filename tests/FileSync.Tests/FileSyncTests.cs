@@ -223,13 +223,16 @@ namespace FileSync.Tests
                     Assert.True(Temp.WaitUntil(() => service.Row(u)?.Status == SyncStatus.NotStarted));
 
                     // A folder renamed: its ini follows, the server gets the same location under the
-                    // new path, and the old folder's rows go.
+                    // new path, and the old folder's rows go, not those of a folder whose name it begins.
+                    var sibling = Path.Combine(sub + "-keep", "k.xlsx");
+                    service.Context.FilesDao.AddOrUpdate(DBFile.Create(sibling, SyncStatus.Completed, 3, DateTime.UtcNow, DateTime.UtcNow));
                     var sub2 = sub + "2";
                     Directory.Move(sub, sub2);
                     var key = service.Context.MachineKey;
                     Assert.True(Temp.WaitUntil(() => ReceivedArray(backend, "locations", key).Any(l => (string)l["uuid"] == "loc-2" && (string)l["path"] == sub2)));
                     Assert.Equal(("loc-2", sub2), (SyncFileConfig.GetConfig(sub2).FolderID, SyncFileConfig.GetConfig(sub2).Directory));
                     Assert.True(Temp.WaitUntil(() => service.Row(s) == null));
+                    Assert.NotNull(service.Row(sibling));
                     Assert.Equal(1, backend.Received("uploads").Count(f => f.EndsWith("_u.xlsx")));
                 }
             }
