@@ -85,6 +85,21 @@ namespace AddinLibrary.Tests
         }
 
         [Fact]
+        public void ForceChangeFormulaOnATextRangeReentersItsFormulasOnly()
+        {
+            var ws = NewSheet();
+            ws.Range["A1"].Formula = "=1+1";
+            ws.Range["A2"].Value = "x";
+            Range block = ws.Range["A1:A2"];
+            block.NumberFormat = "@";
+
+            Assert.True(block.ForceChangeFormula());
+            Assert.Equal("x", ws.Range["A2"].Value);
+            Assert.Equal("=1+1 ", ws.Range["A1"].Formula);
+            Assert.Equal("@", ws.Range["A1"].NumberFormat);
+        }
+
+        [Fact]
         public void TryGetFormulaFindsFunctionWithEnoughOperands()
         {
             var ws = NewSheet();
