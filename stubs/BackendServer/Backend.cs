@@ -1,7 +1,7 @@
 // Stand-in for the product's backend server: one dispatcher with a case per path the programs in
-// this repo call (002 Urls, 009 CommonOperations, 012 ServiceUtils, 015 FileWatcherBase,
-// CommandsListenerLogic, ServerLogsManager, FeatureFlags, 008 SQLWatcher, 022 MidaLorToAllService,
-// 018 UpgradeVersion). Reply shapes follow the model classes of 002 and 016.
+// this repo call (SyncInterfaces Urls, VelnoFen CommonOperations, ServiceUtils, WELRAREX FileWatcherBase,
+// CommandsListenerLogic, ServerLogsManager, FeatureFlags, Talvezo SQLWatcher, SyncToAll MidaLorToAllService,
+// UpdaterBLCommands UpgradeVersion). Reply shapes follow the model classes of SyncInterfaces and SyncToAllServiceCommonModels.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -40,7 +40,7 @@ namespace BackendServer
             _port = port;
             Store = new Store(stateDir);
             _authorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password));
-            // DRFileSyncApp (004) sends no Basic header: it carries the add-in's web session as cookies
+            // DRFileSyncApp (ZaldeNia) sends no Basic header: it carries the add-in's web session as cookies
             _session = password;
         }
 
@@ -98,12 +98,12 @@ namespace BackendServer
                 case "GET health":
                     return Reply.Text(200, "OK");
 
-                // 009 CommonOperations.DoLogin: {MachineKey, ..., DeviceType} -> {"permissions":[...]}
+                // VelnoFen CommonOperations.DoLogin: {MachineKey, ..., DeviceType} -> {"permissions":[...]}
                 case "POST api/badge/login":
                     Store.Write(Store.Received("login", Store.Stamp() + ".json"), text);
                     return Reply.Json(Store.ReadOrNull(Store.Seed("login.json")) ?? "{\"permissions\":[]}");
 
-                // 012 ServiceUtils / 010 FoldersConfiguration: [ServerDirectory]; PUT needs a non-empty 2xx body
+                // ServiceUtils / FileSyncAgent FoldersConfiguration: [ServerDirectory]; PUT needs a non-empty 2xx body
                 case "GET api/badge/*/directories_v2":
                     return Reply.Json(Store.ReadOrNull(Store.Received("directories", Uri.UnescapeDataString(arg) + ".json"))
                                       ?? Store.ReadOrNull(Store.Seed("directories.json")) ?? "[]");
@@ -114,7 +114,7 @@ namespace BackendServer
                     Store.Write(Store.Received("directories_status", Store.Stamp() + ".json"), text);
                     return Reply.Json(text == "" ? "{}" : text);
 
-                // 015 FileWatcherBase: GET -> [SyncLocation]; POST SetSyncLocations{machine_id, locations} in pages
+                // WELRAREX FileWatcherBase: GET -> [SyncLocation]; POST SetSyncLocations{machine_id, locations} in pages
                 case "GET api/documents/locations":
                     return Reply.Json(Store.ReadOrNull(Store.Received("locations", query["machine_id"] + ".json"))
                                       ?? Store.ReadOrNull(Store.Seed("locations.json")) ?? "[]");
@@ -138,7 +138,7 @@ namespace BackendServer
                     return Reply.Json(reply);
                 }
 
-                // MidaLorBase uploads (015 SoltaZo, 008 SQLSyncer): multipart -> CreateDocumentResponse
+                // MidaLorBase uploads (WELRAREX SoltaZo, Talvezo SQLSyncer): multipart -> CreateDocumentResponse
                 case "POST api/documents/sync_upload_version":
                     return Reply.Json(Upload(query, contentType, body));
                 case "GET api/documents/check_document_by_location_uuid":
@@ -160,7 +160,7 @@ namespace BackendServer
                     Store.Write(Store.Received("relocate", Store.Stamp() + ".json"), text);
                     return Reply.Json("{}");
 
-                // 015 FileWatcherBase.DoTestDownloadUpload: [{url, desc, md5}], then a multipart "test_file"
+                // WELRAREX FileWatcherBase.DoTestDownloadUpload: [{url, desc, md5}], then a multipart "test_file"
                 case "GET api/get_test_download_files":
                     return Reply.Json(TestDownloadFiles());
                 case "POST api/test_upload":
@@ -170,19 +170,19 @@ namespace BackendServer
                     }
                     return Reply.Json("{}");
 
-                // 015 ServerLogsManager: ServerLogs{machine_id, machine_host, device_type, logs:[...]}
+                // WELRAREX ServerLogsManager: ServerLogs{machine_id, machine_host, device_type, logs:[...]}
                 case "POST api/logs/add_log":
                     Store.Write(Store.Received("logs", Store.Stamp() + ".json"), text);
                     return Reply.Json("{}");
 
-                // 015 CommandsListenerLogic: {client_code, commands_cache_id} -> PollingResponse
+                // WELRAREX CommandsListenerLogic: {client_code, commands_cache_id} -> PollingResponse
                 case "POST api/badge/polling_cache_commands":
                     return Reply.Json(HandOutCommands());
                 case "PUT api/badge/commands/*":
                     Store.Write(Store.Received("command_results", arg + ".json"), text);
                     return Reply.Json(text == "" ? "{}" : text);
 
-                // 008 SQLWatcher
+                // Talvezo SQLWatcher
                 case "POST api/data_integrations/queries/*/render":
                 {
                     Store.Write(Store.Received("render", arg + "_" + Store.Stamp() + ".json"), text);
@@ -202,7 +202,7 @@ namespace BackendServer
                     return sas != null ? Reply.Json(new JObject { ["outbox_sas"] = sas.Trim() }) : Reply.Text(404, "no seed/outbox_sas.txt");
                 }
 
-                // 015 FeatureFlags.SyncServerBackendApiClient
+                // WELRAREX FeatureFlags.SyncServerBackendApiClient
                 case "GET api/feature-flags/context":
                     return Reply.Json(Store.ReadOrNull(Store.Seed("feature_flags_context.json"))
                                       ?? "{\"context\":{\"deployment\":\"local\",\"organizationId\":\"1\",\"userId\":\"1\"},\"jwt\":\"stand-in\"}");
@@ -217,7 +217,7 @@ namespace BackendServer
                     return Reply.Json(flags);
                 }
 
-                // Plain download of a seeded file (018 UpgradeVersion installer, test downloads)
+                // Plain download of a seeded file (UpdaterBLCommands UpgradeVersion installer, test downloads)
                 case "GET files/*":
                 {
                     var file = Store.Seed("files", Uri.UnescapeDataString(arg));

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace AddinLibrary.Tests
 {
-    /// <summary>013 agent channel jobs that need no workbook: parsing, paging, skill text, guards, ledgers.</summary>
+    /// <summary>AddinInterfaces agent channel jobs that need no workbook: parsing, paging, skill text, guards, ledgers.</summary>
     public class AgentChannelTests
     {
         [Fact]

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace AddinLibrary.Tests
 {
-    /// <summary>013 CommandDispatcher.Execute as a transport calls it, with the host's parts handed in.</summary>
+    /// <summary>AddinInterfaces CommandDispatcher.Execute as a transport calls it, with the host's parts handed in.</summary>
     public class CommandDispatcherTests
     {
         static CommandDispatcherTests() => ExcelStandIn.Init();

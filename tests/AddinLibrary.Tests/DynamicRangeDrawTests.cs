@@ -12,7 +12,7 @@ using Xunit;
 
 namespace AddinLibrary.Tests
 {
-    /// <summary>013 dynamic ranges as the add-in creates, refreshes and zero-suppresses them, on a stand-in workbook.</summary>
+    /// <summary>AddinInterfaces dynamic ranges as the add-in creates, refreshes and zero-suppresses them, on a stand-in workbook.</summary>
     [Collection("ExcelFeatureFlags")]
     public class DynamicRangeDrawTests
     {

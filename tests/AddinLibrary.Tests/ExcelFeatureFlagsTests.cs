@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AddinLibrary.Tests
 {
-    /// <summary>023 feature flags: the host wires a lookup with Initialize, the Is...Enabled reads follow it.</summary>
+    /// <summary>ExcelExtensions feature flags: the host wires a lookup with Initialize, the Is...Enabled reads follow it.</summary>
     [Collection("ExcelFeatureFlags")]
     public class ExcelFeatureFlagsTests
     {

@@ -13,7 +13,7 @@ using PowerPointPresentation = Microsoft.Office.Interop.PowerPoint.Presentation;
 
 namespace AddinLibrary.Tests
 {
-    /// <summary>023 jobs around the host: selection, application settings, PowerPoint parts, name and formula helpers.</summary>
+    /// <summary>ExcelExtensions jobs around the host: selection, application settings, PowerPoint parts, name and formula helpers.</summary>
     public class ExcelHostTests
     {
         static ExcelHostTests() => ExcelStandIn.Init();

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace AddinLibrary.Tests
 {
-    /// <summary>023 RangeExtensions on a stand-in workbook (Book1/Sheet1).</summary>
+    /// <summary>ExcelExtensions RangeExtensions on a stand-in workbook (Book1/Sheet1).</summary>
     [Collection("ExcelFeatureFlags")]
     public class ExcelRangeTests
     {

@@ -7,7 +7,7 @@ using Talvezo.DotNet.Utils.Logging;
 
 namespace AddinLibrary.Tests
 {
-    /// <summary>The 023 tests' host: a logger (the add-in host starts one) and a new stand-in workbook.</summary>
+    /// <summary>The ExcelExtensions tests' host: a logger (the add-in host starts one) and a new stand-in workbook.</summary>
     internal static class ExcelStandIn
     {
         static ExcelStandIn() => LogHelper.InitLogger("AddinLibrary.Tests", Path.GetTempPath());

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AddinLibrary.Tests
 {
-    /// <summary>023 workbook, worksheet, name, table, sort, filter and protection jobs on a stand-in workbook.</summary>
+    /// <summary>ExcelExtensions workbook, worksheet, name, table, sort, filter and protection jobs on a stand-in workbook.</summary>
     public class ExcelWorkbookTests
     {
         static ExcelWorkbookTests() => ExcelStandIn.Init();

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AddinLibrary.Tests
 {
-    /// <summary>013 Excel wrappers (the seam over named ranges, cells and columns) on the stand-in workbook.</summary>
+    /// <summary>AddinInterfaces Excel wrappers (the seam over named ranges, cells and columns) on the stand-in workbook.</summary>
     public class ExcelWrapperTests
     {
         static ExcelWrapperTests() => ExcelStandIn.Init();

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace AddinLibrary.Tests
 {
-    /// <summary>013 forecast module design: the month and formula names of a dynamic range's forecast module.</summary>
+    /// <summary>AddinInterfaces forecast module design: the month and formula names of a dynamic range's forecast module.</summary>
     public class ForecastModuleDesignTests
     {
         private readonly DrawHost _host = new DrawHost();

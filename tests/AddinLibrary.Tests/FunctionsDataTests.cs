@@ -15,7 +15,7 @@ using Xunit;
 
 namespace AddinLibrary.Tests
 {
-    /// <summary>013 functions data processing: a server response turned into a formula widget's data, and its timing.</summary>
+    /// <summary>AddinInterfaces functions data processing: a server response turned into a formula widget's data, and its timing.</summary>
     public class FunctionsDataTests
     {
         static FunctionsDataTests() => ExcelStandIn.Init();

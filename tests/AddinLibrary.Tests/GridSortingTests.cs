@@ -6,7 +6,7 @@ using Xunit;
 
 namespace AddinLibrary.Tests
 {
-    /// <summary>013 grid sorting of a text field (natural order by default) and the calculate-mode names.</summary>
+    /// <summary>AddinInterfaces grid sorting of a text field (natural order by default) and the calculate-mode names.</summary>
     public class GridSortingTests
     {
         private static readonly List<string> Values = new List<string> { "Item 10", "item 2", "Item 1", "Beta" };

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AddinLibrary.Tests
 {
-    /// <summary>013 legacy table header names: the table widget names on a table's header cells, read from the workbook.</summary>
+    /// <summary>AddinInterfaces legacy table header names: the table widget names on a table's header cells, read from the workbook.</summary>
     public class LegacyTableHeaderNamesTests
     {
         private readonly DrawHost _host = new DrawHost();

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace AddinLibrary.Tests
 {
-    /// <summary>013 publish objects (a range or a chart marked for publishing) as the add-in creates, finds, moves and removes them.</summary>
+    /// <summary>AddinInterfaces publish objects (a range or a chart marked for publishing) as the add-in creates, finds, moves and removes them.</summary>
     public class PublishObjectDrawTests
     {
         private readonly DrawHost _host = new DrawHost();

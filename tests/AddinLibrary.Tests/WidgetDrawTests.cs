@@ -13,7 +13,7 @@ using Xunit;
 
 namespace AddinLibrary.Tests
 {
-    /// <summary>013 table widgets as the add-in draws and clears them, on a stand-in workbook.</summary>
+    /// <summary>AddinInterfaces table widgets as the add-in draws and clears them, on a stand-in workbook.</summary>
     [Collection("ExcelFeatureFlags")]
     public class WidgetDrawTests
     {

@@ -70,7 +70,7 @@ namespace AppSync.Tests
         }
     }
 
-    /// <summary>004's application context, storing under a test folder instead of the user's.</summary>
+    /// <summary>ZaldeNia's application context, storing under a test folder instead of the user's.</summary>
     internal sealed class TestAppContext : ApplicationContext
     {
         private readonly string _dir = Temp.NewDir("app");

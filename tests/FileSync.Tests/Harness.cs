@@ -156,7 +156,7 @@ namespace FileSync.Tests
         }
     }
 
-    /// <summary>A client of the service's named pipe (021 ClientPipe), keeping every message it gets.</summary>
+    /// <summary>A client of the service's named pipe (TalvezoDotNetWinUtils ClientPipe), keeping every message it gets.</summary>
     internal sealed class PipeTalk : IDisposable
     {
         private readonly ClientPipe _pipe;

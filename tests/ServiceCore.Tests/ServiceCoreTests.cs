@@ -106,7 +106,7 @@ namespace ServiceCore.Tests
                 NotifyMessage handled = null;
                 handler.AfterMessageHandler += m => handled = m;
 
-                // What 020's WorkingDirectoryPermission tester sends, under the message's wire name.
+                // What EnvTestTesters's WorkingDirectoryPermission tester sends, under the message's wire name.
                 var request = JsonUtils.Serialize(NotifyMessage.Create("42", NotifyMessageType.WorkingDirectoryPermissionRequest));
                 Assert.Contains("\"TestWorkingDirPermission\"", request);
                 Assert.True(handler.OnMessage(request, 3));

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SqlSync.Tests
 {
-    // 008 DriverLoader over Drivers/<folder>/driver.json folders.
+    // Talvezo DriverLoader over Drivers/<folder>/driver.json folders.
     public class DriverLoaderTests
     {
         [Fact]

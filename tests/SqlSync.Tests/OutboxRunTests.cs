@@ -19,14 +19,14 @@ using Xunit;
 namespace SqlSync.Tests
 {
     // Outbox runs through the service (SyncNow / SQLWatcher, the SAS minted at the stand-in, the driver in its own
-    // AppDomain, OutboxRun, 003's sink) into azurite, which the driver setting OutboxBlobEndpoint points at.
+    // AppDomain, OutboxRun, TalvezoSyncToAllDriversOutbox's sink) into azurite, which the driver setting OutboxBlobEndpoint points at.
     [Collection("SyncToAll service")]
     public class OutboxRunTests
     {
         private const string Key = "k3y-for-the-outbox-run-tests_0123456789";
         private const string Spec = "{\"script\":\"export\",\"params\":{\"Month\":\"202401\"},\"from\":\"20240101\",\"to\":\"20240131\"}";
 
-        private static readonly string Shipped = Path.GetFullPath(Path.Combine(TestDrivers.Bin, "..", "..", "..", "..", "..", "022_SyncToAll", "bin",
+        private static readonly string Shipped = Path.GetFullPath(Path.Combine(TestDrivers.Bin, "..", "..", "..", "..", "..", "SyncToAll", "bin",
             new DirectoryInfo(TestDrivers.Bin).Parent.Name, "net48", "Drivers", "FilesOnPrem"));
 
         private static string Hmac(string line, string content = "")
@@ -35,7 +35,7 @@ namespace SqlSync.Tests
                 return string.Concat(hmac.ComputeHash(Encoding.UTF8.GetBytes(line + content)).Select(b => b.ToString("x2")));
         }
 
-        // Drivers/FilesOnPrem as 022's build ships it, with an administrator's profile.json, and SAPOnPrem (PagesDriver).
+        // Drivers/FilesOnPrem as SyncToAll's build ships it, with an administrator's profile.json, and SAPOnPrem (PagesDriver).
         private static string Drivers(string profile)
         {
             var root = Harness.TempDir("drivers");
@@ -153,7 +153,7 @@ namespace SqlSync.Tests
     }
 
     // An outbox driver under the SAPOnPrem type (the platform mints a SAS for outbox types only; no SAP driver is in
-    // the repo): it hands out 003's sink and writes the rendered spec as its request, one page and one file.
+    // the repo): it hands out TalvezoSyncToAllDriversOutbox's sink and writes the rendered spec as its request, one page and one file.
     public sealed class PagesDriver : IOutboxDriver, IOutboxSinkFactory
     {
         public const string Page = "[{\"id\":1}]", File = "a,b\n1,2\n";

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace SqlSync.Tests
 {
-    // The SQL sync service (022 + 008) as Program joins it, against the backend stand-in and a SQLite ODBC source.
+    // The SQL sync service (SyncToAll + Talvezo) as Program joins it, against the backend stand-in and a SQLite ODBC source.
     // One class, so its tests run one at a time: they share the process-wide driver loader (so does OutboxRunTests).
     [Collection("SyncToAll service")]
     public class SyncToAllServiceTests

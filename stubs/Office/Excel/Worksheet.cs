@@ -338,7 +338,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic ChartTitle => HasTitle ? _title : throw A1.Fail("Unable to get the ChartTitle property of the Chart class");
     }
 
-    /// <summary>A chart's title (Excel's ChartTitle; 023 declares that interface name itself).</summary>
+    /// <summary>A chart's title (Excel's ChartTitle; ExcelExtensions declares that interface name itself).</summary>
     public sealed class ChartTitleStandIn
     {
         public string Text { get; set; } = "Chart Title";
