@@ -1,6 +1,7 @@
 using WELRAREX;
 using Talvezo.DotNet.Utils;
 using Talvezo.DotNet.Utils.Logging;
+using Talvezo.DotNet.Utils.Date;
 using System;
 using System.Windows.Forms;
 using SyncInterfaces.Interfaces;
@@ -22,7 +23,7 @@ namespace CalsaTra
             AppContext = cntx;
             _updater = new UpdaterLogic {AppContext = AppContext, SyncSQLAppContext = sqlSyncContext};
 
-            _tickTimer.Interval = 60000;
+            _tickTimer.Interval = DateUtils.MillisecondsInMinute;
             _tickTimer.Enabled = false;
             // One-shot timer, so ticks never overlap; Tick re-arms it in finally once each run
             // completes.

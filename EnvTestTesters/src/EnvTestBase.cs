@@ -1,4 +1,5 @@
 using Talvezo.DotNet.Utils.Logging;
+using Talvezo.DotNet.Utils.Date;
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;
 using System.Threading;
@@ -18,7 +19,7 @@ namespace EnvTest.Testers
         /// <summary>
         /// Milliseconds; used both for the pipe wait and for the outer timeout race.
         /// </summary>
-        public virtual int TimeoutMilli { get; set; } = 60000;
+        public virtual int TimeoutMilli { get; set; } = DateUtils.MillisecondsInMinute;
         public object ExtraParamToSend { get; set; }
         public EnvTestResult LastResult { get; set; }
         public string Name { get; set; }

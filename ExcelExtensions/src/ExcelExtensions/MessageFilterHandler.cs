@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Talvezo.DotNet.Utils.Logging;
+using Talvezo.DotNet.Utils.Date;
 
 namespace ExcelExtensions
 {
@@ -146,8 +147,8 @@ namespace ExcelExtensions
             {
                 LogHelper.Info(String.Format("IOleMessageFilter->MessagePending: dwPendingType={0} hTaskCallee={1} dwTickCount={2}",((PENDINGTYPE)dwPendingType).ToString(), hTaskCallee, dwTickCount));
             }
-            // Gives up after 300000 ms, about 5 minutes, even when nothing cancelled the token.
-            if ((this._cts != null && this._cts.IsCancellationRequested) || dwTickCount > 300000)
+            // Gives up after 5 minutes, even when nothing cancelled the token.
+            if ((this._cts != null && this._cts.IsCancellationRequested) || dwTickCount > DateUtils.MillisecondsIn5Minutes)
             {
                 return (int)PENDINGMSG.PENDINGMSG_CANCELCALL;
             }

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using SyncInterfaces.Interfaces;
 using SyncInterfaces.Models;
 using Talvezo.DotNet.Utils.IO;
+using Talvezo.DotNet.Utils.Date;
 
 namespace WELRAREX.CommandsLogic
 {
@@ -18,7 +19,7 @@ namespace WELRAREX.CommandsLogic
     /// </summary>
     public abstract class CommandsBase : IUpdateCommand
     {
-        public virtual int TimeoutMilli { get; set; } = 60000;
+        public virtual int TimeoutMilli { get; set; } = DateUtils.MillisecondsInMinute;
 
         protected abstract MultiParamResult OnDoTask(string args);
         public CommandData CommandData { get; set; }

@@ -28,7 +28,7 @@ namespace WELRAREX.FileWatchers
         private readonly System.Timers.Timer _serverFilesSyncTimer;
         private readonly Timer _localFilesPollingTimer;
         private static readonly int DEFAULT_FILES_POLLING_INTERVAL_MILLI = 30000;
-        protected static int DEFAULT_SERVER_POLLING_INTERVAL_MILLI = 60000;
+        protected static int DEFAULT_SERVER_POLLING_INTERVAL_MILLI = DateUtils.MillisecondsInMinute;
         protected static int FAST_SERVER_POLLING_INTERVAL_MILLI = 3000;
 
         public override event FileSystemEventHandler FileRenamed;
