@@ -90,17 +90,16 @@ namespace ExcelExtensions
                     if (!RangeExtensions.IsNullOrEmpty(selection))
                     {
                         var valid = true;
-                        var currentRange = selection as Range;
                         if (_cellsSelectionValidator != null)
                         {
-                            valid = _cellsSelectionValidator(currentRange, ref errMsg);
+                            valid = _cellsSelectionValidator(selection, ref errMsg);
                         }
 
                         // An invalid range leaves the address empty while errMsg carries the
                         // reason, so the handler still fires when only the message changes.
                         if (valid)
                         {
-                            currentAddress = currentRange.TryGetAddress();
+                            currentAddress = selection.TryGetAddress();
                         }
                     }
                 }
@@ -152,7 +151,7 @@ namespace ExcelExtensions
                         Range selection = _application.Selection as Range;
                         if (!RangeExtensions.IsNullOrEmpty(selection))
                         {
-                            res = new SelectedRange(selection as Range);
+                            res = new SelectedRange(selection);
                         }
                     }
                 }
