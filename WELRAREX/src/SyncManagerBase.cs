@@ -455,7 +455,7 @@ namespace WELRAREX
                 return false;
             }
 
-            IFileSync fileSync = new SoltaZo()
+            IFileSync fileSync = new FileSyncer()
             {
                 AppContext = this.AppContext,
                 FileSyncRequest = r,

@@ -138,7 +138,7 @@ namespace BackendServer
                     return Reply.Json(reply);
                 }
 
-                // MidaLorBase uploads (WELRAREX SoltaZo, Talvezo SQLSyncer): multipart -> CreateDocumentResponse
+                // MidaLorBase uploads (WELRAREX FileSyncer, Talvezo SQLSyncer): multipart -> CreateDocumentResponse
                 case "POST api/documents/sync_upload_version":
                     return Reply.Json(Upload(query, contentType, body));
                 case "GET api/documents/check_document_by_location_uuid":

@@ -135,7 +135,7 @@ namespace ServiceCore.Tests
             Assert.InRange((manager.NextTry(item).Value - DateTime.UtcNow).TotalSeconds, 7199, 7200);
 
             // A file the server holds locked is not tried again.
-            item.FillResult(new SoltaZo { Result = SyncResult.FileLockedByServer });
+            item.FillResult(new FileSyncer { Result = SyncResult.FileLockedByServer });
             Assert.Null(manager.NextTry(item));
         }
     }

@@ -13,7 +13,7 @@ namespace SQLSyncBL
     /// Uploads one exported query result file, adding integration flags, tags and query id to the
     /// form.
     /// </summary>
-    public class SQLSyncer : SoltaZo
+    public class SQLSyncer : FileSyncer
     {
         public override bool InitSync()
         {

@@ -119,7 +119,7 @@ namespace WELRAREX.Syncers
         }
 
         /// <summary>
-        /// Unlike SoltaZo, this checks neither the directory, the file nor the FolderID; it only
+        /// Unlike FileSyncer, this checks neither the directory, the file nor the FolderID; it only
         /// initializes the Excel supply.
         /// </summary>
         public override bool InitSync()

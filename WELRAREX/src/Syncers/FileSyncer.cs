@@ -12,7 +12,7 @@ namespace WELRAREX.Syncers
     /// Checks in this order before uploading: directory, file, FolderID, then Excel init. The first
     /// failure sets the matching Result.
     /// </summary>
-    public class SoltaZo : MidaLorBase
+    public class FileSyncer : MidaLorBase
     {
 
         public override bool InitSync()
