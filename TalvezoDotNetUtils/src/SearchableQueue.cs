@@ -53,8 +53,9 @@ namespace Talvezo.DotNet.Utils
             lock (_lock)
             {
                 // A key that is already there is counted once more, and the item is still queued.
-                _index.TryGetValue(item.GetKey(), out var count);
-                _index[item.GetKey()] = count + 1;
+                var key = item.GetKey();
+                _index.TryGetValue(key, out var count);
+                _index[key] = count + 1;
                 _queue.Enqueue(item);
             }
         }
