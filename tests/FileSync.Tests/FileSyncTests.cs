@@ -79,6 +79,24 @@ namespace FileSync.Tests
         }
 
         [Fact]
+        public void Start_LocationsRefused_GivesUpOnThemWhenStopped()
+        {
+            using (var backend = new StandIn { FailLocations = true })
+            {
+                backend.Seed("directories.json", Folders(AutoSyncFolder(1, Temp.NewDir("watch"))));
+                using (var service = new SyncService(backend))
+                {
+                    var start = Task.Run(() => service.Start());
+                    Assert.True(Temp.WaitUntil(() => backend.LocationAttempts > 0));
+                    service.Stop();
+                    // The refused page is not sent again and again: the start ends.
+                    Assert.True(start.Wait(30000));
+                    Assert.True(backend.LocationAttempts <= 3);
+                }
+            }
+        }
+
+        [Fact]
         public void Start_WithoutServerFolders_TakesTheLegacyFolderFile_AndDeletesIt()
         {
             using (var backend = new StandIn())

@@ -23,8 +23,8 @@ namespace FileSync.Tests
 {
     /// <summary>
     /// The backend stand-in (stubs/BackendServer) served from the test process on a free loopback
-    /// port. While FailUploads is set, uploads get a 500 before reaching it. FilePolls counts the
-    /// file polls it answers.
+    /// port. While FailUploads (FailLocations) is set, uploads (posted locations) get a 500 before
+    /// reaching it. FilePolls counts the file polls it answers.
     /// </summary>
     internal sealed class StandIn : IDisposable
     {
@@ -32,7 +32,9 @@ namespace FileSync.Tests
         public readonly string Dir = Temp.NewDir("backend");
         public readonly int Port = FreePort();
         public volatile bool FailUploads;
+        public volatile bool FailLocations;
         public int UploadAttempts;
+        public int LocationAttempts;
         public int FilePolls;
 
         public StandIn(string user = "sync", string password = "pw")
@@ -47,10 +49,12 @@ namespace FileSync.Tests
                     HttpListenerContext c;
                     try { c = _listener.GetContext(); } catch { return; }
                     if (c.Request.Url.AbsolutePath.Contains("sync_service_polling")) Interlocked.Increment(ref FilePolls);
-                    if (c.Request.Url.AbsolutePath.Contains("sync_upload_version"))
+                    var upload = c.Request.Url.AbsolutePath.Contains("sync_upload_version");
+                    var locations = c.Request.HttpMethod == "POST" && c.Request.Url.AbsolutePath.EndsWith("api/documents/locations");
+                    if (upload || locations)
                     {
-                        Interlocked.Increment(ref UploadAttempts);
-                        if (FailUploads)
+                        Interlocked.Increment(ref upload ? ref UploadAttempts : ref LocationAttempts);
+                        if (upload ? FailUploads : FailLocations)
                         {
                             c.Request.InputStream.CopyTo(Stream.Null);
                             c.Response.StatusCode = 500;

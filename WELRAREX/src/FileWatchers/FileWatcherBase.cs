@@ -931,7 +931,7 @@ namespace WELRAREX.FileWatchers
                     }
 
                     // Each page gets up to 5 attempts, 10 seconds apart, while not ended. If all
-                    // fail, an error log entry is queued for the server.
+                    // fail, an error log entry is queued for the server and the update fails.
                     if (!Retry.DoWithRetry(IsSuccess, DateUtils.Seconds10, 5, _ => !_ended))
                     {
                         AppContext.LogsManager?.Add(new ServerLog()
@@ -939,7 +939,7 @@ namespace WELRAREX.FileWatchers
                             action = ServerLogs.ERROR_LOG,
                             text = $"/api/documents/locations error. (POST). code={httpStatusCode}"
                         });
-
+                        return false;
                     }
                 }
 
