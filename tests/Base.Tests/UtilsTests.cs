@@ -75,11 +75,24 @@ namespace Base.Tests
             var file = Path.GetTempFileName();
             await new StreamingRowsJsonWriter(input, bufferSize: chunk.Length).WriteJsonAsync(file);
 
-            using var stream = new JsonRowStream<List<Dictionary<string, string>>, List<object>>(file);
-            Assert.Equal("a", stream.ReadFields()[0]["name"]);
-            var rows = stream.ReadNextBatch();
-            Assert.Equal(2, rows.Count);
-            Assert.Equal("y", rows[1][1]?.ToString());
+            void AssertMerged()
+            {
+                using var stream = new JsonRowStream<List<Dictionary<string, string>>, List<object>>(file);
+                Assert.Equal("a", stream.ReadFields()[0]["name"]);
+                var rows = stream.ReadNextBatch();
+                Assert.Equal(2, rows.Count);
+                Assert.Equal("y", rows[1][1]?.ToString());
+            }
+            AssertMerged();
+
+            // Both objects in one read, the first with its data before its fields.
+            var dataFirst = "{\"data\":[[1,\"x\"]],\"fields\":[{\"name\":\"a\"}]}\n";
+            await new StreamingRowsJsonWriter(new MemoryStream(Encoding.UTF8.GetBytes(dataFirst + chunk.Replace("x", "y").Replace("[1,", "[2,")))).WriteJsonAsync(file);
+            AssertMerged();
+
+            // An object cut off at the end of the input is an error, not a shorter file.
+            await Assert.ThrowsAnyAsync<System.Text.Json.JsonException>(() =>
+                new StreamingRowsJsonWriter(new MemoryStream(Encoding.UTF8.GetBytes(chunk + chunk.Substring(0, 20)))).WriteJsonAsync(file));
             File.Delete(file);
         }
 

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 
@@ -69,15 +71,15 @@ public class StreamingRowsJsonWriter
             {
                 leftover.Write(buffer, 0, bytesRead);
 
-                // Parse succeeds only when the whole buffer is exactly one document. Bytes of the
-                // next object in the same buffer make it fail, so that data waits until the buffer
-                // parses on its own.
+                // Each pass takes the first complete document off the buffer; bytes of the next
+                // object in the same buffer stay there for the next pass.
                 while (TryParseJsonObject(leftover, out JsonDocument? doc))
                 {
                     if (doc == null) break;
 
                     var root = doc.RootElement;
-                    foreach (var prop in root.EnumerateObject())
+                    // fields is taken before data, so it is written first whatever its place.
+                    foreach (var prop in root.EnumerateObject().OrderBy(p => p.Name != _fieldsProperty))
                     {
                         // fields that show up in later objects are ignored, so only the first
                         // occurrence is written.
@@ -119,6 +121,10 @@ public class StreamingRowsJsonWriter
                 }
             }
 
+            // Bytes left that never formed a whole document are truncated or malformed input.
+            if (Encoding.UTF8.GetString(leftover.ToArray()).Trim().Length > 0)
+                throw new JsonException("The input ends with an incomplete or invalid JSON object.");
+
             // If no data property was ever seen, the output holds only fields, or is an empty
             // object.
             if (dataStarted)
@@ -138,16 +144,20 @@ public class StreamingRowsJsonWriter
 
 
     /// <summary>
-    /// Succeeds only when the buffered bytes form a complete JSON document; after that it clears
-    /// the buffer. On failure the bytes are kept for the next read.
+    /// Succeeds when the buffered bytes start with a complete JSON document; after that only the
+    /// bytes after it stay in the buffer. On failure the bytes are kept for the next read.
     /// </summary>
     private static bool TryParseJsonObject(MemoryStream leftover, out JsonDocument? doc)
     {
         doc = null;
         try
         {
-            doc = JsonDocument.Parse(leftover.ToArray());
-            leftover.SetLength(0); // reset buffer
+            var bytes = leftover.ToArray();
+            var reader = new Utf8JsonReader(bytes, isFinalBlock: false, state: default);
+            if (!JsonDocument.TryParseValue(ref reader, out doc))
+                return false;
+            leftover.SetLength(0); // keep only what follows the document
+            leftover.Write(bytes, (int)reader.BytesConsumed, bytes.Length - (int)reader.BytesConsumed);
             return true;
         }
         catch (JsonException)
