@@ -250,8 +250,9 @@ public static class ServiceUtils {
 		if (Directory.Exists(payloadDir)) {
 			try {
 				var targetPayloadZip = Path.Combine(payloadDir, "payloads.zip");
-				var payloadfiles = Directory.GetFiles(payloadDir, "*.*").ToList();
+				// The zip of an earlier bundle is deleted before the files are listed.
 				FilesUtils.SafeDeleteFile(targetPayloadZip);
+				var payloadfiles = Directory.GetFiles(payloadDir, "*.*").ToList();
 				CompressUtils.ZipFiles(payloadfiles.ToArray(), targetPayloadZip);
 				files.Add(targetPayloadZip);
 			} catch { };

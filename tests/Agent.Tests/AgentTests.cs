@@ -277,6 +277,10 @@ namespace Agent.Tests
                 // The agent runs in the service's folder, beside the service's config.
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, context.SyncAppDotNetConfig), Path.Combine(context.WorkingDir, context.SyncAppDotNetConfig));
                 File.WriteAllText(Path.Combine(context.LogPath, "service.log"), "a log line");
+                // A payload, beside the payloads.zip of an earlier bundle.
+                Directory.CreateDirectory(context.PayloadDir);
+                File.WriteAllText(Path.Combine(context.PayloadDir, "1.json"), "{}");
+                File.WriteAllText(Path.Combine(context.PayloadDir, "payloads.zip"), "old");
                 var cwd = Environment.CurrentDirectory;
                 Environment.CurrentDirectory = context.WorkingDir;
                 var agent = StartAgent(context);
@@ -300,6 +304,7 @@ namespace Agent.Tests
                     using (var archive = System.IO.Compression.ZipFile.OpenRead(zip))
                     {
                         Assert.Contains(archive.Entries, e => e.Name == "service.log");
+                        Assert.Contains(archive.Entries, e => e.Name == "payloads.zip");
                     }
                 }
                 finally
