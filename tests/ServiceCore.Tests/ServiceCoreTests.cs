@@ -35,6 +35,11 @@ namespace ServiceCore.Tests
                 // The start-up reset puts queries left running back to NotStarted.
                 Assert.True(dao.ResetAllQueryDB());
                 Assert.Equal(SyncStatus.NotStarted, dao.GetFileByKey(path).Status);
+                using (var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(context.LocalSqlDatabasePath, context.LocalDBFileName)))
+                {
+                    db.Open();
+                    Assert.Equal<object>(0, new System.Data.SQLite.SQLiteCommand("SELECT Status FROM files_sync_stats", db).ExecuteScalar());
+                }
 
                 Assert.True(dao.Delete(path));
                 Assert.Null(dao.GetFileByKey(path));

@@ -338,7 +338,9 @@ namespace LormeVio.DB
                , new[]
                  {
                     new SQLiteParameter("@OldStatus", (int)SyncStatus.Query),
-                    new SQLiteParameter("@NewStatus", (int)SyncStatus.NotStarted)
+                    // NotStarted is the constant 0, which as an int would pick the (name, DbType)
+                    // constructor and leave the value NULL; as an object it is the value.
+                    new SQLiteParameter("@NewStatus", (object)(int)SyncStatus.NotStarted)
                  }
             );
             LogHelper.Info($"ResetAllQueryDB -> count={count}");
