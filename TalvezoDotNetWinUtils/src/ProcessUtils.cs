@@ -213,17 +213,17 @@ namespace Talvezo.DotNet.WinUtils
                 return -1;
             }
 
-            if (!wait)
-            {
-                return 0;
-            }
-
-            // Output is read asynchronously before WaitForExit. Otherwise a child that fills the
-            // redirected pipe would block and WaitForExit would never return.
+            // Output is read asynchronously, also when not waiting. Otherwise a child that fills
+            // the redirected pipe would block, and WaitForExit would never return.
             proc.OutputDataReceived += (sender, e) => Console.WriteLine("output>>" + e.Data);
             proc.BeginOutputReadLine();
             proc.ErrorDataReceived += (sender, e) => Console.WriteLine("error>>" + e.Data);
             proc.BeginErrorReadLine();
+
+            if (!wait)
+            {
+                return 0;
+            }
 
             proc.WaitForExit();
 

@@ -37,6 +37,26 @@ namespace Base.Tests
         }
 
         [Fact]
+        public void RunCmdLine_WithoutWaiting_StillReadsTheChildsOutput()
+        {
+            var marker = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var cmd = Talvezo.DotNet.WinUtils.ProcessUtils.CMD_EXE;
+            // cmd.exe is not on this system; sh takes the same place.
+            Talvezo.DotNet.WinUtils.ProcessUtils.CMD_EXE = "/bin/sh";
+            try
+            {
+                // More output than a pipe holds, then a mark that all of it was written.
+                Assert.Equal(0, Talvezo.DotNet.WinUtils.ProcessUtils.RunCmdLineGetExitCode($"-c \"printf '%100000s' && touch {marker}\"", false, false));
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => File.Exists(marker), 20000));
+            }
+            finally
+            {
+                Talvezo.DotNet.WinUtils.ProcessUtils.CMD_EXE = cmd;
+                File.Delete(marker);
+            }
+        }
+
+        [Fact]
         public void SearchableQueue_TracksKeysWithoutCase_UntilDequeued()
         {
             var queue = new SearchableQueue<Item>();
