@@ -6,8 +6,9 @@ namespace SyncToAllServiceCommon.Models
     public static class FileboxIntegrationHelpers
     {
         /// <summary>
-        /// True when interval, query text, connection type or connection config differ. Name,
-        /// offset and version are ignored. Throws if either DataQuery or its content is null.
+        /// True when interval, query text, query config, connection type or connection config
+        /// differ. Name, offset and version are ignored. Throws if either DataQuery or its content
+        /// is null.
         /// </summary>
         public static bool IsChanged(this FileboxIntegration o1, FileboxIntegration o2)
         {
@@ -16,6 +17,11 @@ namespace SyncToAllServiceCommon.Models
                 return true;
             }
             if (o1.DataQuery.DataQueryContent.Query != o2.DataQuery.DataQueryContent.Query)
+            {
+                return true;
+            }
+            // The whole query config JSON, so a change in any of its fields, such as the URL, counts.
+            if (o1.DataQuery.DataQueryContent.RawJson != o2.DataQuery.DataQueryContent.RawJson)
             {
                 return true;
             }

@@ -152,13 +152,13 @@ namespace SqlSync.Tests
         }
 
         // Filebox 41 "Sales", data query 7, on the ODBC connection to the source.
-        public object Integration(string query = "SELECT id, region, amount FROM sales") => new
+        public object Integration(string query = "SELECT id, region, amount FROM sales", string url = "") => new
         {
             id = 41, name = "Sales",
             data_query = new
             {
                 id = 7, type = "sql", sync_interval = "60",
-                config = new { query, url = "" },
+                config = new { query, url },
                 connection = new { type = "ODBC", name = "Sales DB", is_sync_service = true, config = new { url = Source } }
             }
         };

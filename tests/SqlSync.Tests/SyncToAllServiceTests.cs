@@ -41,7 +41,13 @@ namespace SqlSync.Tests
 
                 h.StandIn.Seed("integrations.json", new[] { h.Integration("SELECT region FROM sales") });
                 h.Tick();
-                Assert.NotSame(first, Assert.Single(h.Providers()));
+                var second = Assert.Single(h.Providers());
+                Assert.NotSame(first, second);
+
+                // only the query config's url changes
+                h.StandIn.Seed("integrations.json", new[] { h.Integration("SELECT region FROM sales", "sales-2") });
+                h.Tick();
+                Assert.NotSame(second, Assert.Single(h.Providers()));
 
                 h.StandIn.Seed("integrations.json", new object[0]);
                 h.Tick();
