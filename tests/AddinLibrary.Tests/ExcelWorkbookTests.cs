@@ -133,6 +133,14 @@ namespace AddinLibrary.Tests
             table.ApplyFilterOptions(options);
             Assert.True(ws.Range["A3"].EntireRow.Hidden);
             Assert.False(ws.Range["A4"].EntireRow.Hidden);
+
+            // two comparisons joined by and come back as they were saved
+            table.ClearTableFilters();
+            table.Range.AutoFilter(2, ">1", XlAutoFilterOperator.xlAnd, "<3");
+            options = table.GetFilters();
+            table.ClearTableFilters();
+            table.ApplyFilterOptions(options);
+            Assert.Equal(new[] { false, true, true }, new[] { "A2", "A3", "A4" }.Select(a => (bool)ws.Range[a].EntireRow.Hidden));
         }
 
         [Fact]

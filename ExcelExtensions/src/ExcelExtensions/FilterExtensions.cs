@@ -109,10 +109,13 @@ namespace ExcelExtensions
                     LogHelper.Debug($"ApplyFilterOptions->name={columnInNewTable.Name}, adr={RangeExtensions.TryGetAddress(list.Range)}");
                     if (option.Criterias != null)
                     {
-                        // Always reapplies with xlFilterValues, whatever operator was saved.
+                        // Reapplies with the saved operator. Two criteria joined by and/or go back
+                        // as Criteria1 and Criteria2; other operators take the criteria as read.
+                        var pair = option.AutoFilterOperator == XlAutoFilterOperator.xlAnd || option.AutoFilterOperator == XlAutoFilterOperator.xlOr
+                            ? option.Criterias as object[] : null;
                         list.Range.AutoFilter(columnInNewTable.Index,
-                            option.Criterias,
-                            XlAutoFilterOperator.xlFilterValues, Missing.Value, true);
+                            pair != null ? pair[0] : option.Criterias,
+                            option.AutoFilterOperator, pair != null ? pair[1] : Missing.Value, true);
                     }
                 }
             }
