@@ -112,6 +112,12 @@ namespace AddinLibrary.Tests
             options.Insert(0, new SortOption { ColumnName = "Gone", Address = "$D$1:$D$4" });
             table.ApplySortOptions(options);
             Assert.Equal(new object[] { "c", "b", "a" }, ((object[,])table.ListColumns["Name"].DataBodyRange.Value).Cast<object>());
+
+            // a key without its header starts with a number; the fields after it are still read
+            table.Sort.SortFields.Clear();
+            table.Sort.SortFields.Add(table.ListColumns["Amount"].DataBodyRange, XlSortOn.xlSortOnValues, XlSortOrder.xlAscending);
+            table.Sort.SortFields.Add(table.ListColumns["Name"].Range, XlSortOn.xlSortOnValues, XlSortOrder.xlDescending);
+            Assert.Equal("Name", table.GetSortOptions().Last().ColumnName);
         }
 
         [Fact]

@@ -96,9 +96,8 @@ namespace ExcelExtensions
                         LogHelper.Error("Can't get the column name");
                         continue;
                         }
-                    // The cast assumes the header cell holds text; any other value throws and ends
-                    // the whole loop through the outer catch.
-                    columnName = (string) header.Value;
+                    // A header or first key cell that holds a number or a date is read as text.
+                    columnName = Convert.ToString(header.Value);
                     LogHelper.Info($"Sort columnName={columnName}, address={address}");
                     SortOption option = new SortOption
                     {
