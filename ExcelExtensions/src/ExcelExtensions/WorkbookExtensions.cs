@@ -255,14 +255,15 @@ namespace ExcelExtensions
             {
                 foreach (Worksheet sheet in wb.Worksheets)
                 {
-                    // Each chart is selected before its name is read. A chart that fails is logged
-                    // and skipped, and the rest are still collected.
+                    // Each chart's name is read before it is selected, so a chart that cannot be
+                    // selected (on a sheet that is not active, or hidden) is still listed. A
+                    // failure is logged, and the rest are still collected.
                     foreach (ChartObject chart in (ChartObjects)sheet.ChartObjects())
                     {
                         try
                         {
-                            chart.Select();
                             chartNames.Add(chart.Name);
+                            chart.Select();
                         }
                         catch (Exception ex)
                         {
