@@ -57,6 +57,13 @@ namespace Base.Tests
         }
 
         [Fact]
+        public void UserErrorMessage_StripsTheServerTextsQuotes()
+        {
+            Assert.Equal("locked", new MultiParamResultHttp { ErrorMsgHttp = "\"locked\"" }.UserErrorMessage);
+            Assert.Equal("\"", new MultiParamResultHttp { ErrorMsgHttp = "\"" }.UserErrorMessage);
+        }
+
+        [Fact]
         public void SearchableQueue_TracksKeysWithoutCase_UntilDequeued()
         {
             var queue = new SearchableQueue<Item>();

@@ -159,9 +159,8 @@ namespace Talvezo.DotNet.Utils.Extensions
 
         public static string RemoveSurroundingQuotes(this string input)
         {
-            // Throws on null. Removes a single pair only, and a lone "\"" of length 1 also passes
-            // both checks, which makes Substring(1, -1) throw.
-            if (input.StartsWith("\"") && input.EndsWith("\""))
+            // Throws on null. Removes a single pair only; a lone "\"" is not a pair and is kept.
+            if (input.Length > 1 && input.StartsWith("\"") && input.EndsWith("\""))
             {
                 input = input.Substring(1, input.Length - 2);
             }
